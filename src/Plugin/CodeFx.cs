@@ -40,11 +40,11 @@ internal sealed class CodeFx : ITriggered
     // A pure time effect is always on; any other trigger goes quiet again
     // once its length runs out.
     public bool On(float time) =>
-        Effect.Trigger == FxTrigger.Time || (_started && time - _start < Effect.Seconds);
+        Effect.Trigger == Trigger.Steady || (_started && time - _start < Effect.Seconds);
 
     // The clock the look is evaluated by.  A pure time effect keeps the
     // given clock; anything else counts from the trigger.
-    public float Clock(float time) => Effect.Trigger == FxTrigger.Time ? time : time - _start;
+    public float Clock(float time) => Effect.Trigger == Trigger.Steady ? time : time - _start;
 
     public void Start(float time)
     {

@@ -137,7 +137,7 @@ internal sealed class FxCanvas
     {
         foreach (var painter in _painters) painter.Dispose();
         _painters.Clear();
-        Object.Destroy(rt);
+        UnityEngine.Object.Destroy(rt);
     }
 
     // Redraws the canvas when a layer asked for it, while any effect is on,

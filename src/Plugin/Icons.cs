@@ -6,7 +6,6 @@ using ForgeCore;
 using ForgeSkin.Format;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
-using ForgeUI = ForgeCore.UI.UI;
 
 namespace ForgeSkin.Plugin;
 

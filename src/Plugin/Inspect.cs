@@ -1355,8 +1355,8 @@ namespace ForgeSkin.Plugin
             if (!Measure(_item, out _, out _, out var kept)) return "refused: the item cannot be measured";
             var shader = Shader.Find("Hidden/Internal-Colored");
             if (shader == null) return "refused: no Hidden/Internal-Colored shader";
-            var width = Screen.width;
-            var height = Screen.height;
+            var width = UnityEngine.Screen.width;
+            var height = UnityEngine.Screen.height;
             var target = new RenderTexture(width, height, 24);
             var material = new Material(shader);
             // With both blend factors at zero every drawn pixel is black on the white clear, with

@@ -28,7 +28,7 @@ namespace ForgeSkin.Plugin {
         private readonly int _count, _columns, _width, _height;
         private readonly int _regionWidth, _regionHeight, _atlasHeight, _x, _y;
         private readonly float _fps, _seconds;
-        private readonly PlayMode _play;
+        private readonly Format.PlayMode _play;
         private float _start;
         private bool _playing;
         private int _frame = -1;
@@ -76,8 +76,8 @@ namespace ForgeSkin.Plugin {
             // Once ends when the index passes the last frame, LoopFor ends after PlaySeconds, and
             // any other mode never ends. For example, 8 frames at 12 fps end a Once play at about
             // 0.67 s.
-            bool finished = _play == PlayMode.Once ? frame >= _count
-                : _play == PlayMode.LoopFor && elapsed >= _seconds;
+            bool finished = _play == Format.PlayMode.Once ? frame >= _count
+                : _play == Format.PlayMode.LoopFor && elapsed >= _seconds;
             if (finished) {
                 _playing = false;
                 if (_base == null) return;

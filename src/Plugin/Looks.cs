@@ -271,7 +271,7 @@ internal static class Looks {
                 ha = h;
             }
             var fit = Look.Fit(ls, mine?.Doc, ha, out var picks, out var bad);
-            if (fit == LookFit.Ok) {
+            if (fit == LookFit.Fits) {
                 // Every fitting slot gets a new Version. Resolve(ulong, Mate) may swap it back for
                 // the old Worn when nothing changed.
                 byKey[key] = new Worn { Skin = mine, Picks = picks, Wear = wear, Version = ++_versions };

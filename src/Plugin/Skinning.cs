@@ -207,11 +207,11 @@ internal static class MineSpawnedCallbackHook {
         }.Where(m => m != null && ForgeCore.Hooks.Unsupported(m) == null);
 
     /// <summary>
-    /// __0 is the spawned item. When it is not an Item, null is passed on to Inspect.
+    /// __0 is the spawned item. When it is not an Item, null is passed on to SkinnedGear.
     /// </summary>
     static void Postfix(MineDeployerFirstPerson __instance, ISyncedItem __0) {
         if (__instance.Is<MineDeployerFirstPerson>()) {
-            Inspect.Placed(__instance, __0?.TryCast<Item>());
+            SkinnedGear.Placed(__instance, __0?.TryCast<Item>());
         }
     }
 }

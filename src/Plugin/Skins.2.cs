@@ -686,9 +686,9 @@ internal static class Skins
 	static bool Loaded(Skin skin, float now)
 	{
 		if (skin.State == SkinState.Ready) { skin.LastUsed = now; return true; }
-		// A skin enters Resident once, on its first request from None. Request repeats on every
+		// A skin enters Resident once, on its first request from Unloaded. Request repeats on every
 		// call until the skin is ready.
-		if (skin.State == SkinState.None) Resident.Add(skin);
+		if (skin.State == SkinState.Unloaded) Resident.Add(skin);
 		skin.Request(now);
 		return false;
 	}

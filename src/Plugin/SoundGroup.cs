@@ -37,7 +37,7 @@ internal sealed class SoundGroup : ITriggered
         var avoid = _cues.Length > 1 ? _last : -1;
         // weights against the sounds that may play: picking inside the full
         // total then skipping the pick cost a clip its whole odds
-        var drawn = Random.value * (_total - (avoid >= 0 ? _weights[avoid] : 0));
+        var drawn = UnityEngine.Random.value * (_total - (avoid >= 0 ? _weights[avoid] : 0));
         var picked = -1;
         for (var i = 0; i < _cues.Length; i++)
         {
