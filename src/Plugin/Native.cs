@@ -28,5 +28,10 @@ namespace ForgeSkin.Plugin {
             return value;
         }
 
+        // Reads a float field at a byte offset into the object.
+        public static unsafe float Float(Il2CppObjectBase o, int offset) => *(float*)(o.Pointer + offset);
+
+        // Reads a pointer field at a byte offset into the object.
+        public static unsafe IntPtr Field(Il2CppObjectBase o, int offset) => *(IntPtr*)(o.Pointer + offset);
     }
 }
