@@ -18,11 +18,11 @@ public struct InspectRig
 
     public Vector3 GripAt;
     public Quaternion Grip;
-    public InspectArm GripArm;
+    public InspectLimb GripArm;
 
     public Vector3 OffAt;
     public Quaternion Off;
-    public InspectArm OffArm;
+    public InspectLimb OffArm;
 
     public InspectPartRig[] Parts;
     public InspectBox[] Meshes;
@@ -70,6 +70,20 @@ public struct InspectRig
             return (at, upto);
         }
     }
+}
+
+/// <summary>An arm of the rig: its shoulder in the eye's space, its bones, and its side.</summary>
+public readonly record struct InspectLimb(Vector3 Shoulder, InspectArm.Rig Rig, bool Right);
+
+/// <summary>One moving part, measured in the gun's pose space.</summary>
+public struct InspectPartRig
+{
+    /// <summary>Where the part turns, and the way it hangs from there.</summary>
+    public Vector3 Pivot, Down;
+    /// <summary>The part's bounds.</summary>
+    public Vector3 Lo, Hi;
+    /// <summary>The part it hangs under, or -1.</summary>
+    public int Under;
 }
 
 /// <summary>The gun along the way it's carried.</summary>

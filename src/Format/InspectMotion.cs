@@ -325,7 +325,7 @@ public sealed class InspectSet
     {
         if (clip.Kinds.FirstOrDefault(k => k != Item && !_kinds.ContainsValue(k)) is { } unknown)
             throw new FormatException($"inspect motion {id}: no gun is of kind {unknown} (Core/inspect-table.json)");
-        if (clip.Cues.FirstOrDefault(c => !_cues.ContainsKey(c.Event)).Event is { } unknownEvent)
+        if (clip.Cues.FirstOrDefault(c => !_cues.ContainsKey(c.Cue)).Cue is { } unknownEvent)
             throw new FormatException($"inspect motion {id}: cue {unknownEvent} is not in the table's sounds.cues");
         // When a lazy entry is read, its own id is already stored under this number, so the
         // other.Id comparison stops it from colliding with itself.

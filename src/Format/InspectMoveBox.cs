@@ -33,3 +33,24 @@ public enum InspectFace : byte
     Top = 2,
     Bottom = 3,
 }
+
+/// <summary>
+/// Where a hand key holds the gun. Read from lower-case names; Rest is the game's own hold,
+/// the same value as Grip, so a track that starts and ends on grip starts and ends at rest.
+/// </summary>
+public enum InspectHold : byte
+{
+    Grip = 0,
+    Rest = Grip,
+    Away,
+    Under,
+    Side,
+    Top,
+    Muzzle,
+    Mag,
+    Node,
+    Open,
+    Free,
+    Left,
+    Right,
+}
