@@ -452,7 +452,9 @@ public sealed class SkinPack : IDisposable
             {
                 throw new SkinFormatException("bad-trigger", $"{sound.Id}: a sound needs an event trigger, a volume 0 to 1, a lowAmmoFraction 0 to 1, a weight above 0 up to 100 and an enemy only on Kill");
             }
-            LoadChecks(sound.File, sound.Id, image: false, audio: true, asset: false);
+            // A sound is its file, so an absent one is missing rather than legal.
+            LoadChecks(sound.File ?? throw new SkinFormatException("missing-file", $"{sound.Id}: no sound file"),
+                sound.Id, image: false, audio: true, asset: false);
         }
         foreach (var attachment in doc.Attachments)
         {
@@ -492,9 +494,10 @@ public sealed class SkinPack : IDisposable
             }
             if (attachment.Charm is { } charm)
             {
-                if (charm.Length is < 0.005f or > 0.3f || charm.Segments < 1
-                    || charm.Weight is < 0.1f or > 3f || !Fraction(charm.Damping) || !Fraction(charm.Stiffness)
-                    || charm.Thickness is < 0.0003f or > 0.01f
+                // Written as "not in range" so that NaN fails too (Part I, rule 12).
+                if (charm.Length is not (>= 0.005f and <= 0.3f) || charm.Segments < 1
+                    || charm.Weight is not (>= 0.1f and <= 3f) || !Fraction(charm.Damping) || !Fraction(charm.Stiffness)
+                    || charm.Thickness is not (>= 0.0003f and <= 0.01f)
                     || !Enum.IsDefined(charm.Style))
                 {
                     throw new SkinFormatException(
