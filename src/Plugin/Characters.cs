@@ -287,6 +287,35 @@ internal static partial class Characters
         Lobby(now);
     }
 
+    /// <summary>
+    /// Dresses the lobby's figures as Reconcile does the agents: each bar's player in the skin it
+    /// wants, redone when that changes or is lost; figures gone from the page take theirs off.
+    /// </summary>
+    static void Lobby(float now)
+    {
+        var figures = Figures() ?? [];
+        foreach (var (figure, body, player) in figures)
+        {
+            var wanted = Wanted(player);
+            if (InLobby.TryGetValue(figure, out var worn))
+            {
+                if (worn.Person.Skin == wanted && worn.Body == body && !ForgeCore.NativeObjects.Gone(worn.Person.Model)
+                    && worn.Person.Hide is { Active: true }) continue;
+                worn.Person.Release();
+                InLobby.Remove(figure);
+            }
+            if (wanted is null) continue;
+            if (!Skins.Ready([wanted], now)) { _waiting = true; continue; }
+            var person = Wear(wanted, body, null, $"in the lobby for {player.NickName}");
+            if (person is null) Broken.Add(wanted); else InLobby[figure] = (body, person);
+        }
+        foreach (var key in InLobby.Keys.Where(k => !figures.Exists(f => f.Figure == k)).ToList())
+        {
+            InLobby[key].Person.Release();
+            InLobby.Remove(key);
+        }
+    }
+
     /// <summary>A bot's or another player's character skin, or the local player's own, or none.</summary>
     static Skin Wanted(SNet_Player player)
     {

@@ -82,6 +82,24 @@ namespace ForgeSkin.Plugin {
                 : rows.Select(r => Quaternion.Euler(r[0], r[1], r[2])).ToArray();
         }
 
+        // Turns the first-person arms' fingers for the wielded skinned item, fading in and out at
+        // FadePerSecond; a newly wielded item takes over once the last one has faded out. An inspect
+        // that shapes the fingers has them to itself.
+        private static void FirstPerson(FirstPersonItemHolder holder) {
+            ItemEquippable item = holder.WieldedItem;
+            IntPtr wielded = item != null && !item.WasCollected ? item.Pointer : IntPtr.Zero;
+            bool shown = wielded == _item && Skins.TryGetValue(wielded, out Worn held) && held.Third == null
+                && !InspectFingers.Applied(true) && !InspectFingers.Applied(false);
+            _weight = Math.Clamp(_weight + (shown ? FadePerSecond : -FadePerSecond) * Time.deltaTime, 0f, 1f);
+            if (_weight <= 0f) _item = wielded;
+            PlayerFPSBody arms = holder.FPSArms;
+            if (arms == null || !Arms.On(arms.m_anim)) return;
+            Skins.TryGetValue(_item, out Worn worn);
+            // Nothing worn and nothing driven: there is nothing to release.
+            if (worn == null && !Arms.Turned) return;
+            Arms.Turn(worn?.Left, worn?.Right, _weight);
+        }
+
         // Turns the fingers of each body holding a third-person skinned item, and releases a body
         // that was turned but no longer holds it.
         private static void ThirdPerson() {
@@ -126,7 +144,7 @@ namespace ForgeSkin.Plugin {
                 RightHand = animator.GetBoneTransform(HumanBodyBones.RightHand);
                 // A side that fails to bind stays null, and One skips it.
                 if (_left == null || _right == null)
-                    ForgeSkinPlugin.Note($"skin finger turns: {animator.name} lacks an arm ({rProof ?? "its left arm"}); that hand keeps its shape");
+                    ForgeSkinPlugin.Note($"skin finger turns: {animator.name} lacks an arm ({(_right == null ? rProof : lProof)}); that hand keeps its shape");
                 return true;
             }
 

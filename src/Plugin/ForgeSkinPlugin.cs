@@ -42,6 +42,34 @@ internal static class InspectFingers
         _appliedFrame == Frame.Count && (right ? _grip : _off).Playing;
 
     /// <summary>
+    /// Start the finger tracks of the hands <paramref name="clip"/> shapes, on the arm rig of
+    /// <paramref name="anim"/> (bound again when the animator changes). A failure leaves the game's grip.
+    /// </summary>
+    public static void Start(InspectClip clip, Animator anim)
+    {
+        _motion = clip.Id;
+        _requestedGrip = clip.Shapes(true);
+        _requestedOff = clip.Shapes(false);
+        _notedApplied = false;
+        if (!_requestedGrip && !_requestedOff) return;
+        try
+        {
+            if (anim.Pointer != _animator)
+            {
+                _arms = ForgeVisual.JointPlayer.Bind(anim) ?? throw new InvalidOperationException("the arms' animator is not humanoid");
+                _animator = anim.Pointer;
+                Body = anim;
+            }
+            if (_requestedGrip) _grip = Play(clip, true);
+            if (_requestedOff) _off = Play(clip, false);
+        }
+        catch (Exception e)
+        {
+            Refuse(e.Message);
+        }
+    }
+
+    /// <summary>
     /// Start one hand's finger track, after checking that its 15 finger joints (from 20,
     /// or from 35 for the right hand) exist on the rig.
     /// </summary>
@@ -216,6 +244,74 @@ internal sealed class InspectParts
         _gun = gun;
         _nodes = nodes;
         _cartridge = cartridge;
+    }
+
+    /// <summary>
+    /// The motion's parts found on the gun, each node's rest taken, ordered parents first; fills each part's pivot
+    /// (its node, or the centre of its drawn meshes) and the carrier it hangs under into <paramref name="bind"/>.
+    /// </summary>
+    public static InspectParts Bind(InspectClip motion, Transform gun, GearPartHolder holder, Dictionary<string, List<Transform>> names,
+        List<(Renderer renderer, System.Numerics.Vector3 min, System.Numerics.Vector3 max)> meshes, InspectBind bind)
+    {
+        InspectClipPart[] parts = motion.Parts;
+        bind.Pivot = new System.Numerics.Vector3[parts.Length];
+        bind.Under = Enumerable.Repeat(-1, parts.Length).ToArray();
+        List<Node> nodes = new List<Node>();
+        List<Transform>[] found = new List<Transform>[parts.Length];
+        Renderer cartridge = Cartridge(holder);
+        for (int i = 0; i < parts.Length; i++)
+        {
+            // The round is a copy of the magazine's, shown at the shell-eject point.
+            found[i] = parts[i].IsRound
+                ? cartridge != null && names.TryGetValue(Eject, out List<Transform> eject) ? new List<Transform> { eject[0] } : new List<Transform>()
+                : Find(parts[i], holder, names);
+            // An optional part the gun lacks is left out.
+            foreach (Transform t in found[i])
+                nodes.Add(new Node
+                {
+                    T = parts[i].IsRound ? null : t, Object = parts[i].IsRound ? null : t.gameObject, Part = i, Round = parts[i].IsRound,
+                    GunAt = N(gun.InverseTransformPoint(t.position)), GunTurn = Q(Quaternion.Inverse(gun.rotation) * t.rotation),
+                    RestAt = t.localPosition, RestTurn = t.localRotation, Depth = Depth(t, gun),
+                });
+            if (found[i].Count == 0) continue;
+            // The centre of the drawn meshes under the part's nodes, or of the meshes drawn from the same mesh.
+            HashSet<Mesh> own = found[i].SelectMany(t => t.GetComponentsInChildren<Renderer>(true)).Select(MeshOf).Where(m => m != null).ToHashSet();
+            var boxes = meshes.Where(m => found[i].Any(t => Under(t, m.renderer.transform)) || own.Contains(MeshOf(m.renderer))).ToList();
+            bind.Pivot[i] = parts[i].NodePivot || parts[i].IsRound || boxes.Count == 0
+                ? N(gun.InverseTransformPoint(found[i][0].position))
+                : (boxes.Select(b => b.min).Aggregate(System.Numerics.Vector3.Min) + boxes.Select(b => b.max).Aggregate(System.Numerics.Vector3.Max)) / 2f;
+        }
+        for (int i = 0; i < parts.Length; i++)
+        {
+            // A part hangs under the nearest carrier above its node.
+            int depth = -1;
+            for (int j = 0; j < parts.Length; j++)
+            {
+                if (j == i || !parts[j].Carrier || found[i].Count == 0) continue;
+                foreach (Transform c in found[j])
+                    if (c.Pointer != found[i][0].Pointer && Under(c, found[i][0]) && Depth(c, gun) > depth)
+                        (bind.Under[i], depth) = (j, Depth(c, gun));
+            }
+        }
+        // A part that carries nothing keeps the gun's magazine and sight where they are when they hang under it
+        // and the motion does not move them itself.
+        Transform[] pinned = new[] { holder != null ? holder.m_aMag : null, holder != null && holder.SightPart != null ? holder.SightPart.transform : null }
+            .Where(t => t != null && !nodes.Any(n => n.T != null && n.T.Pointer == t.Pointer)).ToArray();
+        foreach (Node n in nodes)
+            if (n.T != null && !parts[n.Part].Carrier)
+                n.Kept = pinned.Where(t => t.Pointer != n.T.Pointer && Under(n.T, t)).Select(t => new Kept
+                {
+                    T = t, GunAt = N(gun.InverseTransformPoint(t.position)), GunTurn = Q(Quaternion.Inverse(gun.rotation) * t.rotation),
+                    RestAt = t.localPosition, RestTurn = t.localRotation,
+                }).ToList();
+        return new InspectParts(gun, nodes.OrderBy(n => n.Depth).ToArray(), cartridge);
+
+        static int Depth(Transform t, Transform top)
+        {
+            int depth = 0;
+            for (Transform u = t; u != null && u.Pointer != top.Pointer; u = u.parent) depth++;
+            return depth;
+        }
     }
 
     /// <summary>A renderer's shared mesh, for matching a copy against the one that draws it.</summary>

@@ -383,9 +383,9 @@ namespace ForgeSkin.Plugin
             }
 
             var (gear, kind) = Identify(item);
-            var look = Set.Look();
-            // An item the table does not know shuffles nothing and says so once.
-            var pool = kind == null ? new List<InspectClip>() : Set.For(gear, kind);
+            var look = Set.Look(0, null);
+            // An item the table does not know shuffles only the motions that name its gear, and says so once.
+            var pool = Set.For(gear, kind ?? Unlisted);
             if (kind == null)
             {
                 // Notes are keyed by a 32-bit hash of their text, so each one is written once
@@ -696,6 +696,7 @@ namespace ForgeSkin.Plugin
             // down.
             Unbend(_gripBend);
             Unbend(_offBend);
+            RestoreGun();
             _parts?.Restore();
             _parts = null;
             if (_headMoved)
@@ -1184,8 +1185,11 @@ namespace ForgeSkin.Plugin
             }
             var toView = Quaternion.Inverse(_viewTurn);
             var rig = InspectArm.Bind(At(upper), At(foreArm), At(hand), toView * Turn(upper), toView * Turn(foreArm));
-            rig.UpperBasis = Q(solver.bone1.GetRotation(Vec.Forward, Vec.Up));
-            rig.ForeBasis = Q(solver.bone2.GetRotation(Vec.Forward, Vec.Up));
+            rig = rig with
+            {
+                UpperBasis = Q(solver.bone1.GetRotation(Vec.Forward, Vec.Up)),
+                ForeBasis = Q(solver.bone2.GetRotation(Vec.Forward, Vec.Up)),
+            };
             bend.Upper = upper;
             bend.Fore = foreArm;
             bend.Hand = hand;
@@ -1390,7 +1394,7 @@ namespace ForgeSkin.Plugin
                 var hands = body is null || body.WasCollected
                     ? new HashSet<nint>()
                     : new[] { body.GetBoneTransform(HumanBodyBones.RightHand), body.GetBoneTransform(HumanBodyBones.LeftHand) }
-                        .Where(t => t != null).Select(t => t.Pointer).ToHashSet();
+                        .Where(t => t != null).Select(t => (nint)t.Pointer).ToHashSet();
                 // Arm meshes are any active skinned meshes bound to either hand bone of the finger
                 // rig's body.
                 var skins = UnityEngine.Object.FindObjectsOfType<SkinnedMeshRenderer>()

@@ -315,7 +315,7 @@ internal sealed partial class SkinnedGear
         _owner = owner;
         _dressed = dressed;
         _ownerAgent = ownerAgent;
-        _ownerAgentPointer = ownerAgent?.Pointer ?? nint.Zero;
+        _ownerAgentPointer = ownerAgent?.Pointer ?? IntPtr.Zero;
         _icon = icon;
         _holder = holder;
         // A gear without a part holder is rooted at its item.
@@ -324,7 +324,7 @@ internal sealed partial class SkinnedGear
         _item = item;
         _firstPerson = item != null && item.m_isFirstPerson;
         _holderPointer = _root.Pointer;
-        _itemPointer = item?.Pointer ?? nint.Zero;
+        _itemPointer = item?.Pointer ?? IntPtr.Zero;
         _clipSize = item?.ClipSize ?? 0;
         _gun = item != null && ForgeCore.NativeObjects.Is<Gear.BulletWeapon>(item);
         _scanner = item != null && ForgeCore.NativeObjects.Is<Gear.EnemyScanner>(item)
@@ -469,7 +469,6 @@ internal sealed partial class SkinnedGear
         Characters.Tick(now);
         if (Pending.Count > 0 && now >= _nextPending) ResolvePending(now);
         Icons.Tick();
-        LevelLights.Tick(now, Live.Count);
         Wear.Save(now);
         PollWielded(time);
         PollPlayer();
@@ -497,7 +496,6 @@ internal sealed partial class SkinnedGear
         if (state == eGameStateName.Generating) Skins.InLevel = true;
         else if (state is eGameStateName.NoLobby or eGameStateName.Lobby or eGameStateName.ExpeditionFail)
             Skins.InLevel = false;
-        if (state == eGameStateName.InLevel) LevelLights.Entered(ForgeCore.Frame.UnscaledTime);
         if (state is eGameStateName.Lobby or eGameStateName.InLevel) Skins.CheckResident();
         // The per-level state below resets only when a level starts generating.
         if (state != eGameStateName.Generating) return;
@@ -505,9 +503,9 @@ internal sealed partial class SkinnedGear
         Wear.Save(Time.unscaledTime, true);
         // Pointers from the last level are dropped, because objects of the new level can reuse
         // them.
-        _hitBy = _lastWielded = _wielded = nint.Zero;
+        _hitBy = _lastWielded = _wielded = IntPtr.Zero;
         _inventory = null;
-        _local = nint.Zero;
+        _local = IntPtr.Zero;
         _playerDamage = null;
         // A level's gear has new pointers.
         Reported.Clear();
@@ -602,7 +600,7 @@ internal sealed partial class SkinnedGear
 
     private static nint Wielded()
     {
-        if (_inventory == null) return nint.Zero;
+        if (_inventory == null) return IntPtr.Zero;
         return Native.Call(_inventory, _wieldedOverride);
     }
 
@@ -615,7 +613,7 @@ internal sealed partial class SkinnedGear
         if (_ownerInventory == null)
         {
             var inventory = _ownerAgent?.Inventory;
-            if (inventory == null) return nint.Zero;
+            if (inventory == null) return IntPtr.Zero;
             _ownerInventory = inventory;
             _ownerWielded = Native.Virtual(inventory, WieldedGetter);
         }
@@ -1795,7 +1793,7 @@ internal sealed partial class SkinnedGear
     public static void HitSent()
     {
         var at = Wielded();
-        if (at == nint.Zero) return;
+        if (at == IntPtr.Zero) return;
         // Every live gear on the wielded item's pointer is marked, whichever view it draws.
         _hitBy = at;
         var frame = CurrentFrame;
@@ -1859,7 +1857,7 @@ internal sealed partial class SkinnedGear
 
     private static void RemoteEvent(nint item, Format.Trigger trigger)
     {
-        if (item == nint.Zero) return;
+        if (item == IntPtr.Zero) return;
         try
         {
             // Only teammates' gear hears these events.
@@ -1990,12 +1988,12 @@ internal sealed partial class SkinnedGear
         for (var cur = t; cur != null; cur = cur.parent)
         {
             // A skin's own children carry its name.
-            if (cur.name.StartsWith("ForgeSkin ", StringComparison.Ordinal)) return nint.Zero;
+            if (cur.name.StartsWith("ForgeSkin ", StringComparison.Ordinal)) return IntPtr.Zero;
             // The first listed root above the transform owns it. Anything under a skin's own
             // object gives zero.
             if (roots.Contains(cur.Pointer)) return cur.Pointer;
         }
-        return nint.Zero;
+        return IntPtr.Zero;
     }
 
     private static string Describe(Material m) => m is null ? "none" : m == null

@@ -1,0 +1,133 @@
+using ForgeSkin.Plugin;
+using GameHost;
+using Player;
+using UnityEngine;
+using Xunit;
+
+namespace ForgeSkin.Tests;
+
+/// <summary>Weapon inspect in the stand-in game: the plug-in loaded, a local player in a level with a gun in hand.</summary>
+[Collection("game")]
+public class InspectTests
+{
+    private const float Step = 1f / 60f;
+
+    /// <summary>The local player in a level, in the session the tests share.</summary>
+    private static PlayerAgent Agent()
+    {
+        GameSession.Start();
+        if (Game.Agent(GameSession.Me) is { } agent && agent != null) return agent;
+        Game.EnterLevel();
+        return Game.Agent(GameSession.Me);
+    }
+
+    private static Transform Gun(PlayerAgent agent, InventorySlot slot)
+    {
+        Game.Wield(agent, slot);
+        Run(0.1f);
+        return Game.Wielded(agent).transform;
+    }
+
+    private static void Run(float seconds)
+    {
+        for (var t = 0f; t < seconds - 1e-4f; t += Step) Engine.Step(Step);
+    }
+
+    private static bool AtRest(Transform gun, (Vector3 at, Quaternion turn) rest) =>
+        Vector3.Distance(gun.localPosition, rest.at) < 1e-4f && Quaternion.Angle(gun.localRotation, rest.turn) < 0.05f;
+
+    [Fact]
+    public void HoldingTheKeyPlaysAMotionThatReleaseFadesOutAndUnwieldCuts()
+    {
+        var agent = Agent();
+        var gun = Gun(agent, InventorySlot.GearStandard);
+        var camera = agent.FPItemHolder.m_ItemLayerCamera;
+        var rest = (gun.localPosition, gun.localRotation);
+        var fov = camera.fieldOfView;
+
+        // Held, the key starts the built-in motion: the gun leaves its rest further over the next frames, and the
+        // item view takes the motion's field of view.
+        Assert.True(KitHost.Key("Inspect", true));
+        Run(0.1f);
+        var early = Quaternion.Angle(gun.localRotation, rest.Item2);
+        Run(0.3f);
+        Assert.True(Quaternion.Angle(gun.localRotation, rest.Item2) > early + 5f, $"{early} then {Quaternion.Angle(gun.localRotation, rest.Item2)}");
+        Assert.NotEqual(fov, camera.fieldOfView);
+
+        // Released, it fades back to the game's own pose and clears.
+        KitHost.Key("Inspect", false);
+        Run(0.3f);
+        Assert.True(AtRest(gun, rest));
+        Assert.Equal(fov, camera.fieldOfView);
+
+        // Played again and the gun put away (the game reports the unwield twice), it is cut at once and the gun
+        // is left at rest.
+        KitHost.Key("Inspect", true);
+        Run(0.4f);
+        Assert.False(AtRest(gun, rest));
+        Game.Wield(agent, InventorySlot.GearSpecial);
+        Assert.True(AtRest(gun, rest));
+        Assert.Equal(fov, camera.fieldOfView);
+        Run(0.2f);
+        KitHost.Key("Inspect", false);
+        Gun(agent, InventorySlot.GearStandard);
+        Run(0.2f);
+        Assert.True(AtRest(gun, rest));
+    }
+
+    [Fact]
+    public void APressMadeWhileReloadingPlaysOnlyIfTheReloadEndsWithinHalfASecond()
+    {
+        var agent = Agent();
+        var gun = Gun(agent, InventorySlot.GearStandard);
+        var rest = (gun.localPosition, gun.localRotation);
+
+        Game.SetClip(agent, 1);
+        Assert.True(Game.Reload(agent));
+        KitHost.Key("Inspect", true);
+        Run(0.2f);
+        Assert.True(AtRest(gun, rest));
+        Game.ReloadDone(agent);
+        Run(0.3f);
+        Assert.False(AtRest(gun, rest));
+        KitHost.Key("Inspect", false);
+        Run(0.3f);
+
+        Game.SetClip(agent, 1);
+        Assert.True(Game.Reload(agent));
+        KitHost.Key("Inspect", true);
+        Run(0.7f);
+        Game.ReloadDone(agent);
+        Run(0.3f);
+        Assert.True(AtRest(gun, rest));
+        KitHost.Key("Inspect", false);
+        Run(0.1f);
+    }
+
+    [Fact]
+    public void AMotionHeldToItsEndIsOverThereAndTheNextPressPlaysItAgain()
+    {
+        var agent = Agent();
+        var gun = Gun(agent, InventorySlot.GearStandard);
+        var rest = (gun.localPosition, gun.localRotation);
+
+        // The built-in motion runs 2.2 s and ends on the game's hold, though the key is still down; it does not
+        // start over.
+        KitHost.Key("Inspect", true);
+        Run(1f);
+        Assert.False(AtRest(gun, rest));
+        Run(1.5f);
+        Assert.True(AtRest(gun, rest));
+        Run(1f);
+        Assert.True(AtRest(gun, rest));
+        KitHost.Key("Inspect", false);
+        Run(0.1f);
+
+        // It is over, so the next press plays.
+        KitHost.Key("Inspect", true);
+        Run(0.4f);
+        Assert.False(AtRest(gun, rest));
+        KitHost.Key("Inspect", false);
+        Run(0.3f);
+    }
+}
