@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using ForgeSkin.Format;
 using ForgeSkin.Plugin;
 using GameHost;
 using Player;
@@ -73,6 +75,50 @@ public class InspectTests
         Gun(agent, InventorySlot.GearStandard);
         Run(0.2f);
         Assert.True(AtRest(gun, rest));
+    }
+
+    [Fact]
+    public void APacksOwnMotionForAGunTheTableDoesNotListPlaysOnItAndMovesItsMagazine()
+    {
+        var agent = Agent();
+        var id = "spin" + Guid.NewGuid().ToString("N")[..8];
+        using (var zip = ZipFile.Open(Path.Combine(GameSession.Skins, id + ".forgeskin"), ZipArchiveMode.Create))
+        {
+            void Entry(string name, string text)
+            {
+                using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+                writer.Write(text);
+            }
+            Entry(SkinPack.ManifestName, "{\"schema\": 1, \"id\": \"" + id + "\", \"name\": \"Spin\", \"author\": \"me\", " +
+                "\"target\": {\"weapon\": \"shotgun\", \"gearId\": 103}, \"materials\": []}");
+            Entry($"inspect/{id}.json", """
+                {"gear": [103],
+                 "parts": {"mag": {"nodes": ["@mag"]}},
+                 "gun": [{"t": 0}, {"t": 0.3, "in": "view", "pos": [0.2, -0.2, 0.5], "rot": [0, 90, 0]},
+                         {"t": 0.7, "in": "view", "pos": [0.2, -0.2, 0.5], "rot": [0, 90, 0]}, {"t": 1}],
+                 "move": {"mag": [{"t": 0}, {"t": 0.3, "in": "gun", "pos": [0, -0.05, 0], "rot": [0, 0, 0]},
+                                  {"t": 0.7, "in": "gun", "pos": [0, -0.05, 0], "rot": [0, 0, 0]}, {"t": 1}]}}
+                """);
+        }
+        Assert.True(GameSession.RunUntil(() => GameSession.AuthorLog().Contains($"found {id}.forgeskin")), GameSession.AuthorLog());
+        var gun = Gun(agent, InventorySlot.GearSpecial);
+        var mag = Game.Wielded(agent).GearPartHolder.m_aMag;
+        var rest = (gun.localPosition, gun.localRotation);
+        var magRest = gun.InverseTransformPoint(mag.position);
+
+        // The shotgun is not in the built-in table; the pack's motion names it, so it plays in place of the
+        // default look: the gun at its key in the view, the magazine 5 cm down in the gun.
+        KitHost.Key("Inspect", true);
+        Run(0.5f);
+        Assert.True(Vector3.Distance(new Vector3(0.2f, -0.2f, 0.5f), gun.localPosition) < 1e-3f, gun.localPosition.ToString());
+        Assert.True(Vector3.Distance(magRest + new Vector3(0, -0.05f, 0), gun.InverseTransformPoint(mag.position)) < 1e-3f);
+
+        // Released, the gun and its magazine are put back.
+        KitHost.Key("Inspect", false);
+        Run(0.3f);
+        Assert.True(AtRest(gun, rest));
+        Assert.True(Vector3.Distance(magRest, gun.InverseTransformPoint(mag.position)) < 1e-4f);
+        Gun(agent, InventorySlot.GearStandard);
     }
 
     [Fact]
