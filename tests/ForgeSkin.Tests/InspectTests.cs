@@ -14,13 +14,18 @@ public class InspectTests
 {
     private const float Step = 1f / 60f;
 
-    /// <summary>The local player in a level, in the session the tests share.</summary>
+    /// <summary>The local player in a level, in the session the tests share, with no motion left playing.</summary>
     private static PlayerAgent Agent()
     {
         GameSession.Start();
-        if (Game.Agent(GameSession.Me) is { } agent && agent != null) return agent;
-        Game.EnterLevel();
-        return Game.Agent(GameSession.Me);
+        if (Game.Agent(GameSession.Me) is not { } agent || agent == null)
+        {
+            Game.EnterLevel();
+            agent = Game.Agent(GameSession.Me);
+        }
+        KitHost.Key("Inspect", false);
+        Run(0.3f);
+        return agent;
     }
 
     private static Transform Gun(PlayerAgent agent, InventorySlot slot)
