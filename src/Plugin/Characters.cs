@@ -425,7 +425,7 @@ internal static partial class Characters
                 worn.Cut = Models.LeaveOutInFirstPerson(renderer, cut);
             }
             var offset = agent != null && agent.Owner is { IsLocal: true } ? $", eye {agent.EyePosition.y - agent.Position.y:0.00} m against the model's head {CharacterRig.Stature(character, model.Descriptor) * fit:0.00} m above the feet" : "";
-            Info($"character {skin.Doc.Id} worn {where}:{target.Links.Count} links, {worn.Chains.Count} spring chains, scale {worn.Copy.Scale:0.###} (height {character.Height:0.###}), layer {worn.Model.layer} from {(game != null ? game.name : "none")}{(worn.Arms is not null ? ", own first-person arms" : "")}{offset}");
+            Info($"character {skin.Doc.Id} worn {where}: {target.Links.Count} links, {worn.Chains.Count} spring chains, scale {worn.Copy.Scale:0.###} (height {character.Height:0.###}), layer {worn.Model.layer} from {(game != null ? game.name : "none")}{(worn.Arms is not null ? ", own first-person arms" : "")}{offset}");
             return worn;
         }
         catch (Exception e)

@@ -109,6 +109,8 @@ internal static class Looks {
     /// <summary>The character the game should render on this teammate's body, whether they carry it themselves or
     /// it is one this machine chose for them, or null for the game's own.</summary>
     public static Skin CharacterOf(SNet_Player player) {
+        // With skins off, no character is shown on a teammate either.
+        if (!Skins.Enabled) return null;
         // The slot pick is always looked up. CharacterSource decides whether it or the teammate's
         // own character wins.
         var bySlot = SlotPick(player.PlayerSlotIndex());
