@@ -15,5 +15,7 @@ public static class SkinPacks
 		// once, here.
 		lock(Skins.Registered)
 			Skins.Registered.Add(Path.GetFullPath(pack));
+		// Read on the next settle, also when the skins were read before.
+		Skins.Rescan();
 	}
 }

@@ -210,9 +210,9 @@ internal static class Skins
 		_pluginsWatcher = Watcher(_plugins, plugins: true);
 	}
 
-	// Whole-folder rescan on the next settle: the watchers' error path and the
-	// hot-reload toggle.
-	static void Rescan()
+	// Whole-folder rescan on the next settle: the watchers' error path, the
+	// hot-reload toggle and a pack registered by another plugin.
+	internal static void Rescan()
 	{
 		lock (_changed) _full = true;
 		Interlocked.Increment(ref _events);
