@@ -212,7 +212,7 @@ public static partial class Program
             {
                 var spec = GameTable.Gears.First(g => g.Name == range.PublicGearName);
                 KitHost.BeginIcon(range);
-                var holder = Game.SpawnMenuGear(spec.Id);
+                var holder = Game.SpawnMenuGear(spec.Id, menu: false);
                 Console.WriteLine("icon " + KitHost.FinishIcon(holder));
                 Object.Destroy(holder.transform.parent.gameObject);
             }
@@ -264,6 +264,8 @@ public static partial class Program
             string path = Path.Combine(_root, string.Join(' ', w));
             Console.WriteLine(File.Exists(path) ? File.ReadAllText(path) : "no file " + path);
         }),
+        ["register"] = new("<path>   another plug-in hands a pack under the root over (SkinPacks.Register)", w =>
+            ForgeSkin.Plugin.SkinPacks.Register(Path.Combine(_root, string.Join(' ', w)))),
         ["help"] = new("   this list", _ => Help()),
     };
 

@@ -67,6 +67,8 @@ internal static class Icons
         // inside the loop.
         foreach (string key in Skins.Targets.Keys.Union(_drawn.Keys).Union(Posted.Keys).ToList())
         {
+            // Only gear has icons drawn here; a character or item key would stay posted for good.
+            if (!key.StartsWith("gear:", StringComparison.Ordinal)) continue;
             string look = Look(key);
             // Comparing against a pending request first keeps the same look from being queued
             // again on every call.

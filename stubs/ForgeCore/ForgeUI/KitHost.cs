@@ -88,6 +88,8 @@ public static class KitHost
     public static string PickScheme(int scheme)
     {
         Open();
+        // The scheme is one of the panel the window shows for the chosen entry, as drawn now.
+        UIKit.Showing.Panel(UIKit.Slot, UIKit.Entry);
         var said = UIKit.Showing.PickScheme(UIKit.Slot, scheme);
         UIKit.Notice = said;
         UIKit.Stale = true;
@@ -116,9 +118,12 @@ public static class KitHost
         return true;
     }
 
+    /// <summary>Every action in the open picker starts here; the last answer's notice goes with
+    /// it, as the kit's toast does.</summary>
     private static void Open()
     {
         if (UIKit.Showing == null) throw new InvalidOperationException("the picker is closed");
+        UIKit.Notice = null;
     }
 
     // ----- keys, language, screens, chat

@@ -265,12 +265,13 @@ public static class Game
         return item;
     }
 
-    /// <summary>A gear's parts with no item, as the lobby and the icon rig show it.</summary>
-    public static GearPartHolder SpawnMenuGear(uint gearId)
+    /// <summary>A gear's parts with no item, as the lobby shows it (menu) or the icon rig builds it (not in menu
+    /// mode).</summary>
+    public static GearPartHolder SpawnMenuGear(uint gearId, bool menu = true)
     {
         var spec = GameTable.Gear(gearId) ?? throw new ArgumentException("no gear " + gearId);
-        var root = new GameObject(spec.Name + " (menu)");
-        var holder = BuildParts(spec, root.transform, GameTable.Range(spec), menu: true);
+        var root = new GameObject(spec.Name + (menu ? " (menu)" : " (icon)"));
+        var holder = BuildParts(spec, root.transform, GameTable.Range(spec), menu);
         holder.OnAllPartsSpawned();
         return holder;
     }
@@ -435,7 +436,16 @@ public static class Game
     /// <summary>A reload asked for; <see cref="ReloadDone"/> ends it.</summary>
     public static bool Reload(PlayerAgent agent) => Wielded(agent)?.TryTriggerReloadAnimationSequence() ?? false;
 
-    public static void ReloadDone(PlayerAgent agent) => Wielded(agent)?.OnReloaded();
+    /// <summary>The reload ends: the clip is filled from the pack of its ammo.</summary>
+    public static void ReloadDone(PlayerAgent agent)
+    {
+        if (Wielded(agent) is not { } item) return;
+        var storage = PlayerBackpackManager.Backpacks[agent.Owner.Lookup].AmmoStorage;
+        var type = PlayerAmmoStorage.GetAmmoTypeFromSlot(agent.Inventory.m_wieldedSlot);
+        int before = item.GetCurrentClip();
+        item.OnReloaded();
+        if (storage.InPack.ContainsKey(type)) storage.InPack[type] = Math.Max(0, storage.InPack[type] - (item.GetCurrentClip() - before));
+    }
 
     /// <summary>Aim down the sights (the right mouse button held) or let go.</summary>
     public static void Aim(PlayerAgent agent, bool on)
