@@ -1348,7 +1348,12 @@ internal sealed partial class SkinnedGear
         AddLayers(skin, look, o.Layers, source.name);
         // The toon material is built last, from the finished lit look, so it copies every texture
         // and parameter set above.
-        return o.IsToon ? Toonify(look, o) : look;
+        if (!o.IsToon) return look;
+        var shown = Toonify(look, o);
+        // Wear is drawn on the material the renderers show.
+        var worn = _worn.FindIndex(w => w.Look == look);
+        if (worn >= 0) _worn[worn] = _worn[worn] with { Look = shown };
+        return shown;
     }
 
     private Material Toonify(Material lit, Format.MaterialOverride o)
@@ -1588,6 +1593,8 @@ internal sealed partial class SkinnedGear
             scaled.Create();
         }
         var animation = new Layer(frames, target, under, scaled, layer, x, y);
+        // A layer that plays from the start counts its time from now.
+        if (under == null) animation.Start(ForgeCore.Frame.GameTime);
         _animated.Add(animation);
         On(layer.Trigger, animation, layer.LowAmmoFraction);
         _layerCount++;
@@ -1930,6 +1937,13 @@ internal sealed partial class SkinnedGear
                 foreach (var (channel, picture) in stage.Textures)
                 {
                     var texture = skin.Texture(picture, Format.TextureChannels.IsLinear(channel));
+                    // A channel that layers draw on keeps their render texture, and the stage is drawn into it.
+                    if (gear._targets.Find(t => t.Material == look && t.Property == Property(channel)) is { } drawn)
+                    {
+                        Graphics.Blit(texture, drawn.Texture);
+                        drawn.Dirty = true;
+                        continue;
+                    }
                     look.SetTexture(Property(channel), texture);
                     world?.SetTexture(Property(channel), texture);
                 }

@@ -43,6 +43,8 @@ public static class Combat
     private static void Hook()
     {
         if (_hooked) return;
+        // The game sends a hit before it applies it: the hit-sent handlers of the same call run first.
+        GameHooks.EnemyHitSent.Before(static _ => { });
         GameHooks.EnemyDamageReceived.Around<Before?>(Predict, Settle);
         _hooked = true;
     }
