@@ -2,8 +2,9 @@
 // ProceduralPainter, FxBlend): a catalogued programme's values put on a material of the
 // framework's procedural shader, and painters that draw a look into a texture through a mesh's
 // UVs. The framework cannot be had here: the values land on the stand-in Material (so the host can
-// print them) and a painter counts its paints; nothing is drawn. The shaders exist once the host
-// loads them (GameHost.VisualHost.LoadShaders), as the framework's asset bundle would.
+// print them, with the target it was painted into) and a painter counts its paints; nothing is
+// drawn. The shaders exist once the host loads them (GameHost.VisualHost.LoadShaders), as the
+// framework's asset bundle would.
 using UnityEngine;
 
 namespace ForgeVisual;
@@ -153,6 +154,8 @@ public sealed class ProceduralPainter : IDisposable
     {
         if (_material == null) throw new ObjectDisposedException(nameof(ProceduralPainter));
         Look.Apply(_material, time);
+        var record = GameHost.EngineScene.PaintedWith.GetOrCreateValue(Target);
+        if (!record.Contains(_material)) record.Add(_material);
         Paints++;
         LastTime = time;
     }

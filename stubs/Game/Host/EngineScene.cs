@@ -78,7 +78,12 @@ public static class EngineScene
         return sb.ToString();
     }
 
-    /// <summary>A texture: name, kind, size, format, and its centre pixel when it holds pixels.</summary>
+    /// <summary>The materials painted into a render texture (a framework painter's record), printed with it, since
+    /// the stand-in draws nothing.</summary>
+    public static readonly System.Runtime.CompilerServices.ConditionalWeakTable<RenderTexture, List<Material>> PaintedWith = new();
+
+    /// <summary>A texture: name, kind, size, format, its centre pixel when it holds pixels, and what was painted
+    /// into it.</summary>
     public static string Describe(Texture t)
     {
         if (t == null) return "(none)";
@@ -88,6 +93,8 @@ public static class EngineScene
         if (t is RenderTexture rt) sb.Append(' ').Append(rt.format).Append(rt.sRGB ? " sRGB" : " linear");
         if (t.mipmapCount > 1) sb.Append(", ").Append(t.mipmapCount).Append(" mips");
         if (t.Pixels != null) sb.Append(", centre ").Append((Color)t.Read(t.width / 2, t.height / 2));
+        if (t is RenderTexture painted && PaintedWith.TryGetValue(painted, out var by))
+            foreach (var m in by.Where(m => m != null).Select(m => Describe(m).Replace("\n", "; ")).Distinct()) sb.Append(", painted with ").Append(m);
         return sb.ToString();
     }
 
