@@ -242,10 +242,13 @@ public sealed class PlayerStateSlot<T> : IShared
 
     internal PlayerStateSlot(string folder) => _rows = new Rows(folder, ".json");
 
+    // Each process has its own game clock, where the game's is shared: a time goes out as its age on the
+    // sender's clock when written, and is read back on the reader's clock, the wall-clock time since added.
     private sealed class Entry
     {
         public T Value = default!;
-        public float Time;
+        public float Age;
+        public DateTime Written;
     }
 
     /// <summary>Another player's state was published (true) or cleared (false).</summary>
@@ -253,7 +256,7 @@ public sealed class PlayerStateSlot<T> : IShared
 
     /// <summary>Publishes this player's state, with the time it started.</summary>
     public void Publish(T value, float time) =>
-        _rows.SetOwn(JsonSerializer.SerializeToUtf8Bytes(new Entry { Value = value, Time = time }, Json));
+        _rows.SetOwn(JsonSerializer.SerializeToUtf8Bytes(new Entry { Value = value, Age = Frame.GameTime - time, Written = DateTime.UtcNow }, Json));
 
     /// <summary>Clears this player's state.</summary>
     public void Clear() => _rows.SetOwn(null);
@@ -268,7 +271,7 @@ public sealed class PlayerStateSlot<T> : IShared
         {
             if (JsonSerializer.Deserialize<Entry>(bytes, Json) is not { } entry) return false;
             value = entry.Value;
-            time = entry.Time;
+            time = Frame.GameTime - entry.Age - (float)(DateTime.UtcNow - entry.Written).TotalSeconds;
             return true;
         }
         catch (JsonException)
