@@ -99,7 +99,6 @@ public class CharacterTests
     private static Animator Body()
     {
         GameSession.Start();
-        if (Shader.Find(ImportedModels.ModelShader) == null) VisualHost.LoadShaders();
         if (Game.Agent(GameSession.Me) == null) Game.EnterLevel();
         return Game.Agent(GameSession.Me).AnimatorBody;
     }

@@ -29,13 +29,6 @@ internal static class GameSession
     {
         if (Root != null) return;
         lock (Logger.Listeners) Logger.Listeners.Add(new Listener());
-        if (KitHost.KeyActions().Count > 0)
-        {
-            // Another test class loaded the plug-in on its own folder.
-            Root = Paths.BepInExRootPath;
-            Me = SNet.LocalPlayer;
-            return;
-        }
         Root = Path.Combine(Path.GetTempPath(), "forgeskin-plugin-" + Guid.NewGuid().ToString("N"));
         Paths.BepInExRootPath = Root;
         Paths.ConfigPath = Path.Combine(Root, "config");
@@ -44,6 +37,7 @@ internal static class GameSession
         Directory.CreateDirectory(Paths.PluginPath);
         Directory.CreateDirectory(Skins);
         before?.Invoke(Root);
+        VisualHost.LoadShaders();
         Game.Start();
         Me = Game.Join("me", 1, local: true, master: true);
         new ForgeSkinPlugin().Load();

@@ -142,7 +142,6 @@ public class GearTests : IDisposable
     [Fact]
     public void KillsRaiseTheWearStageAndWearJsonKeepsTheCount()
     {
-        if (Shader.Find(ForgeVisual.Toon.ToonShader) == null) VisualHost.LoadShaders();
         var id = Lay("""
             "materials": [{"material": "gun_mag", "wear": [{"kills": 0, "textures": {"albedo": "tex/a.png"}}, {"kills": 2, "textures": {"albedo": "tex/worn.png"}}]},
                           {"material": "gun_grip", "shader": "toon", "wear": [{"kills": 0, "textures": {"albedo": "tex/a.png"}}, {"kills": 2, "textures": {"albedo": "tex/worn.png"}}]}]

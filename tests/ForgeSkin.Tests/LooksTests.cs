@@ -27,7 +27,6 @@ public class LooksTests
     public void ALookAnotherPlayerPublishesDressesTheirGunHereWithTheirColoursAndTweaks()
     {
         GameSession.Start();
-        if (Shader.Find(ForgeVisual.Procedural.AdditiveShader) == null) VisualHost.LoadShaders();
         var id = "mate" + Guid.NewGuid().ToString("N")[..8];
         var pack = Path.Combine(GameSession.Skins, id + ".forgeskin");
         TestPacks.Pack(pack, Manifest.Replace("%ID%", id));
