@@ -5,7 +5,6 @@ namespace ForgeSkin.Format;
 /// ties the override to that attachment's model, whose own material carries the textures.</summary>
 public sealed class MaterialOverride
 {
-    public const string LensName = "sight:lens";
     public const string AttachmentPrefix = "attachment:";
 
     public string Material { get; set; } = "";

@@ -2,8 +2,8 @@ using System.Text.Json.Serialization;
 
 namespace ForgeSkin.Format;
 
-/// <summary>A pack's manifest.json: what the skin is for and everything it changes. Lists are
-/// never null; a part the skin leaves out is empty.</summary>
+/// <summary>A pack's manifest.json: what the skin is for and everything it changes. Materials,
+/// attachments, parts and sounds are empty when left out; the other lists are null.</summary>
 public sealed class SkinDocument
 {
     /// <summary>The manifest's format; only 1 is read.</summary>

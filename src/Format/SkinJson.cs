@@ -105,11 +105,8 @@ public static class SkinJson
     /// <summary>The JSON names the reader fills, with their types.</summary>
     private static Dictionary<string, Type> Members(Type type) =>
         type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-            .Where(p => p.SetMethod is { IsPublic: true } && p.GetCustomAttribute<JsonIgnoreAttribute>() is null)
-            .ToDictionary(
-                p => p.GetCustomAttribute<JsonPropertyNameAttribute>()?.Name ?? JsonNamingPolicy.CamelCase.ConvertName(p.Name),
-                p => p.PropertyType,
-                StringComparer.Ordinal);
+            .Where(p => p.SetMethod is { IsPublic: true })
+            .ToDictionary(p => JsonNamingPolicy.CamelCase.ConvertName(p.Name), p => p.PropertyType, StringComparer.Ordinal);
 
     /// <summary>Maps keyed by texture channel, written with the channels' manifest names.</summary>
     private sealed class ChannelMaps : JsonConverterFactory

@@ -18,8 +18,6 @@ internal sealed partial class SkinnedGear
             Player.InventorySlot.GearStandard, Player.InventorySlot.GearSpecial,
             Player.InventorySlot.GearClass, Player.InventorySlot.GearMelee,
         ];
-        // The slots whose items are skinned by item key.
-        ItemSlots = [Player.InventorySlot.ResourcePack, Player.InventorySlot.Consumable, Player.InventorySlot.InLevelCarry];
         // The part objects of a gear, by the names the format uses.
         Parts =
         [
@@ -75,7 +73,6 @@ internal sealed partial class SkinnedGear
         }
         var wielded = Wielded();
         if (wielded == _wielded) return;
-        _lastWielded = _wielded;
         _wielded = wielded;
         if (Logging) Info($"wielding {WieldedKey() ?? "an item no gear tracks"}");
     }
@@ -96,7 +93,8 @@ internal sealed partial class SkinnedGear
     /// only then.</summary>
     private bool FxHeld()
     {
-        // An icon never is; a stand-in's item is held while it is dressed; a menu model is on show.
+        // An icon or an item in the level never is; a stand-in's item is held while it is dressed; a
+        // menu model is on show.
         if (_icon || _world) return false;
         if (_dressed != null || _item == null) return true;
         if (Remote)

@@ -1594,7 +1594,7 @@ internal sealed partial class SkinnedGear
         }
         var animation = new Layer(frames, target, under, scaled, layer, x, y);
         // A layer that plays from the start counts its time from now.
-        if (under == null) animation.Start(ForgeCore.Frame.GameTime);
+        if (layer.Trigger == Format.Trigger.None) animation.Start(ForgeCore.Frame.GameTime);
         _animated.Add(animation);
         On(layer.Trigger, animation, layer.LowAmmoFraction);
         _layerCount++;

@@ -19,20 +19,11 @@ public sealed class BepInPlugin : Attribute
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public sealed class BepInDependency : Attribute
 {
-    public BepInDependency(string DependencyGUID, string VersionRange)
-    {
-        this.DependencyGUID = DependencyGUID;
-        this.VersionRange = VersionRange;
-    }
-
-    public string DependencyGUID { get; }
-    public string VersionRange { get; }
+    public BepInDependency(string DependencyGUID, string VersionRange) { }
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public sealed class BepInProcess : Attribute
 {
-    public BepInProcess(string ProcessName) => this.ProcessName = ProcessName;
-
-    public string ProcessName { get; }
+    public BepInProcess(string ProcessName) { }
 }

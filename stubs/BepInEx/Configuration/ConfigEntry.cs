@@ -1,5 +1,5 @@
 // Stand-in for the loader's config entries (BepInEx.Configuration.ConfigEntry<T>, ConfigEntryBase,
-// ConfigDefinition, ConfigDescription): a typed value that saves its file and raises SettingChanged when set.
+// ConfigDefinition): a typed value that saves its file and raises SettingChanged when set.
 namespace BepInEx.Configuration;
 
 public sealed record ConfigDefinition(string Section, string Key)
@@ -7,32 +7,21 @@ public sealed record ConfigDefinition(string Section, string Key)
     public override string ToString() => Section + "." + Key;
 }
 
-public sealed class ConfigDescription
-{
-    public ConfigDescription(string description, object acceptableValues = null, params object[] tags)
-    {
-        Description = description ?? "";
-        Tags = tags ?? Array.Empty<object>();
-    }
-
-    public string Description { get; }
-    public object[] Tags { get; }
-}
-
 public abstract class ConfigEntryBase
 {
-    protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+    private readonly ConfigFile _file;
+
+    protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, string description)
     {
-        ConfigFile = file;
+        _file = file;
         Definition = definition;
         SettingType = settingType;
         DefaultValue = defaultValue;
-        Description = description ?? new ConfigDescription("");
+        Description = description ?? "";
     }
 
-    public ConfigFile ConfigFile { get; }
     public ConfigDefinition Definition { get; }
-    public ConfigDescription Description { get; }
+    public string Description { get; }
     public Type SettingType { get; }
     public object DefaultValue { get; }
     public abstract object BoxedValue { get; set; }
@@ -52,14 +41,14 @@ public abstract class ConfigEntryBase
         }
     }
 
-    protected void OnSettingChanged() => ConfigFile.OnSettingChanged(this);
+    protected void OnSettingChanged() => _file.Save();
 }
 
 public sealed class ConfigEntry<T> : ConfigEntryBase
 {
     private T _value;
 
-    internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
+    internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, string description)
         : base(file, definition, typeof(T), defaultValue, description)
     {
         _value = defaultValue;

@@ -13,35 +13,26 @@ public sealed class ConfigFile
     private readonly Dictionary<ConfigDefinition, string> _orphans = new();
     private readonly object _lock = new();
 
-    public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+    public ConfigFile(string configPath, BepInPlugin ownerMetadata)
     {
         ConfigFilePath = Path.GetFullPath(configPath);
         _owner = ownerMetadata;
         if (File.Exists(ConfigFilePath)) Reload();
-        else if (saveOnInit) Save();
     }
 
     public string ConfigFilePath { get; }
 
-    public bool SaveOnConfigSet { get; set; } = true;
-
-    public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-    public event EventHandler ConfigReloaded;
-
-    public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-        Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-
-    public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription configDescription = null)
+    public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
     {
+        var definition = new ConfigDefinition(section, key);
         lock (_lock)
         {
             if (_entries.TryGetValue(definition, out var existing))
                 return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, definition, defaultValue, description);
             _entries[definition] = entry;
             if (_orphans.Remove(definition, out string text)) entry.SetSerializedValue(text);
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
     }
@@ -68,7 +59,6 @@ public sealed class ConfigFile
                 else _orphans[def] = value;
             }
         }
-        ConfigReloaded?.Invoke(this, EventArgs.Empty);
     }
 
     public void Save()
@@ -91,8 +81,8 @@ public sealed class ConfigFile
                 {
                     if (entry != null)
                     {
-                        if (!string.IsNullOrEmpty(entry.Description?.Description))
-                            text.AppendLine("## " + entry.Description.Description.Replace("\n", "\n## "));
+                        if (!string.IsNullOrEmpty(entry.Description))
+                            text.AppendLine("## " + entry.Description.Replace("\n", "\n## "));
                         text.AppendLine("# Setting type: " + entry.SettingType.Name);
                         text.AppendLine("# Default value: " + TypeConverter.ToText(entry.DefaultValue, entry.SettingType));
                         if (entry.SettingType.IsEnum)
@@ -108,18 +98,6 @@ public sealed class ConfigFile
         }
     }
 
-    internal void OnSettingChanged(ConfigEntryBase entry)
-    {
-        SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-        if (SaveOnConfigSet) Save();
-    }
-}
-
-public sealed class SettingChangedEventArgs : EventArgs
-{
-    public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-
-    public ConfigEntryBase ChangedSetting { get; }
 }
 
 // Text form of the setting types the plug-in uses: bool, whole and real numbers, strings and enums.

@@ -2,7 +2,7 @@
 // by default one that writes them to the console.
 namespace BepInEx.Logging;
 
-public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+public enum LogLevel { Error = 2, Warning = 4 }
 
 public interface ILogListener
 {
@@ -38,10 +38,6 @@ public class ManualLogSource
         foreach (var l in listeners) l.LogEvent(this, level, text);
     }
 
-    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     public void LogError(object data) => Log(LogLevel.Error, data);
     public void LogWarning(object data) => Log(LogLevel.Warning, data);
-    public void LogMessage(object data) => Log(LogLevel.Message, data);
-    public void LogInfo(object data) => Log(LogLevel.Info, data);
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
 }

@@ -9,10 +9,9 @@ public abstract class BasePlugin
 {
     protected BasePlugin()
     {
-        var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
-                   ?? throw new InvalidOperationException(GetType() + " has no [BepInPlugin]");
+        var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
         Log = Logger.CreateLogSource(meta.Name);
-        Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
+        Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), meta);
     }
 
     public ManualLogSource Log { get; }
@@ -20,6 +19,4 @@ public abstract class BasePlugin
     public ConfigFile Config { get; }
 
     public abstract void Load();
-
-    public virtual bool Unload() => false;
 }

@@ -1,7 +1,7 @@
 // Stand-in for the framework's audio module (ForgeAudio: AudioKit, AudioLibrary, AudioCue, PlayOptions): clips
 // are checked as real Ogg Vorbis files (pages, CRC, identification header, length from the last granule
-// position); a library keeps its cues and nothing is heard: each play is recorded for the host to print
-// (GameHost.Speakers).
+// position); a library keeps its cues and nothing is heard: each play is handed to the host to print
+// (GameHost.Speakers.Played).
 using System.Text.Json;
 using UnityEngine;
 

@@ -1,6 +1,5 @@
 // Stand-in for ForgeCore's combat events (Combat): the local player's bullet hits on enemies, predicted before
 // the game applies the damage, corrected when the applied damage differs, and settled after it.
-using HarmonyLib;
 using Player;
 
 namespace ForgeCore;
@@ -49,13 +48,13 @@ public static class Combat
         _hooked = true;
     }
 
+    // The hooked call is the enemy damage base's own, so the target is always one.
     private static Before? Predict((object Target, PlayerAgent? Sender, float Damage) call)
     {
         if (call.Sender?.Owner is not { IsLocal: true }) return null;
-        var known = call.Target is Dam_SyncedDamageBase;
-        var health = known ? ((Dam_SyncedDamageBase)call.Target).Health : 0f;
-        var type = Traverse.Create(call.Target).Field("EnemyTypeId") is { } f && f.FieldExists() ? f.GetValue<uint>() : 0u;
-        var hit = new OwnHit(known && health > 0 && call.Damage >= health, known, known ? Math.Min(call.Damage, health) : 0f, type);
+        var enemy = (Dam_EnemyDamageBase)call.Target;
+        var health = enemy.Health;
+        var hit = new OwnHit(health > 0 && call.Damage >= health, true, Math.Min(call.Damage, health), enemy.EnemyTypeId);
         Predicted?.Invoke(hit);
         return new Before(hit, health);
     }
@@ -64,10 +63,10 @@ public static class Combat
     {
         if (before is not { } was) return;
         var hit = was.Hit;
-        var health = hit.Confirmable ? ((Dam_SyncedDamageBase)call.Target).Health : was.Health;
-        var dealt = ran && hit.Confirmable ? Math.Max(0f, was.Health - health) : 0f;
-        var killed = ran && hit.Confirmable && was.Health > 0 && health <= 0;
-        if (hit.Confirmable && (dealt != hit.Damage || killed != hit.Kill))
+        var health = ((Dam_EnemyDamageBase)call.Target).Health;
+        var dealt = ran ? Math.Max(0f, was.Health - health) : 0f;
+        var killed = ran && was.Health > 0 && health <= 0;
+        if (dealt != hit.Damage || killed != hit.Kill)
         {
             Corrected?.Invoke(new OwnHitChange(dealt - hit.Damage, (killed ? 1 : 0) - (hit.Kill ? 1 : 0),
                 killed && !hit.Kill, dealt > 0 && hit.Damage <= 0, hit.EnemyType));

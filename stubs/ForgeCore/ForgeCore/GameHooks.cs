@@ -16,7 +16,7 @@ public readonly record struct PlayerHit(Dam_PlayerDamageBase Receiver, float Dam
 public static class GameHooks
 {
     private static Bracket<T> On<T>(string module, string type, string method, Func<object?, object?[], T> call) =>
-        new("GameHooks." + module, type, method, null, call);
+        new("GameHooks." + module, type, method, call);
 
     private static Bracket<T> Self<T>(string module, string type, string method) where T : class =>
         On(module, type, method, (instance, _) => (T)instance!);

@@ -28,7 +28,6 @@ public static class Hooks
 public sealed class Bracket<TCall>
 {
     private readonly string _type, _method;
-    private readonly Type[]? _parameters;
     private readonly Func<object?, object?[], TCall> _call;
     private readonly object _lock = new();
     private Action<TCall>[] _before = Array.Empty<Action<TCall>>();
@@ -36,12 +35,11 @@ public sealed class Bracket<TCall>
     private IAround[] _around = Array.Empty<IAround>();
     private bool _installed;
 
-    internal Bracket(string module, string type, string method, Type[]? parameters, Func<object?, object?[], TCall> call)
+    internal Bracket(string module, string type, string method, Func<object?, object?[], TCall> call)
     {
         Module = module;
         _type = type;
         _method = method;
-        _parameters = parameters;
         _call = call;
     }
 
@@ -79,7 +77,7 @@ public sealed class Bracket<TCall>
         lock (_lock)
         {
             if (_installed) return;
-            var method = GameMethods.Find(_type, _method, _parameters);
+            var method = GameMethods.Find(_type, _method);
             if (method == null) throw new MissingMethodException($"{Module}: the game has no {_type}.{_method}");
             if (Hooks.Unsupported(method) is { } reason) throw new NotSupportedException($"{Module}: {_type}.{_method} cannot be patched ({reason})");
             BracketPatch.Add(method, Enter, Leave);
@@ -172,11 +170,11 @@ internal sealed class Unsubscribe : IDisposable
 /// <summary>The game's methods by type name and method name.</summary>
 internal static class GameMethods
 {
-    public static MethodBase? Find(string type, string method, Type[]? parameters)
+    public static MethodBase? Find(string type, string method)
     {
         var types = AccessTools.GetTypesFromAssembly(typeof(ItemEquippable).Assembly);
         var found = types.FirstOrDefault(t => t.FullName == type) ?? types.FirstOrDefault(t => t.Name == type);
-        return found == null ? null : AccessTools.DeclaredMethod(found, method, parameters);
+        return found == null ? null : AccessTools.DeclaredMethod(found, method);
     }
 }
 

@@ -9,28 +9,11 @@ public static class Network
     public static string? Folder { get; set; }
 }
 
-/// <summary>The sounds the framework's audio stand-in was asked to play, in order, for the host to print.</summary>
+/// <summary>The sounds the framework's audio stand-in was asked to play, for the host to print.</summary>
 public static class Speakers
 {
-    private static readonly List<string> Plays = new();
-
     /// <summary>Raised with each play's description.</summary>
     public static event Action<string>? Played;
 
-    /// <summary>Takes the plays recorded since the last call.</summary>
-    public static string[] Take()
-    {
-        lock (Plays)
-        {
-            var taken = Plays.ToArray();
-            Plays.Clear();
-            return taken;
-        }
-    }
-
-    internal static void Record(string play)
-    {
-        lock (Plays) Plays.Add(play);
-        Played?.Invoke(play);
-    }
+    internal static void Record(string play) => Played?.Invoke(play);
 }

@@ -161,18 +161,9 @@ public static class Images
         return (half, w, h);
     }
 
-    // Bytes of the top level of a texture of this format.
-    private static long RawSize(int width, int height, TextureFormat format)
-    {
-        long blocks = (long)((width + 3) / 4) * ((height + 3) / 4);
-        return format switch
-        {
-            TextureFormat.DXT1 => blocks * 8,
-            TextureFormat.DXT5 => blocks * 16,
-            TextureFormat.RGB24 => (long)width * height * 3,
-            _ => (long)width * height * 4,
-        };
-    }
+    // Bytes of the top level of a DXT1 or DXT5 texture (the formats the DDS data comes in).
+    private static long RawSize(int width, int height, TextureFormat format) =>
+        (long)((width + 3) / 4) * ((height + 3) / 4) * (format == TextureFormat.DXT1 ? 8 : 16);
 }
 
 public static class MeshArrays

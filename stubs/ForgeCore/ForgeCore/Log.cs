@@ -38,6 +38,4 @@ public sealed class ModLog
 
     /// <summary>An error line with its code.</summary>
     public void Error(string code, string text) => _source.LogError($"[{code}] {text}");
-
-    internal void Warning(string text) => _source.LogWarning(text);
 }

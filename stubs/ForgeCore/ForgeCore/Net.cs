@@ -23,8 +23,6 @@ public static class Net
     /// <summary>The channel <paramref name="name"/>, the same one on every call.</summary>
     public static NetChannel Open(string name)
     {
-        if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
-            throw new ArgumentException($"bad channel name '{name}'");
         lock (Channels)
         {
             if (Channels.TryGetValue(name, out var channel)) return channel;
@@ -69,12 +67,10 @@ public sealed class NetChannel
 
     private TV Get<TV>(string key, Func<TV> make) where TV : class, IShared
     {
-        if (string.IsNullOrWhiteSpace(key) || key.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
-            throw new ArgumentException($"bad key '{key}'");
         lock (_values)
         {
             if (_values.TryGetValue(key, out var had))
-                return had as TV ?? throw new InvalidOperationException($"{_name}/{key} is already used as {had.GetType().Name}");
+                return (TV)had;
             var made = make();
             _values[key] = made;
             return made;

@@ -14,19 +14,16 @@ public enum StoreStatus
 
 public readonly struct Stored<T>
 {
-    public Stored(StoreStatus status, T? value, string? error)
+    public Stored(StoreStatus status, T? value)
     {
         Status = status;
         Value = value;
-        Error = error;
     }
 
     public StoreStatus Status { get; }
 
     /// <summary>The value read; default unless Status is Ok.</summary>
     public T? Value { get; }
-
-    public string? Error { get; }
 }
 
 public static class Store
@@ -39,24 +36,24 @@ public static class Store
         string text;
         try
         {
-            if (!File.Exists(path)) return new(StoreStatus.Missing, default, null);
+            if (!File.Exists(path)) return new(StoreStatus.Missing, default);
             text = File.ReadAllText(path);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             Log.For(owner).Error("store-unreadable", $"{path}: {e.Message}");
-            return new(StoreStatus.Unreadable, default, e.Message);
+            return new(StoreStatus.Unreadable, default);
         }
         try
         {
             var value = JsonSerializer.Deserialize<T>(text, Json);
-            if (value is null) return new(StoreStatus.Malformed, default, "null");
-            return new(StoreStatus.Ok, value, null);
+            if (value is null) return new(StoreStatus.Malformed, default);
+            return new(StoreStatus.Ok, value);
         }
         catch (JsonException e)
         {
             Log.For(owner).Error("store-malformed", $"{path}: {e.Message}");
-            return new(StoreStatus.Malformed, default, e.Message);
+            return new(StoreStatus.Malformed, default);
         }
     }
 

@@ -30,9 +30,6 @@ public static class KitHost
     // ----- the picker
 
     public static bool PickerOpen => UIKit.Showing != null;
-    public static int Slot => UIKit.Slot;
-    public static int Tab => UIKit.Tab;
-    public static int Entry => UIKit.Entry;
 
     /// <summary>True once something changed what the picker shows; cleared by Draw.</summary>
     public static bool PickerChanged => UIKit.Stale;
@@ -133,7 +130,7 @@ public static class KitHost
     {
         var key = UIKit.Keys.Find(k => k.Id == id);
         if (key == null) return false;
-        if (down) key.Press(); else key.Release();
+        key.Active = down;
         return true;
     }
 

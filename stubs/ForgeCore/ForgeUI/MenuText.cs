@@ -3,14 +3,10 @@
 // here.
 namespace ForgeUI;
 
-public enum MenuTone { Normal, Muted, Amber }
+public enum MenuTone { Muted, Amber }
 
 public static class MenuText
 {
-    public static string Tint(string text, MenuTone tone) => tone switch
-    {
-        MenuTone.Muted => $"<color=#8c8c8c>{text}</color>",
-        MenuTone.Amber => $"<color=#ffb400>{text}</color>",
-        _ => text,
-    };
+    public static string Tint(string text, MenuTone tone) =>
+        tone == MenuTone.Muted ? $"<color=#8c8c8c>{text}</color>" : $"<color=#ffb400>{text}</color>";
 }

@@ -1,6 +1,7 @@
 // Stand-in for the framework mod's ForgeUI picker window: which source shows, for which lobby bar,
 // the chosen slot, tab and entry, the settings page, and the picker drawn as text lines. The
-// framework cannot be had here; the host drives it through GameHost.KitHost.
+// framework cannot be had here; the host drives it through GameHost.KitHost. Only the Slots layout
+// is drawn (the one source, the plug-in's, uses it).
 using CellMenu;
 using UnityEngine;
 
@@ -62,9 +63,7 @@ public static partial class UIKit
         source.Closed();
     }
 
-    internal static IReadOnlyList<PickerCard> Entries() =>
-        Showing.Layout == PickerLayout.Slots ? Showing.Entries(Slot, Tab) ?? Array.Empty<PickerCard>()
-            : Showing.Entries(Tab) ?? Array.Empty<PickerCard>();
+    internal static IReadOnlyList<PickerCard> Entries() => Showing.Entries(Slot, Tab) ?? Array.Empty<PickerCard>();
 
     /// <summary>The entry marked as worn, or 0.</summary>
     internal static int WornEntry()
@@ -78,8 +77,7 @@ public static partial class UIKit
     /// <summary>Keeps the choice inside what the source has now.</summary>
     private static void Clamp()
     {
-        var slots = Showing.Layout == PickerLayout.Slots ? Showing.SlotCount : 1;
-        Slot = Math.Clamp(Slot, 0, Math.Max(0, slots - 1));
+        Slot = Math.Clamp(Slot, 0, Math.Max(0, Showing.SlotCount - 1));
         Tab = Math.Clamp(Tab, 0, Math.Max(0, (Showing.Tabs?.Count ?? 0) - 1));
         Entry = Math.Clamp(Entry, 0, Math.Max(0, Entries().Count - 1));
     }
@@ -90,9 +88,8 @@ public static partial class UIKit
     {
         Clamp();
         var entries = Entries().Count;
-        var slots = Showing.Layout == PickerLayout.Slots ? Showing.SlotCount : 0;
         var (firstEntry, lastEntry) = Window(Entry, entries, EntriesInView);
-        var (firstSlot, lastSlot) = Window(Slot, slots, SlotsInView);
+        var (firstSlot, lastSlot) = Window(Slot, Showing.SlotCount, SlotsInView);
         Stale = true;
         Showing.Shown(Slot, Tab, firstEntry, lastEntry, firstSlot, lastSlot);
     }
@@ -139,12 +136,9 @@ public static partial class UIKit
         var tabs = Showing.Tabs ?? Array.Empty<string>();
         if (tabs.Count > 0)
             lines.Add("  tabs: " + string.Join(" | ", tabs.Select((t, i) => i == Tab ? $"[{t}]" : t)));
-        if (Showing.Layout == PickerLayout.Slots)
-        {
-            lines.Add($"  {Showing.SlotsHeader}:");
-            for (var i = 0; i < Showing.SlotCount; i++)
-                lines.Add("    slot " + Card(Showing.NumberSlots ? $"{i + 1}. " : $"{i}: ", Showing.SlotCard(i, i == Slot), i == Slot));
-        }
+        lines.Add($"  {Showing.SlotsHeader}:");
+        for (var i = 0; i < Showing.SlotCount; i++)
+            lines.Add("    slot " + Card(Showing.NumberSlots ? $"{i + 1}. " : $"{i}: ", Showing.SlotCard(i, i == Slot), i == Slot));
         if (Showing.ClearCard is { } clear) lines.Add("    clear " + Card("", clear, false));
         var entries = Entries();
         for (var i = 0; i < entries.Count; i++) lines.Add("    entry " + Card($"{i}: ", entries[i], i == Entry));

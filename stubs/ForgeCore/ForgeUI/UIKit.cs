@@ -15,9 +15,9 @@ using UnityEngine;
 
 namespace ForgeUI;
 
-public enum LobbyArea { Header, Footer }
+public enum LobbyArea { Header }
 
-public enum LobbyWidth { Full, Half }
+public enum LobbyWidth { Full }
 
 /// <summary>A text shown by the kit: a key into the mod's table.</summary>
 public sealed class UIText
@@ -32,16 +32,14 @@ public sealed class UIText
 /// <summary>A button in a player's lobby bar.</summary>
 public sealed class LobbyButton
 {
-    internal LobbyButton(UIKitMod mod, string id, LobbyArea area, LobbyWidth width, UIText label,
+    internal LobbyButton(UIKitMod mod, string id, UIText label,
         Action<CM_PlayerLobbyBar> click, Func<CM_PlayerLobbyBar, bool> visible)
     {
-        Mod = mod; Id = id; Area = area; Width = width; Label = label; Click = click; Visible = visible;
+        Mod = mod; Id = id; Label = label; Click = click; Visible = visible;
     }
 
     public UIKitMod Mod { get; }
     public string Id { get; }
-    public LobbyArea Area { get; }
-    public LobbyWidth Width { get; }
     public UIText Label { get; }
     internal Action<CM_PlayerLobbyBar> Click { get; }
     internal Func<CM_PlayerLobbyBar, bool> Visible { get; }
@@ -80,7 +78,7 @@ public sealed class UIKitMod
         Action<CM_PlayerLobbyBar> onClick, Func<CM_PlayerLobbyBar, bool> visible = null)
     {
         if (UIKit.Buttons.Exists(b => b.Mod == this && b.Id == id)) return null;
-        var button = new LobbyButton(this, id, area, width, label, onClick, visible);
+        var button = new LobbyButton(this, id, label, onClick, visible);
         UIKit.Buttons.Add(button);
         return button;
     }
@@ -91,7 +89,7 @@ public sealed class UIKitMod
     {
         if (UIKit.Keys.Exists(k => k.Mod == this && k.Id == id))
             throw new InvalidOperationException($"{Name}: key action {id} is already added");
-        var key = new KeyAction(this, id, Text(labelKey), Text(groupKey), defaultKey, mode, context, modes);
+        var key = new KeyAction(this, id, Text(labelKey), defaultKey, mode);
         UIKit.Keys.Add(key);
         return key;
     }

@@ -6,8 +6,8 @@ using UnityEngine;
 
 namespace ForgeVisual;
 
-/// <summary>How a follower faces the camera: fully, or turning about its up axis only.</summary>
-public enum Facing { Billboard, Upright }
+/// <summary>How a follower faces the camera: fully.</summary>
+public enum Facing { Billboard }
 
 public static class CameraFacing
 {
@@ -20,16 +20,7 @@ public static class CameraFacing
         {
             if (t == null) { hook?.Dispose(); return; }
             var eye = camera != null ? camera : culling;
-            if (eye == null) return;
-            var look = eye.transform.rotation;
-            if (facing == Facing.Upright)
-            {
-                var forward = look * Vector3.forward;
-                forward.y = 0;
-                if (forward.sqrMagnitude < 1e-8f) return;
-                look = Quaternion.LookRotation(forward, Vector3.up);
-            }
-            t.rotation = look;
+            if (eye != null) t.rotation = eye.transform.rotation;
         });
         return hook;
     }

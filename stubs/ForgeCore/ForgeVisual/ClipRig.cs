@@ -78,15 +78,6 @@ public sealed class PoseLink
 
     /// <summary>The model's bone.</summary>
     public string Bone { get; init; } = "";
-
-    /// <summary>The nearest linked ancestor joint, -1 for none.</summary>
-    public int Parent { get; init; } = -1;
-
-    /// <summary>The bone's rest position in the model.</summary>
-    public Vector3 Rest { get; init; }
-
-    /// <summary>The rest offset from the linked ancestor's bone.</summary>
-    public Vector3 Offset { get; init; }
 }
 
 /// <summary>A model's bone worn on the game's first-person arms, following a rig joint.</summary>
@@ -94,7 +85,6 @@ public sealed class WearBone
 {
     public int Joint { get; init; }
     public string Bone { get; init; } = "";
-    public Vector3 Rest { get; init; }
 }
 
 /// <summary>How a model's skeleton is driven from the rig.</summary>
@@ -120,13 +110,7 @@ public static class HumanRig
         {
             if (joints[j] is not { } bone) continue;
             if (!seen.Add(bone)) throw new ArgumentException($"bone {bone} is bound to two joints");
-            var parent = ClipRig.Parent[j];
-            while (parent >= 0 && joints[parent] is null) parent = ClipRig.Parent[parent];
-            links.Add(new PoseLink
-            {
-                Joint = j, Bone = bone, Parent = parent, Rest = rest[j],
-                Offset = parent >= 0 ? rest[j] - rest[parent] : rest[j],
-            });
+            links.Add(new PoseLink { Joint = j, Bone = bone });
         }
         return [.. links];
     }
@@ -149,7 +133,7 @@ public static class HumanRig
         var wear = new List<WearBone>();
         for (var j = 0; j < joints.Length; j++)
             if (joints[j] is { } bone && (j is >= 6 and <= 13 || j >= 20))
-                wear.Add(new WearBone { Joint = j, Bone = bone, Rest = rest[j] });
+                wear.Add(new WearBone { Joint = j, Bone = bone });
         return [.. wear];
     }
 }

@@ -13,12 +13,10 @@ namespace ForgeVisual;
 /// <summary>A gun whose model another package mounted.</summary>
 public sealed class MountedGun
 {
-    internal MountedGun(GearPartHolder holder, ItemEquippable item, string by) => (Holder, Item, By) = (holder, item, by);
+    internal MountedGun(GearPartHolder holder, ItemEquippable item) => (Holder, Item) = (holder, item);
 
     public GearPartHolder Holder { get; }
     public ItemEquippable Item { get; }
-    /// <summary>The package that mounts it.</summary>
-    public string By { get; }
 }
 
 public static class GunMount
@@ -49,10 +47,10 @@ public static class GunMount
         if (!string.IsNullOrEmpty(right)) holder.m_animRightHand = right;
     }
 
-    internal static MountedGun Mount(GearPartHolder holder, ItemEquippable item, string by)
+    internal static void Mount(GearPartHolder holder, ItemEquippable item)
     {
         Mounting?.Invoke(holder);
-        return Mounts[holder.Pointer] = new MountedGun(holder, item, by);
+        Mounts[holder.Pointer] = new MountedGun(holder, item);
     }
 }
 

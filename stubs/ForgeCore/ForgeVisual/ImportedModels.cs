@@ -110,7 +110,7 @@ public sealed class ImportedModels : IDisposable
             material.SetColor("_Color", Color.white);
             return material;
         }).ToList();
-        var model = new ImportedModel(descriptor, _built, materials, _textures.ToList(),
+        var model = new ImportedModel(descriptor, _built, materials,
             _mesh.Bones > 0 && descriptor.Bones is { Count: > 0 });
         _preparing = null;
         return new ImportedModelBuild(model, default);
@@ -189,19 +189,17 @@ public sealed class ImportedModels : IDisposable
 /// <summary>A built model, spawned as often as wanted.</summary>
 public sealed class ImportedModel
 {
-    internal ImportedModel(ImportedModelDescriptor descriptor, Mesh mesh, List<Material> materials, List<Texture2D> textures, bool skinned)
+    internal ImportedModel(ImportedModelDescriptor descriptor, Mesh mesh, List<Material> materials, bool skinned)
     {
         Descriptor = descriptor;
         Mesh = mesh;
         Materials = materials;
-        Textures = textures;
         Skinned = skinned;
     }
 
     public ImportedModelDescriptor Descriptor { get; }
     public Mesh Mesh { get; }
     public IReadOnlyList<Material> Materials { get; }
-    public IReadOnlyList<Texture2D> Textures { get; }
 
     /// <summary>Whether the mesh is weighted to the descriptor's skeleton.</summary>
     public bool Skinned { get; }

@@ -11,20 +11,17 @@ public sealed class JointClip
     /// <summary>Joints in each frame.</summary>
     public int Joints { get; }
     public int Frames { get; }
-    public string Name { get; }
     /// <summary>Each frame's joint turns, frame after frame.</summary>
     public Quaternion[] Turns { get; }
-    /// <summary>Each frame's move of the clip's root.</summary>
-    public Vector3[] Moves { get; }
     /// <summary>The time of the last frame.</summary>
     public float Seconds => (Frames - 1) * Tick;
 
-    private JointClip(float tick, int joints, Quaternion[] turns, Vector3[] moves, string name)
-        => (Tick, Joints, Frames, Turns, Moves, Name) = (tick, joints, turns.Length / joints, turns, moves, name);
+    private JointClip(float tick, int joints, Quaternion[] turns)
+        => (Tick, Joints, Frames, Turns) = (tick, joints, turns.Length / joints, turns);
 
     /// <summary>A clip from <c>frames × joints</c> turns and one move per frame, <paramref name="tick"/> seconds apart.</summary>
     public static JointClip FromTurns(float tick, int joints, Quaternion[] turns, Vector3[] moves, string name = null)
-        => new(tick, joints, turns, moves, name);
+        => new(tick, joints, turns);
 
     /// <summary>A joint's turn at a time, between the two frames around it; held at the ends.</summary>
     public Quaternion Turn(float time, int joint)

@@ -49,14 +49,13 @@ public struct JointPlayback
 {
     public JointPlayback(float start, bool loop, JointMask mask, float fadeIn, float fadeOut, float speed)
     {
-        Start = start; Loop = loop; Mask = mask; FadeIn = fadeIn; FadeOut = fadeOut; Speed = speed;
+        Start = start; Loop = loop; Mask = mask; FadeIn = fadeIn; Speed = speed;
     }
 
     public float Start;
     public bool Loop;
     public JointMask Mask;
     public float FadeIn;
-    public float FadeOut;
     public float Speed;
 }
 

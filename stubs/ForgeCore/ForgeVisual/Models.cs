@@ -4,7 +4,7 @@
 // game's first-person arms, and a skeleton's rest pose. The framework cannot be had here. Poses are
 // copied each late update (ForgeCore's Frame) as turns of each bone from where it stood when bound,
 // the model's hip moving with the body's scaled by their heights; the arms' two-bone reach is
-// kept as given, not solved. Nothing is drawn.
+// not solved. Nothing is drawn.
 using ForgeCore;
 using Player;
 using UnityEngine;
@@ -13,7 +13,7 @@ namespace ForgeVisual;
 
 /// <summary>The body's parts a first-person wear hides on the game's own model.</summary>
 [Flags]
-public enum BodyParts { None = 0, Arms = 1, Hands = 2, Legs = 4 }
+public enum BodyParts { Arms = 1, Hands = 2 }
 
 /// <summary>The rig's joints by the engine's humanoid bones.</summary>
 internal static class HumanBones
@@ -87,12 +87,11 @@ public static class Models
             Log.For("ForgeVisual").Error("pose-copy", $"{label}: the body has no humanoid hips to follow");
             return null;
         }
-        return new PoseCopy(body, target, reach);
+        return new PoseCopy(body, target);
     }
 
     /// <summary>Keeps these bones of the renderer out of the first-person view.</summary>
-    public static OwnBodyCut LeaveOutInFirstPerson(SkinnedMeshRenderer renderer, List<Transform> bones) =>
-        new(renderer, bones);
+    public static OwnBodyCut LeaveOutInFirstPerson(SkinnedMeshRenderer renderer, List<Transform> bones) => new();
 
     /// <summary>A model's arms worn on the agent's first-person arms, following their bones;
     /// null (logged, the model destroyed) when the agent has no first-person arms.</summary>
@@ -140,11 +139,10 @@ public sealed class PoseCopy
     private readonly Vector3 _modelHipLocal;
     private IDisposable _each;
 
-    internal PoseCopy(Animator body, PoseTarget target, (int Upper, int Lower, int Hand)[] reach)
+    internal PoseCopy(Animator body, PoseTarget target)
     {
         _body = body;
         _target = target;
-        Reach = reach;
         foreach (var link in target.Links)
             if (HumanBones.Bone(body, link.Joint) is { } b && target.Bone(link.Joint) is { } m)
                 _pairs.Add((b, m, b.rotation, m.rotation, m.localRotation));
@@ -157,9 +155,6 @@ public sealed class PoseCopy
 
     /// <summary>The model's hip height over the body's: how the hip's moves are scaled.</summary>
     public float Scale { get; }
-
-    /// <summary>The arms whose reach was asked for (kept, not solved).</summary>
-    public IReadOnlyList<(int Upper, int Lower, int Hand)> Reach { get; }
 
     /// <summary>Follows the body from now on, each late update.</summary>
     public void Follow()
@@ -193,20 +188,10 @@ public sealed class PoseCopy
 }
 
 /// <summary>Bones of a renderer kept out of the first-person view (the engine collapses them for
-/// the first-person camera only) until disposed.</summary>
+/// the first-person camera only) until disposed; nothing is drawn here, so there is nothing to cut.</summary>
 public sealed class OwnBodyCut : IDisposable
 {
-    internal OwnBodyCut(SkinnedMeshRenderer renderer, List<Transform> bones)
-    {
-        Renderer = renderer;
-        Bones = bones.ToList();
-    }
-
-    public SkinnedMeshRenderer Renderer { get; }
-    public IReadOnlyList<Transform> Bones { get; }
-    public bool Active { get; private set; } = true;
-
-    public void Dispose() => Active = false;
+    public void Dispose() { }
 }
 
 public sealed class FirstPersonWearOptions

@@ -2,8 +2,7 @@
 // IPlayerLookProvider, ILookDress, PlayerLookProvision, Persons, PersonHide, PersonHideOptions):
 // mods describe a player's look and dress the framework's stand-in bodies in it, hang their own
 // models on a body, and hide the body's own look while theirs is worn. The framework cannot be had
-// here; stand-in bodies are made by the host (GameHost.VisualHost.StandIn), as the framework's
-// own figures would be.
+// here; it shows no stand-in bodies of its own, so no provider is asked to dress one.
 using Player;
 using SNetwork;
 using UnityEngine;
@@ -33,63 +32,16 @@ public interface ILookDress
 /// <summary>A provider registered with the framework.</summary>
 public sealed class PlayerLookProvision
 {
-    internal PlayerLookProvision(string id, IPlayerLookProvider provider) => (Id, Provider) = (id, provider);
-
-    public string Id { get; }
-    public IPlayerLookProvider Provider { get; }
-
-    /// <summary>The player's look changed: the stand-ins of that player are dressed again.</summary>
-    public void Changed(SNet_Player player)
-    {
-        if (player == null) return;
-        foreach (var standIn in PlayerLooks.StandIns.Where(s => s.Player != null && s.Player.Lookup == player.Lookup).ToList())
-            standIn.Dress(this);
-    }
-}
-
-/// <summary>A stand-in body the framework shows for a player, and the dress each provider put on it.</summary>
-public sealed class StandInBody
-{
-    internal readonly Dictionary<PlayerLookProvision, ILookDress> Dresses = new();
-
-    internal StandInBody(SNet_Player player, Animator body) => (Player, Body) = (player, body);
-
-    public SNet_Player Player { get; }
-    public Animator Body { get; }
-    /// <summary>What each provider answered, for the host to print.</summary>
-    public IReadOnlyDictionary<string, bool> Dressed => Dresses.ToDictionary(d => d.Key.Id, d => d.Value != null);
-
-    internal void Dress(PlayerLookProvision provision)
-    {
-        if (Dresses.Remove(provision, out var old)) old?.Release();
-        var description = provision.Provider.Describe(Player);
-        Dresses[provision] = description == null ? null : provision.Provider.Dress(description, Body);
-    }
-
-    internal void Hold(ItemEquippable item)
-    {
-        foreach (var dress in Dresses.Values) dress?.Hold(item);
-    }
-
-    internal void Release()
-    {
-        foreach (var dress in Dresses.Values) dress?.Release();
-        Dresses.Clear();
-    }
+    /// <summary>The player's look changed: the stand-ins of that player would be dressed again
+    /// (there are none here).</summary>
+    public void Changed(SNet_Player player) { }
 }
 
 public static class PlayerLooks
 {
-    internal static readonly List<PlayerLookProvision> Providers = new();
-    internal static readonly List<StandInBody> StandIns = new();
     private static readonly List<GameObject> Hung = new();
 
-    public static PlayerLookProvision Provide(string id, IPlayerLookProvider provider)
-    {
-        var provision = new PlayerLookProvision(id, provider);
-        Providers.Add(provision);
-        return provision;
-    }
+    public static PlayerLookProvision Provide(string id, IPlayerLookProvider provider) => new();
 
     /// <summary>Hangs a mod's model root on a body, at its origin, as a worn look.</summary>
     public static void Hang(GameObject root, Animator body)
@@ -123,10 +75,7 @@ public sealed class PersonHide
     private readonly List<Renderer> _hidden;
     private bool _released;
 
-    internal PersonHide(Component person, string owner, List<Renderer> hidden) => (_person, Owner, _hidden) = (person, owner, hidden);
-
-    public string Owner { get; }
-    public IReadOnlyList<Renderer> Hidden => _hidden;
+    internal PersonHide(Component person, List<Renderer> hidden) => (_person, _hidden) = (person, hidden);
 
     /// <summary>While not released and the person is there.</summary>
     public bool Active => !_released && _person != null;
@@ -145,26 +94,20 @@ public static class Persons
     private static readonly Dictionary<nint, int> Holds = new();
 
     /// <summary>Hides a player's own look (its animated body) and, with Held, what it holds.</summary>
-    public static PersonHide Hide(PlayerAgent agent, string owner, PersonHideOptions options)
-    {
-        var renderers = new List<Renderer>();
-        if (options.Look && agent.AnimatorBody != null)
-            renderers.AddRange(Own(agent.AnimatorBody.transform));
-        if (options.Held)
-            renderers.AddRange(agent.GetComponentsInChildren<ItemEquippable>(true)
-                .SelectMany(i => i.GetComponentsInChildren<Renderer>(true)));
-        return new PersonHide(agent, owner, renderers.Distinct().Where(Hide).ToList());
-    }
+    public static PersonHide Hide(PlayerAgent agent, string owner, PersonHideOptions options) =>
+        HideOf(agent, agent.AnimatorBody, options);
 
     /// <summary>Hides a body's own look and, with Held, the items under it.</summary>
-    public static PersonHide Hide(Animator body, string owner, PersonHideOptions options)
+    public static PersonHide Hide(Animator body, string owner, PersonHideOptions options) => HideOf(body, body, options);
+
+    private static PersonHide HideOf(Component person, Animator body, PersonHideOptions options)
     {
         var renderers = new List<Renderer>();
-        if (options.Look) renderers.AddRange(Own(body.transform));
+        if (options.Look && body != null) renderers.AddRange(Own(body.transform));
         if (options.Held)
-            renderers.AddRange(body.GetComponentsInChildren<ItemEquippable>(true)
+            renderers.AddRange(person.GetComponentsInChildren<ItemEquippable>(true)
                 .SelectMany(i => i.GetComponentsInChildren<Renderer>(true)));
-        return new PersonHide(body, owner, renderers.Distinct().Where(Hide).ToList());
+        return new PersonHide(person, renderers.Distinct().Where(Hide).ToList());
     }
 
     // The body's skinned meshes, leaving out the looks mods hung on it.

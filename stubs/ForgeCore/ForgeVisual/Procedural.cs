@@ -65,7 +65,7 @@ public static class Procedural
     {
         if (mesh == null || target == null || look == null || submesh < 0 || submesh >= mesh.subMeshCount) return null;
         var material = CreateMaterial(blend, false, label);
-        return material == null ? null : new ProceduralPainter(mesh, submesh, target, look, material);
+        return material == null ? null : new ProceduralPainter(target, look, material);
     }
 }
 
@@ -131,23 +131,15 @@ public sealed class ProceduralPainter : IDisposable
 {
     private readonly Material _material;
 
-    internal ProceduralPainter(Mesh mesh, int submesh, RenderTexture target, ProceduralLook look, Material material)
+    internal ProceduralPainter(RenderTexture target, ProceduralLook look, Material material)
     {
-        Mesh = mesh;
-        Submesh = submesh;
         Target = target;
         Look = look;
         _material = material;
     }
 
-    public Mesh Mesh { get; }
-    public int Submesh { get; }
     public RenderTexture Target { get; }
     public ProceduralLook Look { get; }
-
-    /// <summary>How many times it painted, and the clock of the last paint.</summary>
-    public int Paints { get; private set; }
-    public float LastTime { get; private set; }
 
     /// <summary>Paints the look at a time over what the target holds.</summary>
     public void Paint(float time)
@@ -156,8 +148,6 @@ public sealed class ProceduralPainter : IDisposable
         Look.Apply(_material, time);
         var record = GameHost.EngineScene.PaintedWith.GetOrCreateValue(Target);
         if (!record.Contains(_material)) record.Add(_material);
-        Paints++;
-        LastTime = time;
     }
 
     public void Dispose()

@@ -1,10 +1,9 @@
 // Host-only side of the ForgeVisual stand-in (the framework mod's visuals): loading the
-// framework's shaders (its asset bundle), another package mounting a gun's model, the framework's
-// stand-in bodies dressed in players' looks, and what the visual state holds, as text. Only
+// framework's shaders (its asset bundle), another package mounting a gun's model, and what the
+// visual state holds, as text. Only
 // examples/Host calls it; it sits in namespace GameHost so the plug-in cannot reach it unnoticed.
 using ForgeVisual;
 using Gear;
-using SNetwork;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -46,28 +45,8 @@ public static class VisualHost
         }).ToArray());
     }
 
-    /// <summary>Another package mounts its model on a gun (Mounting is raised first).</summary>
-    public static void Mount(GearPartHolder holder, ItemEquippable item, string by) => GunMount.Mount(holder, item, by);
-
-    /// <summary>The framework shows a stand-in body for a player: each provider dresses it in the
-    /// player's look.</summary>
-    public static StandInBody StandIn(SNet_Player player, Animator body)
-    {
-        var standIn = new StandInBody(player, body);
-        foreach (var provision in PlayerLooks.Providers) standIn.Dress(provision);
-        PlayerLooks.StandIns.Add(standIn);
-        return standIn;
-    }
-
-    /// <summary>The stand-in holds an item; each dress is told.</summary>
-    public static void Hold(StandInBody standIn, ItemEquippable item) => standIn.Hold(item);
-
-    /// <summary>The stand-in goes: its dresses come off.</summary>
-    public static void Remove(StandInBody standIn)
-    {
-        standIn.Release();
-        PlayerLooks.StandIns.Remove(standIn);
-    }
+    /// <summary>Another package (<paramref name="by"/>) mounts its model on a gun (Mounting is raised first).</summary>
+    public static void Mount(GearPartHolder holder, ItemEquippable item, string by) => GunMount.Mount(holder, item);
 
     /// <summary>The settings an item wears while held (aim zoom), or null.</summary>
     public static string HeldSettingsOf(ItemEquippable item) =>

@@ -10,7 +10,6 @@ namespace GameData
         private static readonly Dictionary<uint, T> Blocks = new();
 
         public uint persistentID;
-        public string name = "";
 
         public static T GetBlock(uint id) => Blocks.GetValueOrDefault(id);
 

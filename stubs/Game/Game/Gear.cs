@@ -176,7 +176,7 @@ namespace Gear
     {
     }
 
-    public enum eMeleeWeaponState { Idle, Charging, Attacking, Recovering }
+    public enum eMeleeWeaponState { Idle, Attacking }
 
     public class MeleeWeaponFirstPerson : ItemEquippable
     {

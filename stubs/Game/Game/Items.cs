@@ -7,7 +7,7 @@ using GameData;
 using Player;
 using UnityEngine;
 
-public enum ItemMode { Hands, Instance, Pickup }
+public enum ItemMode { Pickup }
 
 /// <summary>An item as the network syncs it. The game's interface; here the base of Item, so the item itself is
 /// handed where the game hands its synced item.</summary>
@@ -44,8 +44,6 @@ public class ItemEquippable : Item
     public int m_clip;
     public bool m_isReloading;
     public ShellCasingData ShellCasingData;
-
-    public bool m_flashlight;
 
     public virtual bool IsReloading => m_isReloading;
 
@@ -87,7 +85,7 @@ public class ItemEquippable : Item
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void SetFlashlightEnabled(bool enabled) => m_flashlight = enabled;
+    public virtual void SetFlashlightEnabled(bool enabled) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void SetItemLayer(int layer)

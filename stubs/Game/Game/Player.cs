@@ -2,7 +2,6 @@
 // inventory, backpack, ammo, first-person hands and body, damage and locomotion states (PLOC_*).
 // Methods the plug-in or the framework patch are real, non-inlined methods that do the game's part.
 using System.Runtime.CompilerServices;
-using GameData;
 using Gear;
 using SNetwork;
 using UnityEngine;
@@ -18,7 +17,7 @@ namespace Agents
 
 namespace Player
 {
-    public enum InventorySlot { None, GearStandard, GearSpecial, GearMelee, GearClass, ResourcePack, Consumable, InLevelCarry }
+    public enum InventorySlot { None, GearStandard, GearSpecial, GearMelee, GearClass, ResourcePack, Consumable }
 
     public enum AmmoType { Standard, Special, Class, ResourcePackRel, CurrentConsumable, None }
 

@@ -7,7 +7,7 @@ using Object = UnityEngine.Object;
 
 public enum ShellTypes { Shell_9mm, Shell_45_ACP, Shell_338, Shell_12_Gauge }
 
-public enum GameObjectPoolType { ELEMENT, LIST }
+public enum GameObjectPoolType { ELEMENT }
 
 /// <summary>A fixed set of copies of a prefab under one root, handed out in turn.</summary>
 public class GameObjectPool : Il2CppSystem.Object

@@ -1,8 +1,7 @@
 // Host-only part of the stand-in engine (namespace GameHost, not reachable by the plug-in unnoticed):
 // the frame step that the game's player loop would run (clocks, update, late update, destroys, each
 // camera's pre-cull, end of frame), quitting, and the engine state a host sets up (shaders, humanoid
-// bones, playing clips, mouse buttons, objects the engine collects).
-using Il2CppInterop.Runtime.InteropTypes;
+// bones, mouse buttons).
 using RootMotion.FinalIK;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -46,9 +45,6 @@ public static class Engine
     /// <summary>The application quits: raises Quit.</summary>
     public static void QuitApplication() => Quit?.Invoke();
 
-    /// <summary>The engine's collector reclaims the object: its wrapper reports WasCollected.</summary>
-    public static void Collect(Il2CppObjectBase o) => o.MarkCollected();
-
     /// <summary>A shader the game has loaded, with the properties it declares; Shader.Find finds it.</summary>
     public static Shader LoadShader(string name, params (string Name, ShaderPropertyType Type)[] properties)
     {
@@ -59,14 +55,6 @@ public static class Engine
 
     /// <summary>Maps a humanoid bone of an animator's avatar to a transform.</summary>
     public static void SetBone(Animator animator, HumanBodyBones bone, Transform transform) => animator.Bones[bone] = transform;
-
-    /// <summary>The clips an animator plays on its base layer, with their weights.</summary>
-    public static void SetPlaying(Animator animator, params (string Clip, float Weight)[] clips)
-    {
-        animator.Playing.Clear();
-        foreach (var (clip, weight) in clips)
-            animator.Playing.Add(new AnimatorClipInfo(new AnimationClip { name = clip }, weight));
-    }
 
     /// <summary>The player holds or releases a mouse button (Input.GetMouseButton).</summary>
     public static void SetMouseButton(int button, bool held)

@@ -65,7 +65,6 @@ public static class EngineScene
         if (m == null) return "(none)";
         var sb = new StringBuilder();
         sb.Append('"').Append(m.name).Append("\" shader ").Append(m.shader ? m.shader.name : "(none)");
-        if (m.renderQueue != 2000) sb.Append(" queue ").Append(m.renderQueue);
         foreach (var (id, tex) in m.Textures.OrderBy(p => Shader.NameOf(p.Key)))
             sb.Append('\n').Append(Shader.NameOf(id)).Append(": ").Append(Describe(tex));
         foreach (var (id, c) in m.Colors.OrderBy(p => Shader.NameOf(p.Key)))

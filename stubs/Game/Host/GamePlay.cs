@@ -179,7 +179,6 @@ public static class Game
         if (player.IsLocal)
         {
             camera.AddComponent<Camera>();
-            camera.tag = "MainCamera";
             var render = camera.AddComponent<FPS_Render>();
             render.m_fpsCamera = agent.FPSCamera;
             agent.FPSCamera.postProcessing = render;

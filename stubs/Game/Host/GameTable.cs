@@ -105,11 +105,11 @@ public static class GameTable
         foreach (var g in Gears)
         {
             GameDataBlockBase<ItemDataBlock>.AddBlock(new ItemDataBlock
-                { persistentID = g.Item, name = g.Name, publicName = g.Name, inventorySlot = g.Slot, ClipSize = g.Clip });
+                { persistentID = g.Item, publicName = g.Name, inventorySlot = g.Slot, ClipSize = g.Clip });
             foreach (var p in g.Parts.Where(p => p.Slot == eGearComponent.Sight))
                 GameDataBlockBase<GearSightPartDataBlock>.AddBlock(new GearSightPartDataBlock
                 {
-                    persistentID = p.Comp, name = p.Model,
+                    persistentID = p.Comp,
                     SightProperties = new SightProperties { GearFovZoom = p.Model == "sight_scope" ? 30 : 0, WorldFovZoom = p.Model == "sight_scope" ? 45 : 0 },
                 });
             if (!GearManager.GearBySlot.TryGetValue(g.Slot, out var list)) GearManager.GearBySlot[g.Slot] = list = new();
@@ -117,7 +117,7 @@ public static class GameTable
         }
         foreach (var i in Items)
             GameDataBlockBase<ItemDataBlock>.AddBlock(new ItemDataBlock
-                { persistentID = i.Id, name = i.Name, publicName = i.Name, inventorySlot = i.Slot, ClipSize = i.Clip });
+                { persistentID = i.Id, publicName = i.Name, inventorySlot = i.Slot, ClipSize = i.Clip });
     }
 
     /// <summary>A gear's range as the game builds it from its data: name, offline instance id, component ids.</summary>

@@ -44,6 +44,4 @@ public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
 public class Il2CppStringArray : Il2CppArrayBase<string>
 {
     public Il2CppStringArray(string[] items) : base((string[])items.Clone()) { }
-
-    public static implicit operator Il2CppStringArray(string[] items) => items == null ? null! : new(items);
 }

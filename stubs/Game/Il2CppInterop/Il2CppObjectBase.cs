@@ -9,27 +9,9 @@ namespace Il2CppInterop.Runtime.InteropTypes;
 public class Il2CppObjectBase
 {
     private IntPtr _pointer;
-    private bool _collected;
 
-    /// <summary>The engine object's address; throws once the engine has collected it.</summary>
+    /// <summary>The engine object's address.</summary>
     public IntPtr Pointer
-    {
-        get
-        {
-            if (_collected) throw new ObjectCollectedException("Object was garbage collected in IL2CPP domain");
-            return Block;
-        }
-    }
-
-    public bool WasCollected => _collected;
-
-    /// <summary>The object as a T (wrappers here are always of the object's own class); null when it is no T.</summary>
-    public T? TryCast<T>() where T : Il2CppObjectBase => this as T;
-
-    public T Cast<T>() where T : Il2CppObjectBase =>
-        this as T ?? throw new InvalidCastException($"Can't cast object of type {GetType().Name} to type {typeof(T).Name}");
-
-    internal IntPtr Block
     {
         get
         {
@@ -38,16 +20,21 @@ public class Il2CppObjectBase
         }
     }
 
-    /// <summary>The engine collected the object: its wrapper stays, its pointer is gone.</summary>
-    internal void MarkCollected() => _collected = true;
+    /// <summary>The stand-in engine collects no object.</summary>
+    public bool WasCollected => false;
+
+    /// <summary>The object as a T (wrappers here are always of the object's own class); null when it is no T.</summary>
+    public T? TryCast<T>() where T : Il2CppObjectBase => this as T;
+
+    public T Cast<T>() where T : Il2CppObjectBase =>
+        this as T ?? throw new InvalidCastException($"Can't cast object of type {GetType().Name} to type {typeof(T).Name}");
 
     /// <summary>A copy of the wrapper for a new engine object: own block, the native fields copied.</summary>
     internal Il2CppObjectBase CloneObject()
     {
         var copy = (Il2CppObjectBase)MemberwiseClone();
         copy._pointer = IntPtr.Zero;
-        copy._collected = false;
-        if (_pointer != IntPtr.Zero) NativeHeap.CopyFields(_pointer, copy.Block);
+        if (_pointer != IntPtr.Zero) NativeHeap.CopyFields(_pointer, copy.Pointer);
         return copy;
     }
 
@@ -57,15 +44,10 @@ public class Il2CppObjectBase
     /// field or property of that name).
     /// </summary>
     protected unsafe T NativeField<T>(string field) where T : unmanaged =>
-        *(T*)(Block + NativeHeap.Offset(field));
+        *(T*)(Pointer + NativeHeap.Offset(field));
 
     protected unsafe void SetNativeField<T>(string field, T value) where T : unmanaged =>
-        *(T*)(Block + NativeHeap.Offset(field)) = value;
-}
-
-public class ObjectCollectedException : Exception
-{
-    public ObjectCollectedException(string message) : base(message) { }
+        *(T*)(Pointer + NativeHeap.Offset(field)) = value;
 }
 
 /// <summary>The unmanaged blocks behind the objects, and the offsets of the native fields in them.</summary>

@@ -26,7 +26,6 @@ public class Type : Object
         }
     }
 
-    public string Name => Managed.Name;
     public string FullName => Managed.FullName ?? Managed.Name;
     public override string ToString() => FullName;
 }

@@ -48,8 +48,8 @@ internal static class NativeClasses
     }
 }
 
-/// <summary>A native field: its name in a class.</summary>
-internal sealed record NativeFieldInfo(System.Type Class, string Name);
+/// <summary>A native field, by its name.</summary>
+internal sealed record NativeFieldInfo(string Name);
 
 public static unsafe class IL2CPP
 {
@@ -60,7 +60,7 @@ public static unsafe class IL2CPP
         const BindingFlags all = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         for (var t = type; t != null; t = t.BaseType)
             if (t.GetField(fieldName, all | BindingFlags.DeclaredOnly) != null || t.GetProperty(fieldName, all | BindingFlags.DeclaredOnly) != null)
-                return NativeClasses.Of(new NativeFieldInfo(type, fieldName));
+                return NativeClasses.Of(new NativeFieldInfo(fieldName));
         return IntPtr.Zero;
     }
 

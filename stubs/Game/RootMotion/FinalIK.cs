@@ -51,7 +51,7 @@ public class IKSolverLimb : IKSolverTrigonometric
     public float bendModifierWeight = 1f;
     public float maintainRotationWeight;
 
-    public enum BendModifier { Animation, Target, Parent, Arm, Goal }
+    public enum BendModifier { Animation, Goal }
 }
 
 public class LimbIK : MonoBehaviour

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Animator and the animation types the plug-in reads: a humanoid's bone map
-// (set by the game's host through GameHost.Engine) and the clips it is playing.
+// (set by the game's host through GameHost.Engine). Nothing animates, so no clip plays.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
@@ -7,47 +7,27 @@ namespace UnityEngine;
 public sealed class Animator : Behaviour
 {
     internal Dictionary<HumanBodyBones, Transform> Bones = new();
-    internal List<AnimatorClipInfo> Playing = new();
 
     public float speed { get; set; } = 1f;
     public bool isHuman => Bones.Count > 0;
 
-    internal override void Copied()
-    {
-        Bones = new(Bones);
-        Playing = new(Playing);
-    }
+    internal override void Copied() => Bones = new(Bones);
 
     public Transform GetBoneTransform(HumanBodyBones bone) =>
         Bones.TryGetValue(bone, out var t) && t ? t : null!;
 
-    public Il2CppStructArray<AnimatorClipInfo> GetCurrentAnimatorClipInfo(int layerIndex) =>
-        layerIndex == 0 ? Playing.ToArray() : [];
+    public Il2CppStructArray<AnimatorClipInfo> GetCurrentAnimatorClipInfo(int layerIndex) => new(0);
 }
 
 public sealed class AnimationClip : Object
 {
 }
 
-/// <summary>A clip playing on a layer and its weight. The engine hands out the clip by its id.</summary>
+/// <summary>A clip playing on a layer and its weight. No clip plays here, so none is ever made.</summary>
 public struct AnimatorClipInfo
 {
-    internal int ClipId;
     public float weight;
-
-    public AnimatorClipInfo(AnimationClip clip, float weight)
-    {
-        ClipId = clip.GetInstanceID();
-        this.weight = weight;
-        lock (Clips) Clips[ClipId] = clip;
-    }
-
-    private static readonly Dictionary<int, AnimationClip> Clips = new();
-
-    public AnimationClip clip
-    {
-        get { lock (Clips) return Clips.TryGetValue(ClipId, out var c) ? c : null!; }
-    }
+    public AnimationClip clip => null!;
 }
 
 public enum HumanBodyBones

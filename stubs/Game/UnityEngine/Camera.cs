@@ -5,11 +5,9 @@ namespace UnityEngine;
 public sealed class Camera : Behaviour
 {
     public float fieldOfView { get; set; } = 60f;
-    public float nearClipPlane { get; set; } = 0.3f;
-    public float farClipPlane { get; set; } = 1000f;
+    public float nearClipPlane { get; } = 0.3f;
+    public float farClipPlane { get; } = 1000f;
     public float aspect => (float)Screen.width / Screen.height;
-
-    /// <summary>The first enabled camera tagged MainCamera.</summary>
 
     public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1, 1, -1)) * transform.worldToLocalMatrix;
 

@@ -13,12 +13,6 @@ public struct Color : IEquatable<Color>
     public static Color black => new(0, 0, 0, 1);
     public static Color white => new(1, 1, 1, 1);
 
-    public float this[int i]
-    {
-        get => i switch { 0 => r, 1 => g, 2 => b, 3 => a, _ => throw new IndexOutOfRangeException("Invalid Color index(" + i + ")!") };
-        set { switch (i) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException("Invalid Color index(" + i + ")!"); } }
-    }
-
     public static Color Lerp(Color x, Color y, float t)
     {
         t = Mathf.Clamp01(t);
@@ -68,7 +62,6 @@ public struct Color : IEquatable<Color>
         hdr ? c : new Color(Mathf.Clamp01(c.r), Mathf.Clamp01(c.g), Mathf.Clamp01(c.b), c.a);
 
     public static Color operator *(Color x, float d) => new(x.r * d, x.g * d, x.b * d, x.a * d);
-    public static Color operator *(float d, Color x) => x * d;
     public static bool operator ==(Color x, Color y) => (Vector4)x == (Vector4)y;
     public static bool operator !=(Color x, Color y) => !(x == y);
     public static implicit operator Color(Vector4 v) => new(v.x, v.y, v.z, v.w);
@@ -91,6 +84,4 @@ public struct Color32
     public static implicit operator Color32(Color c) => new(Byte(c.r), Byte(c.g), Byte(c.b), Byte(c.a));
 
     private static byte Byte(float v) => (byte)MathF.Round(Mathf.Clamp01(v) * 255f);
-
-    public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
 }

@@ -44,7 +44,7 @@ public class Component : Object
 
 public class Behaviour : Component
 {
-    public bool enabled { get; set; } = true;
+    public bool enabled { get; } = true;
     public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
 }
 

@@ -14,7 +14,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => (Transform)Components[0];
-    public string tag { get; set; } = "Untagged";
     public int layer { get; set; }
 
     public bool activeSelf => _activeSelf;
@@ -34,7 +33,6 @@ public sealed class GameObject : Object
     internal void RemoveComponent(Component c) => Components.Remove(c);
 
     public T GetComponent<T>() => transform.GetComponent<T>();
-    public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
 
     internal override void OnDestroying()

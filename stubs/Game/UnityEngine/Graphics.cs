@@ -37,13 +37,6 @@ public static class Graphics
         return t.Read((int)MathF.Floor(u * t.width), (int)MathF.Floor(v * t.height));
     }
 
-    public static void CopyTexture(Texture src, Texture dst)
-    {
-        if (src.width != dst.width || src.height != dst.height)
-            throw new UnityException("Graphics.CopyTexture called with mismatching texture sizes");
-        dst.Pixels = (Color32[]?)src.Pixels?.Clone();
-    }
-
     /// <summary>Copies a region of one mip level into another texture.</summary>
     public static void CopyTexture(Texture src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight,
         Texture dst, int dstElement, int dstMip, int dstX, int dstY)

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Shader and Material. A shader has a name and the properties it declares;
 // property ids come from Shader.PropertyToID and keep their names. A material keeps its shader, name,
-// textures, colours, floats, vectors, keywords and render queue, and a new Material(source) copies them.
+// textures, colours, floats, vectors and keywords, and a new Material(source) copies them.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.Rendering;
 
@@ -21,8 +21,6 @@ public sealed class Shader : Object
         this.name = name;
         Properties.AddRange(properties);
     }
-
-    public int renderQueue { get; internal set; } = 2000;
 
     public static int PropertyToID(string name)
     {
@@ -70,7 +68,6 @@ public sealed class Material : Object
     internal Dictionary<int, float> Floats = new();
     internal Dictionary<int, Vector4> Vectors = new();
     internal HashSet<string> Keywords = new();
-    private int _renderQueue = -1;
 
     public Material(Shader shader)
     {
@@ -84,25 +81,14 @@ public sealed class Material : Object
         name = source.name;
         hideFlags = source.hideFlags;
         CopyPropertiesFromMaterial(source);
-        _renderQueue = source._renderQueue;
     }
 
-    internal override void Copied()
-    {
-        Textures = new(Textures);
-        Colors = new(Colors);
-        Floats = new(Floats);
-        Vectors = new(Vectors);
-        Keywords = new(Keywords);
-    }
+    internal override void Copied() => CopyPropertiesFromMaterial(this);
 
     public Shader shader { get; set; }
 
-    public int renderQueue
-    {
-        get => _renderQueue >= 0 ? _renderQueue : shader ? shader.renderQueue : 2000;
-        set => _renderQueue = value;
-    }
+    /// <summary>The geometry queue; nothing here sets another.</summary>
+    public int renderQueue => 2000;
 
     private void CopyPropertiesFromMaterial(Material source)
     {

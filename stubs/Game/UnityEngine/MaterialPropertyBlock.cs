@@ -1,13 +1,10 @@
 // Stand-in for UnityEngine.MaterialPropertyBlock: per-renderer values laid over its materials' ones.
+// Nothing here sets a block, so every block is empty.
 namespace UnityEngine;
 
 public sealed class MaterialPropertyBlock : Il2CppSystem.Object
 {
-    private readonly Dictionary<int, float> _floats = new();
+    public bool isEmpty => true;
 
-    public bool isEmpty => _floats.Count == 0;
-
-    public void Clear() => _floats.Clear();
-
-    public float GetFloat(int id) => _floats.TryGetValue(id, out var f) ? f : 0;
+    public float GetFloat(int id) => 0;
 }

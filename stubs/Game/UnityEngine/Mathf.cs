@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Mathf and UnityEngine.Random: the engine's float maths and its random
-// numbers (Range with an exclusive upper end for integers, as the engine has it).
+// numbers.
 namespace UnityEngine;
 
 public static class Mathf
@@ -8,7 +8,6 @@ public static class Mathf
     public const float Rad2Deg = 180f / MathF.PI;
 
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-    public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);
@@ -24,7 +23,4 @@ public static class Random
 
     public static float Range(float minInclusive, float maxInclusive) =>
         minInclusive + (float)Source.NextDouble() * (maxInclusive - minInclusive);
-
-    public static int Range(int minInclusive, int maxExclusive) =>
-        maxExclusive <= minInclusive ? minInclusive : Source.Next(minInclusive, maxExclusive);
 }

@@ -1,7 +1,5 @@
 // Stand-in for UnityEngine.Matrix4x4: a 4x4 matrix kept as the engine keeps it (m<row><column>,
 // indexed column by column), with TRS, products, inverse and point/vector transforms.
-using System.Globalization;
-
 namespace UnityEngine;
 
 public struct Matrix4x4 : IEquatable<Matrix4x4>
@@ -65,21 +63,10 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         return r;
     }
 
-    public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new(
-        m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-        m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-        m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-        m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-
     public Vector3 MultiplyPoint3x4(Vector3 p) => new(
         m00 * p.x + m01 * p.y + m02 * p.z + m03,
         m10 * p.x + m11 * p.y + m12 * p.z + m13,
         m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-    public Vector3 MultiplyVector(Vector3 v) => new(
-        m00 * v.x + m01 * v.y + m02 * v.z,
-        m10 * v.x + m11 * v.y + m12 * v.z,
-        m20 * v.x + m21 * v.y + m22 * v.z);
 
     public static Matrix4x4 Translate(Vector3 v)
     {
@@ -141,9 +128,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         }
     }
 
-    public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-    public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
-
     public bool Equals(Matrix4x4 o)
     {
         for (var i = 0; i < 16; i++)
@@ -153,12 +137,4 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
 
     public override bool Equals(object? o) => o is Matrix4x4 m && Equals(m);
     public override int GetHashCode() => HashCode.Combine(GetColumn(0), GetColumn(1), GetColumn(2), GetColumn(3));
-
-    public override string ToString()
-    {
-        var sb = new System.Text.StringBuilder();
-        for (var r = 0; r < 4; r++)
-            sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}", this[r, 0], this[r, 1], this[r, 2], this[r, 3]));
-        return sb.ToString();
-    }
 }

@@ -15,8 +15,6 @@ public sealed class Mesh : Object
     private BoneWeight[] _boneWeights = [];
     private Matrix4x4[] _bindposes = [];
 
-    public Mesh() { }
-
     internal override void Copied() => _submeshes = _submeshes.Select(s => s).ToList();
 
     public bool isReadable { get; private set; } = true;
@@ -80,13 +78,6 @@ public sealed class Mesh : Object
         if (submesh >= _submeshes.Count) throw new IndexOutOfRangeException("Failed setting triangles. Submesh index is out of bounds.");
         _submeshes[submesh] = triangles;
         RecalculateBounds();
-    }
-
-    public void Clear()
-    {
-        _vertices = []; _normals = []; _tangents = []; _uv = []; _colors = []; _boneWeights = [];
-        _submeshes = [[]];
-        bounds = default;
     }
 
     /// <summary>Marks the mesh as often updated; it changes nothing held.</summary>

@@ -4,7 +4,6 @@
 using System.Collections;
 using System.Reflection;
 using Il2CppInterop.Runtime.InteropTypes;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine;
 
@@ -151,7 +150,7 @@ public class Object : Il2CppSystem.Object
                         break;
                     case Object:
                         break;
-                    case Il2CppSystem.Object plain when plain is not Il2CppSystem.Delegate && !value.GetType().IsGenericType:
+                    case Il2CppSystem.Object plain when plain is not Il2CppSystem.Delegate:
                         // A plain engine object held by a component (a solver, its bones) is the
                         // component's own: it is copied with it.
                         var own = plain.CloneObject();
@@ -169,14 +168,6 @@ public class Object : Il2CppSystem.Object
                         foreach (var e in list) newList.Add(e is Object eo && map.TryGetValue(eo, out var me) ? me : e);
                         f.SetValue(copy, newList);
                         break;
-                    case Il2CppObjectBase arrayWrapper when value.GetType().IsGenericType &&
-                                                           value.GetType().GetGenericTypeDefinition() == typeof(Il2CppReferenceArray<>):
-                        var items = (Array)value.GetType().GetField("Items", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(value)!;
-                        var copied = (Array)items.Clone();
-                        for (var i = 0; i < copied.Length; i++)
-                            if (copied.GetValue(i) is Object e && map.TryGetValue(e, out var m)) copied.SetValue(m, i);
-                        f.SetValue(copy, Activator.CreateInstance(value.GetType(), copied));
-                        break;
                 }
             }
     }
@@ -185,13 +176,6 @@ public class Object : Il2CppSystem.Object
 [Flags]
 public enum HideFlags
 {
-    None = 0,
-    HideInHierarchy = 1,
-    HideInInspector = 2,
-    DontSaveInEditor = 4,
-    NotEditable = 8,
-    DontSaveInBuild = 16,
     DontUnloadUnusedAsset = 32,
-    DontSave = 52,
     HideAndDontSave = 61,
 }

@@ -1,7 +1,5 @@
 // Stand-in for UnityEngine.Quaternion: rotations with the engine's conventions (Euler angles applied
 // Z, then X, then Y; degrees).
-using System.Globalization;
-
 namespace UnityEngine;
 
 public struct Quaternion : IEquatable<Quaternion>
@@ -11,12 +9,6 @@ public struct Quaternion : IEquatable<Quaternion>
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
     public static Quaternion identity => new(0, 0, 0, 1);
-
-    public float this[int i]
-    {
-        get => i switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Quaternion index!") };
-        set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; case 3: w = value; break; default: throw new IndexOutOfRangeException("Invalid Quaternion index!"); } }
-    }
 
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
@@ -31,9 +23,6 @@ public struct Quaternion : IEquatable<Quaternion>
         var t = 2f * Vector3.Cross(u, v);
         return v + q.w * t + Vector3.Cross(u, t);
     }
-
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
@@ -94,7 +83,6 @@ public struct Quaternion : IEquatable<Quaternion>
             }
             return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
         }
-        set => this = Euler(value);
     }
 
     private static float Wrap(float degrees)
@@ -104,7 +92,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return degrees < 0 ? degrees + 360f : degrees + 0f;
     }
 
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
     {
         var f = forward.normalized;
@@ -178,5 +165,4 @@ public struct Quaternion : IEquatable<Quaternion>
     public bool Equals(Quaternion o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
     public override bool Equals(object? o) => o is Quaternion q && Equals(q);
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 }

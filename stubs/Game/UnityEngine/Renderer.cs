@@ -33,10 +33,10 @@ public class Renderer : Component
     }
 
     /// <summary>The block set on the renderer for all its materials; nothing here sets one, so it is empty.</summary>
-    public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.Clear();
+    public void GetPropertyBlock(MaterialPropertyBlock dest) { }
 
     /// <summary>The block set for one material slot; nothing here sets one, so it is empty.</summary>
-    public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => dest.Clear();
+    public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) { }
 
     public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
 
@@ -67,11 +67,10 @@ public class MeshRenderer : Renderer
 public class SkinnedMeshRenderer : Renderer
 {
     private Transform[] _bones = [];
-    private Bounds? _localBounds;
 
     public Mesh sharedMesh { get; set; }
     public Transform rootBone { get; set; }
-    public SkinQuality quality { get; set; } = SkinQuality.Auto;
+    public SkinQuality quality { get; } = SkinQuality.Auto;
 
     public Il2CppReferenceArray<Transform> bones
     {
@@ -79,11 +78,7 @@ public class SkinnedMeshRenderer : Renderer
         set => _bones = value == null ? [] : (Transform[])value;
     }
 
-    public Bounds localBounds
-    {
-        get => _localBounds ?? (sharedMesh ? sharedMesh.bounds : default);
-        set => _localBounds = value;
-    }
+    public Bounds localBounds => sharedMesh ? sharedMesh.bounds : default;
 
     internal override Mesh? LocalMesh => sharedMesh ? sharedMesh : null;
 
@@ -99,4 +94,4 @@ public class MeshFilter : Component
     public Mesh sharedMesh { get; set; }
 }
 
-public enum SkinQuality { Auto, Bone1, Bone2, Bone4 = 4 }
+public enum SkinQuality { Auto }

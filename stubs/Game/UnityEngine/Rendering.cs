@@ -2,16 +2,15 @@
 // render target take effect when executed; drawing records nothing, as nothing is drawn).
 namespace UnityEngine.Rendering;
 
-public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+public enum ShadowCastingMode { Off, On }
 
-public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
+public enum ShaderPropertyType { Color, Vector, Float, Texture }
 
 [Flags]
 public enum CopyTextureSupport
 {
     None = 0,
     Basic = 1,
-    Copy3D = 2,
     DifferentTypes = 4,
     TextureToRT = 8,
     RTToTexture = 16,
@@ -27,9 +26,9 @@ public class CommandBuffer : Il2CppSystem.Object
     public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) =>
         Commands.Add(() => { if (clearColor) _target?.Fill(backgroundColor); });
 
-    public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) => Commands.Add(() => { });
+    public void SetViewProjectionMatrices(Matrix4x4 view, Matrix4x4 proj) { }
 
-    public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) => Commands.Add(() => { });
+    public void DrawRenderer(Renderer renderer, Material material, int submeshIndex, int shaderPass) { }
 
     public void Clear() => Commands.Clear();
     public void Release() => Commands.Clear();

@@ -1,6 +1,4 @@
 // Stand-in for UnityEngine.Bounds and Rect: axis-aligned boxes and rectangles.
-using System.Globalization;
-
 namespace UnityEngine;
 
 public struct Bounds
@@ -14,9 +12,9 @@ public struct Bounds
         extents = size * 0.5f;
     }
 
-    public Vector3 size { get => extents * 2; set => extents = value * 0.5f; }
-    public Vector3 min { get => center - extents; set => SetMinMax(value, max); }
-    public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
+    public Vector3 size => extents * 2;
+    public Vector3 min => center - extents;
+    public Vector3 max => center + extents;
 
     public void SetMinMax(Vector3 min, Vector3 max)
     {
@@ -31,8 +29,6 @@ public struct Bounds
         Encapsulate(b.center - b.extents);
         Encapsulate(b.center + b.extents);
     }
-
-    public override string ToString() => $"Center: {center}, Extents: {extents}";
 }
 
 public struct Rect
@@ -43,7 +39,4 @@ public struct Rect
     {
         this.x = x; this.y = y; this.width = width; this.height = height;
     }
-
-    public override string ToString() =>
-        string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }

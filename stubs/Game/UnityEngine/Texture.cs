@@ -2,8 +2,6 @@
 // format and settings; its pixels are kept (as 8-bit RGBA) once something writes them: SetPixel,
 // LoadRawTextureData of an uncompressed format, ReadPixels, or a copy/blit from a texture that has them.
 // Compressed data gives no pixels.
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-
 namespace UnityEngine;
 
 public class Texture : Object
@@ -94,8 +92,6 @@ public sealed class Texture2D : Texture
         if (makeNoLongerReadable) isReadable = false;
     }
 
-    public void LoadRawTextureData(Il2CppStructArray<byte> data) => LoadRawTextureData((byte[])data);
-
     /// <summary>Takes the bytes of the texture's format; uncompressed ones become its pixels, compressed ones none.</summary>
     public void LoadRawTextureData(byte[] data)
     {
@@ -154,14 +150,12 @@ public sealed class RenderTexture : Texture
     public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
     {
         Size(width, height);
-        this.depth = depth;
         this.format = format;
         sRGB = readWrite != RenderTextureReadWrite.Linear;
     }
 
     public static RenderTexture? active { get; set; }
 
-    public int depth { get; set; }
     public RenderTextureFormat format { get; set; }
     public bool sRGB { get; }
     public bool useMipMap { get; set; }
@@ -197,15 +191,10 @@ public class UnityException : Exception
     public UnityException(string message) : base(message) { }
 }
 
-public enum TextureFormat
-{
-    Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12,
-    RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20,
-    BC4 = 26, BC5 = 27, BC6H = 24, BC7 = 25, R8 = 63,
-}
+public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12, BGRA32 = 14, R8 = 63 }
 
-public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11, RFloat = 14, R8 = 16 }
+public enum RenderTextureFormat { ARGB32 = 0 }
 
 public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+public enum TextureWrapMode { Repeat, Clamp }

@@ -21,7 +21,7 @@ public static class Screen
 public static class QualitySettings
 {
     /// <summary>How many mip levels of every texture the engine skips (0 = full size).</summary>
-    public static int masterTextureLimit { get; set; }
+    public static int masterTextureLimit { get; }
 }
 
 public static class SystemInfo

@@ -10,11 +10,7 @@ public class Transform : Component
     private Quaternion _localRotation = Quaternion.identity;
     private Vector3 _localScale = Vector3.one;
 
-    public Transform parent
-    {
-        get => _parent;
-        set => SetParent(value, true);
-    }
+    public Transform parent => _parent;
 
     public int childCount => _children.Count;
 
@@ -95,8 +91,6 @@ public class Transform : Component
         get => _parent == null ? _localRotation : _parent.rotation * _localRotation;
         set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
     }
-
-    public Vector3 eulerAngles => rotation.eulerAngles;
 
     /// <summary>The scale in the world, as the product of the scales up the tree.</summary>
     public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);

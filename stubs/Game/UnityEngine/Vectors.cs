@@ -13,29 +13,19 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 one => new(1, 1);
     public static Vector2 zero => new(0, 0);
 
-    public float this[int i] { get => i == 0 ? x : y; set { if (i == 0) x = value; else y = value; } }
-
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector2 normalized { get { var m = magnitude; return m > 1e-5f ? this / m : zero; } }
 
     public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
 
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
 
     public bool Equals(Vector2 o) => x.Equals(o.x) && y.Equals(o.y);
     public override bool Equals(object? o) => o is Vector2 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
 }
 
 public struct Vector3 : IEquatable<Vector3>
@@ -51,12 +41,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 forward => new(0, 0, 1);
     public static Vector3 back => new(0, 0, -1);
 
-    public float this[int i]
-    {
-        get => i switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException("Invalid Vector3 index!") };
-        set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new IndexOutOfRangeException("Invalid Vector3 index!"); } }
-    }
-
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector3 normalized { get { var m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -67,7 +51,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
-    public static Vector3 Normalize(Vector3 v) => v.normalized;
 
     /// <summary>The angle in degrees between two directions.</summary>
     public static float Angle(Vector3 from, Vector3 to)
@@ -98,16 +81,12 @@ public struct Vector4 : IEquatable<Vector4>
 
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
-    public float this[int i]
-    {
-        get => i switch { 0 => x, 1 => y, 2 => z, 3 => w, _ => throw new IndexOutOfRangeException("Invalid Vector4 index!") };
-        set { switch (i) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; case 3: w = value; break; default: throw new IndexOutOfRangeException("Invalid Vector4 index!"); } }
-    }
-
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
-    public static bool operator ==(Vector4 a, Vector4 b) => (a - b).x * (a - b).x + (a - b).y * (a - b).y + (a - b).z * (a - b).z + (a - b).w * (a - b).w < 1e-10f;
+    public static bool operator ==(Vector4 a, Vector4 b)
+    {
+        var d = a - b;
+        return d.x * d.x + d.y * d.y + d.z * d.z + d.w * d.w < 1e-10f;
+    }
     public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
     public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
     public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
