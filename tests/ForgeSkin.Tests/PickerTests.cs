@@ -54,6 +54,16 @@ public class PickerTests : IDisposable
         KitHost.ChooseSlot(Number("slot", slot));
     }
 
+    /// <summary>A skin laid and picked for the rifle in the open picker; its id.</summary>
+    private static string Picked()
+    {
+        GameSession.Start();
+        var id = Lay();
+        Open();
+        KitHost.PickEntry(Number("entry", id));
+        return id;
+    }
+
     /// <summary>The number of the slot or entry card titled so, as the picker draws it.</summary>
     private static int Number(string kind, string title)
     {
@@ -119,10 +129,7 @@ public class PickerTests : IDisposable
     [Fact]
     public void AColourSchemeIsSavedAfterItsDelayAndPaintsTheGun()
     {
-        GameSession.Start();
-        var id = Lay();
-        Open();
-        KitHost.PickEntry(Number("entry", id));
+        var id = Picked();
         var rifle = Rifle104();
         Assert.True(GameSession.RunUntil(() => Body(rifle) == "ForgeSkin rifle_body"));
         Assert.Equal("1,0,0", Hex(rifle));
@@ -166,10 +173,7 @@ public class PickerTests : IDisposable
     [Fact]
     public void WithSkinsOffOnTheSettingsPageAPickIsRefusedAndTheGunShowsItsOwnLook()
     {
-        GameSession.Start();
-        var id = Lay();
-        Open();
-        KitHost.PickEntry(Number("entry", id));
+        var id = Picked();
         var rifle = Rifle104();
         Assert.True(GameSession.RunUntil(() => Body(rifle) == "ForgeSkin rifle_body"));
         var cfg = Path.Combine(Paths.ConfigPath, "ForgeSkin.cfg");
@@ -197,10 +201,7 @@ public class PickerTests : IDisposable
     [Fact]
     public void YourOwnSwatchPaintsAndTheOriginalSchemeStoresNoColour()
     {
-        GameSession.Start();
-        var id = Lay();
-        Open();
-        KitHost.PickEntry(Number("entry", id));
+        var id = Picked();
         var rifle = Rifle104();
         // "Mine" follows the skin's schemes; taking it shows your own colour row first among the controls.
         KitHost.PickScheme(2);
@@ -219,10 +220,7 @@ public class PickerTests : IDisposable
     [Fact]
     public void AnEffectTweakIsSavedUnderItsEffectKeyAndTheAuthoredSwatchTakesItOff()
     {
-        GameSession.Start();
-        var id = Lay();
-        Open();
-        KitHost.PickEntry(Number("entry", id));
+        var id = Picked();
         // Controls: the speed slider, then the line colour's swatches led by the authored colour.
         Assert.Matches(@"control 0: Speed · fx1: 1 \(0 to 4\)", Shown());
         Assert.True(KitHost.UseControl(0, "2.5"));
