@@ -381,7 +381,7 @@ static class Previews
                 if (!began.Done) running++;
             foreach (Skin skin in Wanted)
             {
-                if (Made.ContainsKey(skin)) continue;
+                if (Made.ContainsKey(skin) || Failed.Contains(skin)) continue;
                 // _due stays set, so the next Tick starts the rest.
                 if (running >= AtOnce) { _due = true; break; }
                 Start(skin, PathOf(skin));

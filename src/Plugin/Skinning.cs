@@ -35,6 +35,13 @@ internal static class SharedHooks {
             // Only hits sent by this player are announced.
             if (SkinnedGear.IsLocal(call.Item2)) { SkinnedGear.HitSent(); }
         }));
+        // Every player's hit, bots and teammates included, adds what the enemy's health really lost.
+        On(GameHooks.EnemyDamageReceived, () => GameHooks.EnemyDamageReceived.Around(
+            call => ((Dam_EnemyDamageBase)call.Target).Health,
+            (call, before, ran) => {
+                if (ran) { SkinnedGear.DamageAll += Math.Max(0f, before - ((Dam_EnemyDamageBase)call.Target).Health); }
+            }
+        ));
         // A reload carries its intent with it: the reloading state before the
         // call is handed on to the after-point.
         On(GameHooks.ReloadTriggered, () => GameHooks.ReloadTriggered.Around(

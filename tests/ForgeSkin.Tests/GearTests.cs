@@ -235,6 +235,24 @@ public class GearTests : IDisposable
     }
 
     [Fact]
+    public void EveryPlayersHitAddsWhatItReallyDealtToTheDamageDealtByAll()
+    {
+        GameSession.Start();
+        if (Game.Agent(GameSession.Me) == null) Game.EnterLevel();
+        var bot = Game.Join("bot" + Guid.NewGuid().ToString("N")[..8], BitConverter.ToUInt64(Guid.NewGuid().ToByteArray()), bot: true);
+        try
+        {
+            Game.Spawn(bot);
+            var before = SkinnedGear.DamageAll;
+            // A new enemy of its own type has 20 health, so the bot's 30 deals the 15 left.
+            Game.HitEnemy(Game.Agent(GameSession.Me), 5f, 77);
+            Game.HitEnemy(Game.Agent(bot), 30f, 77);
+            Assert.Equal(20f, SkinnedGear.DamageAll - before);
+        }
+        finally { Game.Leave(bot); }
+    }
+
+    [Fact]
     public void CharmsAndMovingPartsAreOffBySettingButTheLensAttachmentNever()
     {
         GameSession.Start();

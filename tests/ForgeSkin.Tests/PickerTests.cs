@@ -325,6 +325,22 @@ public class PickerTests : IDisposable
     }
 
     [Fact]
+    public void APictureThatDoesNotDecodeIsWarnedOfOnceAndItsEntryKeepsTheDefaultIcon()
+    {
+        GameSession.Start();
+        var bad = "bad" + Guid.NewGuid().ToString("N")[..8];
+        TestPacks.Pack(Path.Combine(GameSession.Skins, bad + ".forgeskin"), $$$"""
+            {"schema": 1, "id": "{{{bad}}}", "name": "{{{bad}}}", "target": {"weapon": "rifle", "gearId": 104}, "picture": "tex/b.png"}
+            """, new() { ["tex/b.png"] = [.. TestPacks.Png()[..8], .. new byte[64]] });
+        Assert.True(GameSession.RunUntil(() => GameSession.AuthorLog().Contains($"found {bad}.forgeskin")));
+        Open();
+        var end = DateTime.UtcNow.AddSeconds(1);
+        GameSession.RunUntil(() => DateTime.UtcNow > end);
+        Assert.Single(Regex.Matches(GameSession.AuthorLog(), $"picture of {bad}: not decoded"));
+        Assert.Matches($@"entry (?:> |  )\d+: {bad}\n", Shown());
+    }
+
+    [Fact]
     public void TheMasterDressesABotIntoBotsJsonAndNotIntoTheirOwnChoices()
     {
         GameSession.Start();

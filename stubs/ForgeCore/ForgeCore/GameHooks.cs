@@ -1,5 +1,5 @@
 // Stand-in for ForgeCore's catalogue of game hook points (GameHooks): each member is a Bracket on one method of
-// the stand-in game (listed in /work/notes/hook-targets.md), with the call value the handlers get.
+// the stand-in game, with the call value the handlers get.
 using Agents;
 using Gear;
 using Player;
@@ -28,7 +28,7 @@ public static class GameHooks
         On(nameof(EnemyHitSent), "Dam_EnemyDamageBase", "BulletDamage", EnemyCall);
 
     /// <summary>The same game call seen from the receiving enemy; Combat's source.</summary>
-    internal static readonly Bracket<(object Target, PlayerAgent? Sender, float Damage)> EnemyDamageReceived =
+    public static readonly Bracket<(object Target, PlayerAgent? Sender, float Damage)> EnemyDamageReceived =
         On(nameof(EnemyDamageReceived), "Dam_EnemyDamageBase", "BulletDamage", EnemyCall);
 
     public static readonly Bracket<ItemEquippable> ReloadTriggered =
