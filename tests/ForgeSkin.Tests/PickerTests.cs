@@ -337,7 +337,7 @@ public class PickerTests : IDisposable
         var end = DateTime.UtcNow.AddSeconds(1);
         GameSession.RunUntil(() => DateTime.UtcNow > end);
         Assert.Single(Regex.Matches(GameSession.AuthorLog(), $"picture of {bad}: not decoded"));
-        Assert.Matches($@"entry (?:> |  )\d+: {bad}\n", Shown());
+        Assert.Matches($@"(?m)entry (?:> |  )\d+: {bad}$", Shown());
     }
 
     [Fact]
