@@ -221,7 +221,7 @@ public sealed partial class InspectLook
 
     bool ClaspTarget(in InspectHandKey key, out Vector3 centre, out Vector3 fingers, out Vector3 palm,
         out Vector3 half, out int least) =>
-        ClaspTarget(in key, key.Part >= 0 && key.Part < _ways.Length ? _ways[key.Part] : 0,
+        ClaspTarget(in key, SlotOf(in key) is var slot && slot >= 0 && slot < _ways.Length ? _ways[slot] : 0,
             out centre, out fingers, out palm, out half, out least);
 
     MagClasp? Clasped(int slot)

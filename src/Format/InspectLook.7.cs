@@ -402,11 +402,12 @@ public sealed partial class InspectLook
     /// </summary>
     public int Jerks(int h, int j, float from, float to, out float first)
     {
-        // Sampling starts no earlier than two frames before the look, and the count below ends it
-        // two frames after. With a frame of 1/60 s, reading 0 to a 1 s look gives 65 samples from
-        // -1/30 s to 1 + 1/30 s. The 1e-4 stops rounding from dropping the last one.
-        from = MathF.Max(-2 * Frame, from);
-        var frames = (int)((MathF.Min(to, Seconds + 2 * Frame) - from + 1e-4f) / Frame) + 1;
+        // Sampling starts two frames before from, but no earlier than two frames before the look,
+        // and the count below ends it two frames after to, but no later than two after the look.
+        // With a frame of 1/60 s, reading 0 to a 1 s look gives 65 samples from -1/30 s to
+        // 1 + 1/30 s. The 1e-4 stops rounding from dropping the last one.
+        from = MathF.Max(-2 * Frame, from - 2 * Frame);
+        var frames = (int)((MathF.Min(to + 2 * Frame, Seconds + 2 * Frame) - from + 1e-4f) / Frame) + 1;
         // Max(0) leaves both arrays empty when to lies before from, and none are counted.
         var track = new float[Math.Max(0, frames)];
         var times = new float[Math.Max(0, frames)];

@@ -46,13 +46,15 @@ public sealed record InspectPart(
     public const string Round = "@round";
 
     private readonly float[] resolvedTurns = Resolve(Keys, Symmetry);
+    // A with-expression copies resolvedTurns too, so they hold only while Keys and Symmetry are the ones they came from.
+    private readonly (InspectPartKey[], float) resolvedFrom = (Keys, Symmetry);
 
     /// <summary>
     /// When Names is given, it replaces Node.
     /// </summary>
     public string[] Nodes => Names ?? new[] { Node };
 
-    public float[] Turns => resolvedTurns;
+    public float[] Turns => resolvedFrom == (Keys, Symmetry) ? resolvedTurns : Resolve(Keys, Symmetry);
 
     /// <summary>
     /// A resting key ignores its own Turn and snaps the previous resolved turn to the nearest whole

@@ -332,7 +332,7 @@ public sealed class InspectMotion
             {
                 // The throw cue comes one flight time before the catch, which plays at the toss
                 // key's own time.
-                all.Add((Gun[i].Time * slow - TossFlight(Gun[i].Toss, Gun[i].Gravity), TossCue));
+                all.Add(((Gun[i].Time - TossFlight(Gun[i].Toss, Gun[i].Gravity)) * slow, TossCue));
                 all.Add((Gun[i].Time * slow, CatchCue));
             }
             if (IsTwirl(i)) all.Add((Gun[i].Time * slow, TwirlCue));

@@ -198,17 +198,17 @@ public sealed class InspectSet
     /// <summary>The kind the table gives a gear, or null for a gear it does not name.</summary>
     public string? Kind(uint gear) => _kinds.GetValueOrDefault(gear);
 
-    /// <summary>Every motion this gun can show, in id order: its look, and every motion aimed at its gear or its kind other than the kind's generic look. Disabled motions and those that cannot be read are left out.</summary>
+    /// <summary>Every motion this gun can show, in id order: its look, and every motion aimed at its gear, its kind or, for a kind the table lists, the item kind, other than the kind's generic look. Disabled motions and those that cannot be read are left out.</summary>
     public List<InspectClip> For(uint gear, string? kind)
     {
         var look = Look(gear, kind);
-        var generic = _looks.GetValueOrDefault(kind!);
+        var generic = _looks.GetValueOrDefault(kind ?? "default");
         // The chosen look, which may be a per-gear variant, is kept. The kind's generic look is
         // left out unless it is the chosen one. Sorting by ordinal id keeps the pool order fixed,
         // and Read may fetch sources here; entries that fail come back null and are dropped by
         // OfType.
         return _clips.Values
-            .Where(e => !_disabled.Contains(e.Id) && (e.Id == look?.Id || (e.Id != generic && (Array.IndexOf(e.Gears, gear) >= 0 || Array.IndexOf(e.Kinds, kind) >= 0))))
+            .Where(e => !_disabled.Contains(e.Id) && (e.Id == look?.Id || (e.Id != generic && (Array.IndexOf(e.Gears, gear) >= 0 || Array.IndexOf(e.Kinds, kind) >= 0 || (Array.IndexOf(e.Kinds, Item) >= 0 && _kinds.ContainsValue(kind!))))))
             .OrderBy(e => e.Id, StringComparer.Ordinal)
             .Select(Read)
             .OfType<InspectClip>()

@@ -41,6 +41,20 @@ public class InspectFormatTests
         Assert.Equal("twirl", set.For(21, "pistol").Single().Id);
         // The motion played last is not picked again while there is another.
         Assert.Equal("look-12", InspectSet.Pick(pool, pool[0].Number, new Random(1)).Id);
+        // A motion of the item kind joins every listed kind's pool; a gear of no kind gets only what names it.
+        set.Add("wave", Motion("\"kinds\": [\"item\"]"));
+        Assert.Equal(new[] { "twirl", "wave" }, set.For(21, "pistol").Select(c => c.Id));
+        Assert.Empty(set.For(99, null));
+    }
+
+    [Fact]
+    public void ARestingPartKeySnapsToTheSymmetryOfACopyWithOtherKeysOrSymmetry()
+    {
+        static InspectPartKey Key(float turn, bool rest = false) => new(0, Vector3.Zero, 0, turn, 1, rest);
+        var part = new InspectPart("bolt", -1, Vector3.UnitZ, [Key(0), Key(130), Key(0, true)]);
+        Assert.Equal(0f, part.Turns[2]);
+        Assert.Equal(90f, (part with { Symmetry = 90 }).Turns[2]);
+        Assert.Equal(360f, (part with { Keys = [Key(0), Key(400), Key(0, true)] }).Turns[2]);
     }
 
     [Theory]
