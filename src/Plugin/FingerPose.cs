@@ -47,6 +47,8 @@ namespace ForgeSkin.Plugin {
             // With neither hand turned, any earlier entry is dropped and its body released.
             if (worn.Left == null && worn.Right == null) { Clear(item.Pointer); return; }
             if (worn.Third != null) worn.ThirdTransform = item.transform;
+            // An earlier entry's body is released before the new one replaces it.
+            Clear(item.Pointer);
             Skins[item.Pointer] = worn;
             Hook();
         }

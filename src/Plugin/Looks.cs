@@ -104,7 +104,7 @@ internal static class Looks {
     }
 
     /// <summary>Whether the player wears a skinned character of their own, which shows to everyone.</summary>
-    public static bool HasOwnCharacter(SNet_Player player) => Players.TryGetValue(player.Lookup, out var mate) && mate.Look?.Character != null;
+    public static bool HasOwnCharacter(SNet_Player player) => Players.TryGetValue(Key(player), out var mate) && mate.Look?.Character != null;
 
     /// <summary>The character the game should render on this teammate's body, whether they carry it themselves or
     /// it is one this machine chose for them, or null for the game's own.</summary>
@@ -114,8 +114,8 @@ internal static class Looks {
         // The slot pick is always looked up. CharacterSource decides whether it or the teammate's
         // own character wins.
         var bySlot = SlotPick(player.PlayerSlotIndex());
-        return Look.CharacterSource(Players.TryGetValue(player.Lookup, out var mate) ? mate.Look : null, bySlot != null) switch {
-            CharacterFrom.Theirs => WornBy(player.Lookup, "character")?.Skin,
+        return Look.CharacterSource(Players.TryGetValue(Key(player), out var mate) ? mate.Look : null, bySlot != null) switch {
+            CharacterFrom.Theirs => WornBy(Key(player), "character")?.Skin,
             CharacterFrom.Local => bySlot,
             _ => null,
         };

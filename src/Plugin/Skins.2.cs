@@ -110,12 +110,12 @@ internal static class Skins
 		// The ticks are part of the key, so an edited pack with the same id and colours still
 		// gives a new look.
 		var mine = ById.TryGetValue(id, out var s) ? $"{id}@{s.Stamp.Ticks}" : id;
-		// byte order, not culture order: colour keys are parts of the look
-		// fingerprint, which has to be the same on every machine
+		// byte order, not culture order, and invariant numbers: colour keys are parts
+		// of the look fingerprint, which has to be the same on every machine
 		return mine
 			+ string.Concat((ColoursOf(id) ?? new Dictionary<string, float[]>())
 				.OrderBy(static c => c.Key, StringComparer.Ordinal)
-				.Select(static c => "|" + c.Key + "=" + string.Join(",", c.Value)));
+				.Select(static c => "|" + c.Key + "=" + string.Join(",", c.Value.Select(static v => v.ToString(System.Globalization.CultureInfo.InvariantCulture)))));
 	}
 
 	public static void Colour(string skinId, string colourId, float[] rgb)
@@ -235,11 +235,12 @@ internal static class Skins
 		var w = new FileSystemWatcher(folder)
 		{
 			IncludeSubdirectories = plugins,
-			NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
+			NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite,
 		};
 		void Input(string name, string path)
 		{
-			if (!SkinInput(name)) return;
+			// A folder under plugins that goes or comes may hold packs: what is no file now rescans too.
+			if (!SkinInput(name) && !(plugins && !File.Exists(path))) return;
 			// Under plugins every skin input asks for a full rescan. In the skins folder only a
 			// .forgeskin names its file; active.json and .pick only bump the counter, which is
 			// enough because every scan reads both.

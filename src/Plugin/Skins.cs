@@ -292,15 +292,15 @@ internal sealed class Skin
 		{
 			var built = BuildCharacter();
 			if(built is not null) return Abort(built,out finished);
-			// BuildCharacter also returns null while not yet ready; _model is cleared only once
-			// the model is built, so a non-null value means trying again next update.
+			// BuildCharacter also returns null while not yet ready; _model is cleared once the model
+			// is built or its shader is missing, so a non-null value means trying again next update.
 			if(_model is not null) return null;
 		}
 		// Jobs are kept until now so that Unload can cancel them.
 		_jobs.Clear();
 		State = SkinState.Ready;
 		finished = true;
-		ForgeSkinPlugin.Info($"loaded skin {Doc.Id}: {(Doc.Character is not null ? "its character model, " : "")}{_textures.Count}"
+		ForgeSkinPlugin.Info($"loaded skin {Doc.Id}: {(Character is not null ? "its character model, " : "")}{_textures.Count}"
 			+$" gear textures, {_meshes.Count} gear meshes (the longest {_longestMesh:0.0} ms in one frame), {_cues.Count} sounds in {_watch.ElapsedMilliseconds} ms");
 		return null;
 	}
@@ -317,8 +317,8 @@ internal sealed class Skin
 		var picturesAt = _watch.ElapsedMilliseconds;
 		var clock = Stopwatch.StartNew();
 		var built = _models.Create(_model.Model!,_model.Mesh,_model.ModelTextures);
-		// a shader this installation lacks is not held against the skin
-		if(built.Failure.Code=="imported-model-shader-unavailable") return null;
+		// a shader this installation lacks is not held against the skin: it loads without its model
+		if(built.Failure.Code=="imported-model-shader-unavailable") { _model = null; return null; }
 		ForgeSkinPlugin.Info($"character model of {Doc.Id}: pictures and meshes ready {picturesAt} ms after the load began, materials in {clock.ElapsedMilliseconds} ms; the longest step in one frame {_models.LongestStepMs:0.0} ms");
 		if(built.Model is not {Skinned:true} model)
 			return new SkinFormatException(built.Failure.Code=="imported-model-cutout-unsupported" ? "unsupported-character-material" : "bad-character-model",built.Failure.ToString());

@@ -151,6 +151,30 @@ public class CharacterTests
         }
     }
 
+    [Fact]
+    public void ACharacterWhoseShaderIsMissingLoadsWithoutItsModelAndThePersonShows()
+    {
+        var body = Body();
+        var own = body.transform.Find("body_mesh").GetComponent<SkinnedMeshRenderer>();
+        var id = "noshader" + Guid.NewGuid().ToString("N")[..8];
+        var pack = Lay(id, Joints);
+        var active = Path.Combine(GameSession.Skins, "active.json");
+        UnityEngine.Object.DestroyImmediate(Shader.Find(ImportedModels.ModelShader));
+        try
+        {
+            File.WriteAllText(active, "{\"targets\": {\"character\": \"" + id + "\"}}");
+            Assert.True(GameSession.RunUntil(() => ForgeSkin.Plugin.Skins.ById.GetValueOrDefault(id)?.State == ForgeSkin.Plugin.SkinState.Ready), GameSession.AuthorLog());
+            Assert.Null(body.transform.Find("ForgeSkin character " + id));
+            Assert.True(own.enabled);
+        }
+        finally
+        {
+            VisualHost.LoadShaders();
+            File.Delete(active);
+            File.Delete(pack);
+        }
+    }
+
     public static TheoryData<string, string> RigFaults => new()
     {
         { "none", "" },
