@@ -240,7 +240,7 @@ internal static class Skins
 		void Input(string name, string path)
 		{
 			// A folder under plugins that goes or comes may hold packs: what is no file now rescans too.
-			if (!SkinInput(name) && !(plugins && !File.Exists(path))) return;
+			if (!SkinInput(name) && (!plugins || File.Exists(path))) return;
 			// Under plugins every skin input asks for a full rescan. In the skins folder only a
 			// .forgeskin names its file; active.json and .pick only bump the counter, which is
 			// enough because every scan reads both.
