@@ -110,7 +110,7 @@ public sealed class SkinPack : IDisposable
     public const string StoreExtension = ".forgeskinshared";
 
     /// <summary>Opens a pack, reads the manifest and verifies every entry it names. An invalid
-    /// pack is an exception, never a pack that half works (Part I, rule 12).</summary>
+    /// pack is an exception, never a pack that half works.</summary>
     public static SkinPack Open(string path)
     {
         var zip = ZipFile.OpenRead(path);
@@ -187,7 +187,7 @@ public sealed class SkinPack : IDisposable
     }
 
     /// <summary>The first bytes of an entry, enough to recognise PNG, JPEG and DDS, or EOF for a
-    /// long asset path (Part I, rule 8). Reads exactly like <see cref="ReadBytes"/> does: an
+    /// long asset path. Reads exactly like <see cref="ReadBytes"/> does: an
     /// empty entry is an empty array, not null, so a zero-length file is "not an image", not
     /// "missing" (the tests pin both readings).</summary>
     private static byte[] Head(ZipArchiveEntry entry)
@@ -353,7 +353,7 @@ public sealed class SkinPack : IDisposable
             }
         }
 
-        // 0.0 and 1.0 are legal; NaN is false for every comparison (Part I, rule 12).
+        // 0.0 and 1.0 are legal; NaN is false for every comparison.
         static bool Fraction(float fraction) => fraction >= 0f && fraction <= 1f;
 
         void BadSight(string why) => throw new SkinFormatException("bad-sight", "sight: " + why);
@@ -410,8 +410,8 @@ public sealed class SkinPack : IDisposable
                     throw new SkinFormatException("no-atlas", $"{mat.Material}/{layer.Id}: layer not baked");
                 }
                 // A dynamic layer's visual is its atlas, and that atlas is decoded and shipped to
-                // the peers in full; a layer answers to no limit the static visuals hold
-                // (refinement 11). Its pictures may therefore be of any size.
+                // the peers in full; a layer answers to no limit the static visuals hold.
+                // Its pictures may therefore be of any size.
                 LoadChecks(layer.Atlas.Path, $"{mat.Material}/{layer.Id}", true, false, false);
                 var atlas = layer.Atlas;
                 // The target rect's length is tested before its third and fourth numbers are read,
@@ -494,7 +494,7 @@ public sealed class SkinPack : IDisposable
             }
             if (attachment.Charm is { } charm)
             {
-                // Written as "not in range" so that NaN fails too (Part I, rule 12).
+                // Written as "not in range" so that NaN fails too.
                 if (charm.Length is not (>= 0.005f and <= 0.3f) || charm.Segments < 1
                     || charm.Weight is not (>= 0.1f and <= 3f) || !Fraction(charm.Damping) || !Fraction(charm.Stiffness)
                     || charm.Thickness is not (>= 0.0003f and <= 0.01f)
@@ -641,7 +641,7 @@ public sealed class SkinPack : IDisposable
         {
             ValidateCharacter(rig, head, LoadChecks);
         }
-        // Behaviour effects (format 18, Part XVI): grammar, triggers, value ranges, and per
+        // Behaviour effects (format 18): grammar, triggers, value ranges, and per
         // action every reference the effect would change at all, or fail the skin now.
         CodeEffects.Validate(doc);
         ForgeSkin.Format.Motions.Validate(doc);
@@ -733,7 +733,7 @@ public sealed class SkinPack : IDisposable
         }
     }
 
-    /// <summary>The character's block, checked to admit-or-refuse (Part XVI): every file it names
+    /// <summary>The character's block, checked to admit-or-refuse: every file it names
     /// exists and reads as what it is, every bone names a joint of the humanoid and is mapped
     /// once, every capsule sits on a mapped joint, every spring chain names an anchored bone.</summary>
     private static void ValidateCharacter(
@@ -856,7 +856,7 @@ public sealed class SkinPack : IDisposable
     }
 
     /// <summary>Vectors of the wrong length or with non-finite numbers are invalid, not ignored:
-    /// a pivot of NaN must never reach a transform (Part I, rule 8).</summary>
+    /// a pivot of NaN must never reach a transform.</summary>
     internal static void Vec(float[] v, int n, string where)
     {
         // Null means absent and passes. A present vector needs exactly n numbers, all finite.
