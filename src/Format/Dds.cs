@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 namespace ForgeSkin.Format;
 
 /// <summary>
-/// A packed colour map (format 19): a DDS file with the DX10 header, block compressed as BC1
+/// A packed colour map: a DDS file with the DX10 header, block compressed as BC1
 /// (no alpha) or BC3 (alpha), sRGB or linear, with its full mip chain. The pixel blocks start
 /// at byte 148: the magic "DDS " (4), the header (124) and the DX10 header (20). Only the
 /// facts the loader needs are read; <see cref="Data"/> is the whole file.

@@ -14,7 +14,7 @@ public sealed class SkinPack : IDisposable
     /// <summary>A looped sound is audible for at most this many seconds.</summary>
     public const double MaxSoundSeconds = 10;
 
-    /// <summary>The inspection description sitting beside the meshes (format 22): the second
+    /// <summary>The inspection description sitting beside the meshes: the second
     /// number of the two a pack carries.</summary>
     public const string InspectName = "inspect.json";
 
@@ -62,7 +62,7 @@ public sealed class SkinPack : IDisposable
     }
 
     /// <summary>A named pack entry: its own, or one of the shared store's named by the pack's
-    /// share list. An entry the pack carries itself always wins (format 19). The names are the
+    /// share list. An entry the pack carries itself always wins. The names are the
     /// pack's own and the store's: the store says nothing of what packs it is beside.</summary>
     private static ZipArchiveEntry Entry(ZipArchive zip, ZipArchive store, SharedIndex shared, string name)
     {
@@ -81,7 +81,7 @@ public sealed class SkinPack : IDisposable
     /// <summary>Whether a named entry is here at all, the pack's or the shared store's.</summary>
     public bool Has(string name) => Entry(name) is not null;
 
-    /// <summary>The host's cache key for a named entry the pack only borrows (format 22): a
+    /// <summary>The host's cache key for a named entry the pack only borrows: a
     /// shared entry's loaded texture or mesh is the same object in every pack that borrows it,
     /// keyed on the store and the entry, so borrowing packs share it instead of holding a copy
     /// each. Null when the pack carries the entry itself, since then its content is its own
@@ -106,7 +106,7 @@ public sealed class SkinPack : IDisposable
     public const string SharedName = "shared.json";
 
     /// <summary>The extension a shared store travels under: the packs list and the blobs behind
-    /// them, extracted and wrapped once (format 22).</summary>
+    /// them, extracted and wrapped once.</summary>
     public const string StoreExtension = ".forgeskinshared";
 
     /// <summary>Opens a pack, reads the manifest and verifies every entry it names. An invalid
@@ -123,7 +123,7 @@ public sealed class SkinPack : IDisposable
             using var reader = new StreamReader(jsonEntry.Open());
             var json = reader.ReadToEnd();
             var doc = SkinJson.Read(json);
-            // The shared store (format 22): a pack carrying shared.json physically lacks the
+            // The shared store: a pack carrying shared.json physically lacks the
             // wrapped blobs, so every reader resolves self-then-store through the one lookup until
             // extraction. A pack naming an absent store fails as a missing file, like any hole.
             string storePath = null;
@@ -222,7 +222,7 @@ public sealed class SkinPack : IDisposable
         head.Length >= 4 && head[0] == 'O' && head[1] == 'g' && head[2] == 'g' && head[3] == 'S';
 
     /// <summary>Every inspection motion of the pack, by name, in ordinal order, each its file's
-    /// own text (format 22).</summary>
+    /// own text.</summary>
     public IReadOnlyList<(string Name, string Json)> Motions { get; }
 
     public byte[] ReadBytes(string name)
@@ -250,7 +250,7 @@ public sealed class SkinPack : IDisposable
 
     public string FilePath { get; }
 
-    /// <summary>Whether the pack carries an inspect model (format 22): the same rules as a gear
+    /// <summary>Whether the pack carries an inspect model: the same rules as a gear
     /// model, under their own folder, a complete second number alongside the first. Its absence
     /// is always legal, and a pack without one behaves exactly as afore.</summary>
     public bool HasInspect { get; }
@@ -277,7 +277,7 @@ public sealed class SkinPack : IDisposable
         {
             throw new SkinFormatException("no-id", "Skin id is empty");
         }
-        // The kind and its content agree (format 23): a character skin carries the character and
+        // The kind and its content agree: a character skin carries the character and
         // its character only, a gear skin everything a gear does.
         var characterTarget = doc.Target.Weapon == "character";
         // The rule holds both ways: a character block without the character target fails, and so
@@ -315,7 +315,7 @@ public sealed class SkinPack : IDisposable
             var header = head(path) ?? throw new SkinFormatException("missing-file", $"{where}: {path} missing");
             if (image && !IsImage(header))
             {
-                // Packed colour maps (format 19) arrive as DDS; a plain image still may not.
+                // Packed colour maps arrive as DDS; a plain image still may not.
                 if (!packed || !Dds.IsDds(header))
                 {
                     throw new SkinFormatException(
@@ -509,7 +509,7 @@ public sealed class SkinPack : IDisposable
             if (attachment.Material is { } look)
             {
                 // The look is the optic's faint baked face texture, not a sight model's surface,
-                // and carries no field of view or angular size (format 17).
+                // and carries no field of view or angular size.
                 if (look.Textures.Keys.Any(TextureChannels.IsReticle) || look.Params.Reticles is not null)
                 {
                     throw new SkinFormatException("bad-reticle", $"{attachment.Id}: an attachment's material has no reticle layers");
@@ -615,8 +615,8 @@ public sealed class SkinPack : IDisposable
         // if there is one.
         if (doc.Materials.Find(m => m.Material == "sight:lens") is { } look2)
         {
-            // The look is the lens's, so the material needs one (format 17), and like the
-            // attachment look above it is the optic's faint baked face (format 19).
+            // The look is the lens's, so the material needs one, and like the
+            // attachment look above it is the optic's faint baked face.
             if (doc.Sight?.Lens is null)
             {
                 throw new SkinFormatException("bad-sight", "sight:lens: the lens look needs a lens");
@@ -641,7 +641,7 @@ public sealed class SkinPack : IDisposable
         {
             ValidateCharacter(rig, head, LoadChecks);
         }
-        // Behaviour effects (format 18): grammar, triggers, value ranges, and per
+        // Behaviour effects: grammar, triggers, value ranges, and per
         // action every reference the effect would change at all, or fail the skin now.
         CodeEffects.Validate(doc);
         ForgeSkin.Format.Motions.Validate(doc);
@@ -669,7 +669,7 @@ public sealed class SkinPack : IDisposable
                 if (doc.Character is { } character)
                 {
                     // A character skin has no materials of its own to recolour: a player colour
-                    // drives a colour's worth of the model's (format 23).
+                    // drives a colour's worth of the model's.
                     if (slot.Kind is not (ColorSlotKind.Tint or ColorSlotKind.Emissive)
                         || !character.Materials.Exists(x => x.Name == slot.Target))
                     {
@@ -866,8 +866,7 @@ public sealed class SkinPack : IDisposable
         }
     }
 
-    /// <summary>Whether a number falls inside a range, counting an absent one a yes
-    /// (format 23).</summary>
+    /// <summary>Whether a number falls inside a range, counting an absent one a yes.</summary>
     internal static bool InRange(float? v, float min, float max) => v is not { } x || x >= min && x <= max;
 
     /// <summary>The share list of a pack: the store it borrows from and, per entry name of the
