@@ -613,7 +613,7 @@ public sealed class SkinPack : IDisposable
         }
         // Duplicate material names were rejected above, so this finds the only sight:lens material
         // if there is one.
-        if (doc.Materials.Find(m => m.Material == "sight:lens") is { } look2)
+        if (doc.Materials.Find(m => m.Material == "sight:lens") is { } lensMaterial)
         {
             // The look is the lens's, so the material needs one, and like the
             // attachment look above it is the optic's faint baked face.
@@ -621,11 +621,11 @@ public sealed class SkinPack : IDisposable
             {
                 throw new SkinFormatException("bad-sight", "sight:lens: the lens look needs a lens");
             }
-            var look = look2.Params;
+            var look = lensMaterial.Params;
             // Only reticle channels may carry textures, and any other look setting that is present
             // fails.
-            if (look2.Textures.Keys.Any(c => !TextureChannels.IsReticle(c)) || look2.Layers.Count > 0
-                || look2.Finish is not null || look2.Livery?.Count > 0
+            if (lensMaterial.Textures.Keys.Any(c => !TextureChannels.IsReticle(c)) || lensMaterial.Layers.Count > 0
+                || lensMaterial.Finish is not null || lensMaterial.Livery?.Count > 0
                 || look.EmissiveEnabled is not null || look.EmissiveColor is not null
                 || look.EmissiveIntensity is not null || look.Metallic is not null
                 || look.Smoothness is not null || look.Tint is not null)
