@@ -809,9 +809,9 @@ public sealed class SkinPack : IDisposable
             // included.
             if (!InRange(chain.Weight, 0.1f, 3f) || !InRange(chain.Damping, 0f, 1f)
                 || !InRange(chain.Stiffness, 0f, 1f) || !InRange(chain.Gravity, 0f, 3f)
-                || !InRange(chain.Radius, 0f, 0.5f))
+                || !InRange(chain.Radius, 0f, CharacterSkin.MaxRadius))
             {
-                Bad("bad-character-spring", $"spring {chain.Id}: weight 0.1 to 3, damping and stiffness 0 to 1, gravity 0 to 3, radius 0 to {0.5f}");
+                Bad("bad-character-spring", $"spring {chain.Id}: weight 0.1 to 3, damping and stiffness 0 to 1, gravity 0 to 3, radius 0 to {CharacterSkin.MaxRadius}");
             }
             if (chain.Limits is { } limits)
             {
@@ -836,9 +836,9 @@ public sealed class SkinPack : IDisposable
         {
             // The capsule's joint must be a key of the bone map. A NaN radius fails because no
             // comparison holds for it.
-            if (!c.Bones.ContainsKey(capsule.Joint) || capsule.Radius is not (>= 0.005f and <= 0.5f))
+            if (!c.Bones.ContainsKey(capsule.Joint) || capsule.Radius is not (>= 0.005f and <= CharacterSkin.MaxRadius))
             {
-                Bad("bad-character-capsule", $"capsule on {capsule.Joint}: a mapped joint and a radius 0.005 to {0.5f}");
+                Bad("bad-character-capsule", $"capsule on {capsule.Joint}: a mapped joint and a radius 0.005 to {CharacterSkin.MaxRadius}");
             }
             Vec(capsule.A, 3, "capsule on " + capsule.Joint);
             Vec(capsule.B, 3, "capsule on " + capsule.Joint);
