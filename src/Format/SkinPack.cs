@@ -737,7 +737,7 @@ public sealed class SkinPack : IDisposable
     /// exists and reads as what it is, every bone names a joint of the humanoid and is mapped
     /// once, every capsule sits on a mapped joint, every spring chain names an anchored bone.</summary>
     private static void ValidateCharacter(
-        CharacterSkin c,
+        CharacterSkin character,
         Func<string, byte[]> head,
         Action<string, string, bool, bool, bool, bool> check)
     {
@@ -763,14 +763,14 @@ public sealed class SkinPack : IDisposable
                 check(texture, where, true, false, false, true);
             }
         }
-        ModelFiles(c.Model, "character model");
-        ModelFiles(c.Arms?.Model, "character arms");
-        if (c.Picture is not null)
+        ModelFiles(character.Model, "character model");
+        ModelFiles(character.Arms?.Model, "character arms");
+        if (character.Picture is not null)
         {
-            check(c.Picture, "character picture", true, false, false, false);
+            check(character.Picture, "character picture", true, false, false, false);
         }
         var joints = ClipRig.Names;
-        foreach (var (joint, name) in c.Bones)
+        foreach (var (joint, name) in character.Bones)
         {
             // Joints must come from the fixed humanoid list, and an empty bone name fails too.
             if (Array.IndexOf(joints, joint) < 0 || string.IsNullOrWhiteSpace(name))
@@ -780,17 +780,17 @@ public sealed class SkinPack : IDisposable
         }
         // Bone names compare ordinally. For example, {hips: "Root", spine: "Root"} has one
         // distinct value for two entries and fails.
-        if (c.Bones.Values.Distinct(StringComparer.Ordinal).Count() != c.Bones.Count)
+        if (character.Bones.Values.Distinct(StringComparer.Ordinal).Count() != character.Bones.Count)
         {
             Bad("bad-character-bones", "one bone is mapped to two joints");
         }
         // Every joint the rig requires must be mapped; joints outside that list may be left out.
-        var unmapped = CharacterRig.Required.Where(j => !c.Bones.ContainsKey(j)).ToList();
+        var unmapped = CharacterRig.Required.Where(j => !character.Bones.ContainsKey(j)).ToList();
         if (unmapped.Count > 0)
         {
             Bad("bad-character-bones", $"no bone for {string.Join(", ", unmapped)}");
         }
-        var springs = c.Springs.Chains;
+        var springs = character.Springs.Chains;
         var springIds = new HashSet<string>();
         foreach (var chain in springs)
         {
@@ -832,18 +832,18 @@ public sealed class SkinPack : IDisposable
                 }
             }
         }
-        foreach (var capsule in c.Springs.Capsules)
+        foreach (var capsule in character.Springs.Capsules)
         {
             // The capsule's joint must be a key of the bone map. A NaN radius fails because no
             // comparison holds for it.
-            if (!c.Bones.ContainsKey(capsule.Joint) || capsule.Radius is not (>= 0.005f and <= CharacterSkin.MaxRadius))
+            if (!character.Bones.ContainsKey(capsule.Joint) || capsule.Radius is not (>= 0.005f and <= CharacterSkin.MaxRadius))
             {
                 Bad("bad-character-capsule", $"capsule on {capsule.Joint}: a mapped joint and a radius 0.005 to {CharacterSkin.MaxRadius}");
             }
             Vec(capsule.A, 3, "capsule on " + capsule.Joint);
             Vec(capsule.B, 3, "capsule on " + capsule.Joint);
         }
-        foreach (var material in c.Materials)
+        foreach (var material in character.Materials)
         {
             // Unlike a gear material, a character material must name its shader, so a null shader
             // fails.
