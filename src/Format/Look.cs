@@ -144,10 +144,10 @@ public sealed class Look
         }
         // Zero stands for no character, so nothing more is written for one with skin number zero.
         PutU32(Character?.Skin ?? 0);
-        if (Character is { Skin: not 0 } also)
+        if (Character is { Skin: not 0 } character)
         {
-            PutSkin(also);
-            PutTweaks(also);
+            PutSkin(character);
+            PutTweaks(character);
         }
         b.Add((byte)Gear.Count);
         foreach (var g in Gear)
@@ -296,7 +296,7 @@ public sealed class Look
     {
         var c = new float[channels];
         for (var i = 0; i < channels; i++)
-            c[i] = (float)(v >> 8 * i & 255) / 255f;
+            c[i] = (v >> 8 * i & 255) / 255f;
         return c;
     }
 
