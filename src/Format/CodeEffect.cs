@@ -16,13 +16,13 @@ public sealed class CodeEffectValues
     /// Slots are indexed by each parameter's catalogue Index; slots the program lacks are zero
     /// after Resolve.
     /// </summary>
-    public readonly float[] Params = new float[8];
+    public readonly float[] Params = new float[ProceduralProgram.MaxParams];
     public readonly float[][] Colors = [new float[4], new float[4], new float[4], new float[4]];
     /// <summary>
     /// The order is Scale, Rotation, Spin, Intensity, the same order in which Resolve and Validate
     /// build their rider arrays.
     /// </summary>
-    public readonly float[] Transform = new float[4];
+    public readonly float[] Transform = new float[ProceduralCatalog.TransformNames.Length];
     public ProceduralProgram Program;
 }
 
