@@ -275,8 +275,8 @@ public static class CharacterRig
     public static string?[] Joints(CharacterSkin character)
     {
         // Slot i is the rig's joint ClipRig.Names[i]. A blank bone name counts as left out.
-        var map = new string?[50];
-        for (var i = 0; i < 50; i++)
+        var map = new string?[ClipRig.Names.Length];
+        for (var i = 0; i < ClipRig.Names.Length; i++)
             map[i] = character.Bones.TryGetValue(ClipRig.Names[i], out var bone) &&
                      !string.IsNullOrWhiteSpace(bone) ? bone : null;
         return map;
@@ -285,11 +285,11 @@ public static class CharacterRig
     /// <summary>Where each joint is in the model's rest pose, by the rig's own index. Zero where the skin leaves one out.</summary>
     public static Vector3[] Rest(CharacterSkin character, ImportedModelDescriptor model)
     {
-        var result = new Vector3[50];
+        var result = new Vector3[ClipRig.Names.Length];
         var skeleton = model.Bones;
         if (skeleton is null) return result;
         var joints = Joints(character);
-        for (var i = 0; i < 50; i++)
+        for (var i = 0; i < ClipRig.Names.Length; i++)
             if (joints[i] is { } bone && skeleton.FirstOrDefault(b => b.Name == bone) is { } found)
                 result[i] = new(found.Rest[12], found.Rest[13], found.Rest[14]);
         return result;
@@ -316,11 +316,11 @@ public static class CharacterRig
         var bones = new Dictionary<string, int>(StringComparer.Ordinal);
         for (var i = 0; i < skeleton.Count; i++) bones[skeleton[i].Name] = i;
         var joints = Joints(character);
-        var mapped = new bool[50];
+        var mapped = new bool[ClipRig.Names.Length];
         // Slot 0 is the hip, the one joint every skin must map.
         if (joints[0] is null)
             problems += " hip: no bone. The model follows the body by its hips, so one bone must stand for them.";
-        for (var i = 0; i < 50; i++)
+        for (var i = 0; i < ClipRig.Names.Length; i++)
         {
             if (joints[i] is not { } bone) continue;
             if (!bones.ContainsKey(bone))
