@@ -20,7 +20,7 @@ public sealed class CharmRope
     public const double LinkPitch = 1.1;
     public const double BeadPitch = 1.2;
     private readonly ChainState _chain;
-    private readonly int _s;                       // segments
+    private readonly int _segments;
     private readonly int _style;                   // 0 Cord, 1 Chain, 2 Beads
     private readonly int _elements;                // drawn links or beads; 0 for the cord
     private readonly int _curvePoints;
@@ -60,13 +60,13 @@ public sealed class CharmRope
         double length = c.Length, t = c.Thickness;
         // Segments are capped so none is shorter than 0.005, and at least one exists even for a
         // zero or negative length or Segments. For example, length 1 with Segments 300 gives 200.
-        _s = Math.Max(Math.Min(c.Segments, (int)Math.Floor(length / 0.005)), 1);
+        _segments = Math.Max(Math.Min(c.Segments, (int)Math.Floor(length / 0.005)), 1);
         var shape = new ChainShape();
         int root = shape.AddRoot(0, 0, 0);
-        // Nodes are the root, _s segment ends and the pendant, so node _s is the chain's end and
-        // node _s + 1 the pendant. Pendant and Curve index on that.
-        for (int i = 0; i < _s; i++)
-            root = shape.Add(root, length / _s, 0, -1, 0, 1.0, 1.0, -1, false);
+        // Nodes are the root, _segments segment ends and the pendant, so node _segments is the chain's end and
+        // node _segments + 1 the pendant. Pendant and Curve index on that.
+        for (int i = 0; i < _segments; i++)
+            root = shape.Add(root, length / _segments, 0, -1, 0, 1.0, 1.0, -1, false);
         // The pendant hangs from the end of the last segment.
         shape.Add(root, pendantArm, 0, -1, 0, PendantMass, PendantBend, pendantArm * 0.8, true);
         _chain = new ChainState(shape, Spec(c));
@@ -74,7 +74,7 @@ public sealed class CharmRope
         _thickness = t; _radius = t * 0.5;
         _style = (int)c.Style;
         // Three curve points per segment plus the final node: 4 segments give 13.
-        _curvePoints = _s * 3 + 1;
+        _curvePoints = _segments * 3 + 1;
         // Each point has six frame values: the normal, then the binormal.
         _curve = new double[_curvePoints * 3]; _arc = new double[_curvePoints]; _frame = new double[_curvePoints * 6];
         double pitch = t * (c.Style == CharmStyle.Chain ? CharmRope.LinkPitch : CharmRope.BeadPitch);
@@ -108,7 +108,7 @@ public sealed class CharmRope
     // The pendant's pose: position at the chain's end, rotation the anchor's turned by the arc from its rest direction (anchor -y) onto the settled pendant segment.
     public void Pendant(double[] pose)
     {
-        int end = _s * 3, q = end + 3;
+        int end = _segments * 3, q = end + 3;
         double dx = _p[q] - _p[end], dy = _p[q + 1] - _p[end + 1], dz = _p[q + 2] - _p[end + 2];
         double l = Math.Sqrt(dx * dx + dy * dy + dz * dz);
         double[] a = _chain.Anchor;
@@ -156,8 +156,8 @@ public sealed class CharmRope
     {
         // This is the quad count per copy; closed grids add the band from the last ring back to
         // the first. A link gives 8 × 4 = 32 quads (192 indices), a bead 4 × 6 = 24 (144).
-        int lo = (closed ? rings : rings - 1) * sides;
-        var t = new int[copies * lo * 6];
+        int quads = (closed ? rings : rings - 1) * sides;
+        var t = new int[copies * quads * 6];
         int k = 0;
         for (int g = 0; g < copies; g++) for (int i = 0; i < (closed ? rings : rings - 1); i++) for (int j = 0; j < sides; j++)
         {
@@ -263,11 +263,11 @@ public sealed class CharmRope
     void Curve()
     {
         int c = 0;
-        for (int i = 0; i < _s; i++)
+        for (int i = 0; i < _segments; i++)
         {
             // End control points are clamped to the first and last nodes; the pendant node is
             // never part of the curve.
-            int p0 = Math.Max(i - 1, 0) * 3, p1 = i * 3, p2 = (i + 1) * 3, p3 = Math.Min(i + 2, _s) * 3;
+            int p0 = Math.Max(i - 1, 0) * 3, p1 = i * 3, p2 = (i + 1) * 3, p3 = Math.Min(i + 2, _segments) * 3;
             for (int j = 0; j < 3; j++)
             {
                 // t takes the values 0, 1/3 and 2/3. At t = 0 the point is exactly node i, so the
@@ -278,7 +278,7 @@ public sealed class CharmRope
             }
         }
         // The last point is exactly the chain's end node.
-        for (int n = 0; n < 3; n++) _curve[c * 3 + n] = _p[_s * 3 + n];
+        for (int n = 0; n < 3; n++) _curve[c * 3 + n] = _p[_segments * 3 + n];
         // Tangents off the curve, a normal carried along it by projection, and the arc length at each point.
         _arc[0] = 0;
         double ba = 0, bb = 0, bc = 0;
