@@ -36,8 +36,8 @@ public sealed class CharmRope
     /// There are six entries, one per cord side; CordSides, Triangles and the six-vertex rings in
     /// Mesh must agree with it.
     /// </summary>
-    private static readonly double[] SideCos = Enumerable.Range(0, 6).Select(s => Math.Cos(2 * Math.PI * s / 6)).ToArray();
-    private static readonly double[] SideSin = Enumerable.Range(0, 6).Select(s => Math.Sin(2 * Math.PI * s / 6)).ToArray();
+    private static readonly double[] SideCos = Enumerable.Range(0, CordSides).Select(s => Math.Cos(2 * Math.PI * s / CordSides)).ToArray();
+    private static readonly double[] SideSin = Enumerable.Range(0, CordSides).Select(s => Math.Sin(2 * Math.PI * s / CordSides)).ToArray();
 
     public static double Metallic(CharmStyle s) => s switch { CharmStyle.Chain => 0.9, CharmStyle.Cord => 0, _ => 0.8 };
     public static double Smoothness(CharmStyle s) => s switch { CharmStyle.Chain => 0.65, CharmStyle.Cord => 0.2, _ => 0.7 };
@@ -95,7 +95,7 @@ public sealed class CharmRope
     /// <summary>
     /// Mesh buffers need three floats per vertex; a 4-segment cord gives 13 × 6 = 78 vertices.
     /// </summary>
-    public int VertexCount => _style == 0 ? _curvePoints * 6 : _elements * _template;
+    public int VertexCount => _style == 0 ? _curvePoints * CordSides : _elements * _template;
 
     public void AddBox(double[] anchor, double[] gear, double[] min, double[] max) =>
         _chain.AddBox(anchor, gear, min, max);
@@ -146,8 +146,8 @@ public sealed class CharmRope
     // Cord: an open tube of six sides; links: closed rings of four; beads: five open rings of six.
     public int[] Triangles()
     {
-        if (_style == 0) return Grid(_curvePoints, 6, false, 1, 0);
-        int rings = _style == 1 ? 8 : 5, sides = _style == 1 ? 4 : 6;
+        if (_style == 0) return Grid(_curvePoints, CordSides, false, 1, 0);
+        int rings = _style == 1 ? LinkRing : 5, sides = _style == 1 ? LinkTube : BeadLon;
         // Link rings close around the oval; bead rings run pole to pole and are left open.
         return Grid(rings, sides, _style == 1, _elements, _template);
     }
@@ -189,7 +189,7 @@ public sealed class CharmRope
         // offset as its normal.
         if (_style == 0)
         {
-            for (int n = 0; n < _curvePoints; n++) for (int s = 0; s < 6; s++)
+            for (int n = 0; n < _curvePoints; n++) for (int s = 0; s < CordSides; s++)
             {
                 double cs = SideCos[s], sn = SideSin[s];
                 var b = n * 6;
@@ -320,16 +320,16 @@ public sealed class CharmRope
     {
         // An oval ring LinkLength thicknesses long and one thickness wide, of wire LinkWire thicknesses across.
         double W = _thickness * CharmRope.LinkWire, a = _thickness * CharmRope.LinkLength / 2 - W, b = _thickness / 2 - W;
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < LinkRing; i++)
         {
-            double r = 2 * Math.PI * i / 8, cr = Math.Cos(r), sr = Math.Sin(r);
+            double r = 2 * Math.PI * i / LinkRing, cr = Math.Cos(r), sr = Math.Sin(r);
             // This is the ellipse's outward normal (cos/a, sin/b), not the radial direction.
             double nx = cr / a, ny = sr / b, len = Math.Sqrt(nx * nx + ny * ny);
             nx /= len; ny /= len;
-            for (int j = 0; j < 4; j++)
+            for (int j = 0; j < LinkTube; j++)
             {
-                double q = 2 * Math.PI * j / 4, cq = Math.Cos(q), sq = Math.Sin(q);
-                var k = (i * 4 + j) * 3;
+                double q = 2 * Math.PI * j / LinkTube, cq = Math.Cos(q), sq = Math.Sin(q);
+                var k = (i * LinkTube + j) * 3;
                 _tplNrm[k] = nx * cq; _tplNrm[k + 1] = ny * cq; _tplNrm[k + 2] = -sq;
                 _tplPos[k] = a * cr + _tplNrm[k] * W; _tplPos[k + 1] = b * sr + _tplNrm[k + 1] * W; _tplPos[k + 2] = -sq * W;
             }
@@ -341,15 +341,15 @@ public sealed class CharmRope
         // The bead is a sphere of diameter one thickness; with BeadPitch 1.2, neighbouring beads
         // leave a 0.2-thickness gap.
         double R = _thickness / 2;
-        for (int i = 0; i <= 4; i++)
+        for (int i = 0; i <= BeadLat; i++)
         {
             // Latitude runs from the +x pole to -x, so the bead's axis follows the tangent; rings
             // 0 and 4 collapse to the poles.
-            double a = Math.PI * i / 4, ca = Math.Cos(a), sa = Math.Sin(a);
-            for (int j = 0; j < 6; j++)
+            double a = Math.PI * i / BeadLat, ca = Math.Cos(a), sa = Math.Sin(a);
+            for (int j = 0; j < BeadLon; j++)
             {
-                double f = 2 * Math.PI * j / 6;
-                var k = (i * 6 + j) * 3;
+                double f = 2 * Math.PI * j / BeadLon;
+                var k = (i * BeadLon + j) * 3;
                 _tplNrm[k] = ca; _tplNrm[k + 1] = Math.Cos(f) * sa; _tplNrm[k + 2] = -Math.Sin(f) * sa;
                 _tplPos[k] = ca * R; _tplPos[k + 1] = Math.Cos(f) * sa * R; _tplPos[k + 2] = -Math.Sin(f) * sa * R;
             }
