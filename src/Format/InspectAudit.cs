@@ -51,13 +51,13 @@ public sealed class InspectAudit
         // The clip's gun curve carries the grip along; the holder's gun gives the
         // grip it is measured against.
         var gun = (holder.GunAt, holder.Gun);
-        var pose1 = InspectPlayback.Gun(_clip, time, _bind, gun, gun, 0, 1);
-        var axle = pose1.Item1 + Vector3.Transform(_bind.GripIn, pose1.Item2);
-        var sight = gun.Item1 + Vector3.Transform(_bind.GripIn, gun.Item2);
+        var clipGun = InspectPlayback.Gun(_clip, time, _bind, gun, gun, 0, 1);
+        var clipGrip = clipGun.Item1 + Vector3.Transform(_bind.GripIn, clipGun.Item2);
+        var holderGrip = gun.Item1 + Vector3.Transform(_bind.GripIn, gun.Item2);
         var shift = InspectPlayback.View(_clip, time, 1, nativeTanHalf).Item2;
         // Forward push of the clip's grip point past the holder's, view shift included: 0.5 + 0.1
         // - 0.35 = 0.25 exceeds 0.2.
-        Check("axial-push", time, "gun", axle.Z + shift.Z - sight.Z, 0.2f);
+        Check("axial-push", time, "gun", clipGrip.Z + shift.Z - holderGrip.Z, 0.2f);
         Check("arm-reach", time, "grip", pose.GripBeyond, 0, 1e-4f);
         Check("arm-reach", time, "off", pose.OffBeyond, 0, 1e-4f);
     }
