@@ -57,7 +57,7 @@ public sealed class InspectAudit
         var shift = InspectPlayback.View(_clip, time, 1, nativeTanHalf).Item2;
         // Forward push of the clip's grip point past the holder's, view shift included: 0.5 + 0.1
         // - 0.35 = 0.25 exceeds 0.2.
-        Check("axial-push", time, "gun", clipGrip.Z + shift.Z - holderGrip.Z, 0.2f);
+        Check("axial-push", time, "gun", clipGrip.Z + shift.Z - holderGrip.Z, InspectPlayback.MaxPush);
         Check("arm-reach", time, "grip", pose.GripBeyond, 0, 1e-4f);
         Check("arm-reach", time, "off", pose.OffBeyond, 0, 1e-4f);
     }
