@@ -26,9 +26,9 @@ public static class InspectPlayback
         if (!clip.CarriesLiveHold)
         {
             clip.GunAt(time, bind, live.Item1, live.Item2, weight,
-                out var packed, out var turned);
-            return (Vector3.Lerp(live.Item1, packed, weight),
-                Quaternion.Slerp(live.Item2, turned, weight));
+                out var clipAt, out var clipTurn);
+            return (Vector3.Lerp(live.Item1, clipAt, weight),
+                Quaternion.Slerp(live.Item2, clipTurn, weight));
         }
 
         // A follow hold passes 1 to the sway in place of the movement.
