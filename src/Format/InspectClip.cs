@@ -1584,9 +1584,9 @@ public sealed class InspectClip
     {
         // The gun is posed with the shared empty bind and an identity hold at the origin, so only
         // the track's own turn is measured.
-        GunStill(time, Still, Vector3.Zero, Quaternion.Identity, out _, out var at);
-        var along = Vector3.Transform(Vector3.UnitZ, at);
-        var up = Vector3.Transform(Vector3.UnitY, at);
+        GunStill(time, Still, Vector3.Zero, Quaternion.Identity, out _, out var gunTurn);
+        var along = Vector3.Transform(Vector3.UnitZ, gunTurn);
+        var up = Vector3.Transform(Vector3.UnitY, gunTurn);
         // The heading is the forward axis (+Z) turned about Y: forward along +X gives 90°. The
         // roll is how far the up axis (+Y) leans toward +X.
         turn = MathF.Atan2(along.X, along.Z) * 180f / MathF.PI;
