@@ -221,16 +221,16 @@ public sealed class InspectSet
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
         // A gear listed twice throws, even when both listings are under the same kind.
-        foreach (var registry in root.GetProperty("kinds").EnumerateObject())
-            foreach (var gear in registry.Value.EnumerateArray())
-                if (!_kinds.TryAdd(gear.GetUInt32(), registry.Name))
+        foreach (var kind in root.GetProperty("kinds").EnumerateObject())
+            foreach (var gear in kind.Value.EnumerateArray())
+                if (!_kinds.TryAdd(gear.GetUInt32(), kind.Name))
                     throw new FormatException($"inspect table: gear {gear.GetUInt32()} is of two kinds");
         if (root.TryGetProperty("looks", out var looks))
-            foreach (var role in looks.EnumerateObject())
+            foreach (var look in looks.EnumerateObject())
             {
-                if (!new[] { Item, "default" }.Contains(role.Name) && !_kinds.ContainsValue(role.Name))
-                    throw new FormatException($"inspect looks: no item is of kind {role.Name}");
-                _looks.Add(role.Name, role.Value.GetString() is { Length: > 0 } name ? name : throw new FormatException($"inspect looks: {role.Name} names a clip"));
+                if (!new[] { Item, "default" }.Contains(look.Name) && !_kinds.ContainsValue(look.Name))
+                    throw new FormatException($"inspect looks: no item is of kind {look.Name}");
+                _looks.Add(look.Name, look.Value.GetString() is { Length: > 0 } name ? name : throw new FormatException($"inspect looks: {look.Name} names a clip"));
             }
         // Pace is validated against kinds, so it must be read after them.
         if (root.TryGetProperty("pace", out var pace)) ReadPace(pace);
