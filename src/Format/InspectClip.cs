@@ -528,7 +528,7 @@ public sealed class InspectClip
                                         if (track[i].Fingers == null) fingers[FingerValues] = shape.Fingers[FingerValues];
                                         // Only the fingers the offset writes replace the key's,
                                         // slot by slot, and are then marked as written.
-                                        for (int f = 0; f < 5; f++)
+                                        for (int f = 0; f < FingerSlots.Length; f++)
                                             if (shape.Fingers[22 + f] != 0)
                                             {
                                                 foreach (int slot in FingerSlots[f]) fingers[slot] = shape.Fingers[slot];
@@ -791,7 +791,7 @@ public sealed class InspectClip
             // Spread is 15 and oppose 16. The splays are 17–20, index to little. Weight is 21, and
             // 22–26 flag the fingers written.
             var v = new float[27];
-            for (int f = 0; f < 5; f++)
+            for (int f = 0; f < FingerNames.Length; f++)
             {
                 if (fe.TryGetProperty(FingerNames[f], out var fa))
                 {
@@ -810,7 +810,7 @@ public sealed class InspectClip
             if (v[22] == 0f && (v[15] != 0 || v[16] != 0))
                 throw bad(at + ".fingers: spread and oppose are the thumb's, which the key does not write");
             // Splay slot 16 + f belongs to finger f.
-            for (int f = 1; f < 5; f++)
+            for (int f = 1; f < FingerNames.Length; f++)
                 if (v[22 + f] == 0f && v[16 + f] != 0)
                     throw bad(at + ".fingers.splay turns the " + FingerNames[f] + " finger, which the key does not write");
             // Every slot runs from 0 to 1 except the splays; the flags are 0 or 1, so they pass.
@@ -1514,7 +1514,7 @@ public sealed class InspectClip
         float span = keys[j + 1].Time - keys[j].Time;
         float[]? prev = j > 0 ? keys[j - 1].Fingers : null;
         float[]? next = j + 2 < keys.Length ? keys[j + 2].Fingers : null;
-        for (int f = 0; f < 5; f++)
+        for (int f = 0; f < FingerSlots.Length; f++)
         {
             // Ramp is the key's weight when the key writes that finger, and 0 otherwise. A finger
             // that neither key writes stays 0 in both into and shares.
