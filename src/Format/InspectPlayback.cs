@@ -201,12 +201,12 @@ public static class InspectPlayback
             // Rounding can push the dot of unit vectors past ±1, where Acos returns NaN.
             var angle = MathF.Acos(System.Math.Clamp(
                 Vector3.Dot(a, c), -1f, 1f));
-            var about = MathF.Sin(angle);
+            var sine = MathF.Sin(angle);
             // Near-parallel or opposite directions have no single arc between them, so the first
             // is kept and the weight is ignored.
-            return MathF.Abs(about) < 1e-5f ? a
+            return MathF.Abs(sine) < 1e-5f ? a
                 : (MathF.Sin((1f - weight) * angle) * a
-                    + MathF.Sin(weight * angle) * c) / about;
+                    + MathF.Sin(weight * angle) * c) / sine;
         }
 
         // The second target is taken relative to the same origin as the first.
