@@ -192,7 +192,7 @@ internal sealed class ColourMotion : ITriggered
         {
             var m = materials[i];
             _hdr[i] = ForgeVisual.Glow.IsHdr(m, "_EmissiveColor");
-            _glowed[i] = m.IsKeywordEnabled("ENABLE_EMISSIVE");
+            _glowed[i] = m.IsKeywordEnabled(SkinnedGear.EmissiveKeyword);
             // The resting colour is read once, here. Later changes by the game are overwritten
             // when a motion ends.
             _rest[i] = m.GetColor(SkinnedGear.EmissiveColor);
