@@ -1421,7 +1421,7 @@ namespace ForgeSkin.Plugin
                             : "") + "}");
                 var player = InspectFingers.Arms;
                 var armsJson = player is null ? "null" : "{\"root\":" + Rotation(player.Root.rotation) + ",\"joints\":[" +
-                    string.Join(",", Enumerable.Range(0, 50).Where(j => player.Bone(j) != null).Select(j =>
+                    string.Join(",", Enumerable.Range(0, ClipRig.Names.Length).Where(j => player.Bone(j) != null).Select(j =>
                         $"{{\"joint\":{Js(ClipRig.Names[j])},\"parent\":{Js(ClipRig.Parent[j] >= 0 ? ClipRig.Names[ClipRig.Parent[j]] : "")},\"bone\":{Js(player.Bone(j).name)},\"base\":{Rotation(U(player.Base(j)))}}}")) + "]}";
                 File.WriteAllText(Path.ChangeExtension(file, ".json"),
                     $"{{\"view\":{Mat(_camera.worldToCameraMatrix)},\"projection\":{Mat(_camera.projectionMatrix)},\"meshes\":[" +

@@ -117,9 +117,9 @@ internal static class InspectFingers
     /// <summary>Seek <paramref name="track"/> to <paramref name="time"/> and weigh its finger joints.</summary>
     private static void PoseHand(ForgeVisual.JointTrack track, InspectClip clip, bool right, float time, float weight)
     {
-        Span<float> value = stackalloc float[21];
+        Span<float> value = stackalloc float[InspectClip.FingerValues];
         Span<float> clear = stackalloc float[5];
-        Span<float> joints = stackalloc float[50];
+        Span<float> joints = stackalloc float[ForgeVisual.ClipRig.Names.Length];
         // Every joint outside this hand's 15 is weighted 0, so one hand's track never drives the
         // other hand or the arm.
         joints.Clear();
