@@ -550,8 +550,8 @@ namespace ForgeSkin.Plugin
             RestoreSwitchPose();
             // The return applies only while the same item, by pointer, is still wielded and the
             // item camera is present.
-            if (_switchReturn is not var (motion, at, time, raisedLocal, raised)
-                || holder.WieldedItem is not { WasCollected: false } item || item.Pointer != at
+            if (_switchReturn is not var (motion, gun, time, raisedLocal, raised)
+                || holder.WieldedItem is not { WasCollected: false } item || item.Pointer != gun
                 || holder.m_ItemLayerCamera is not { } camera) return;
             var weight = motion.InterruptWeight(Frame.GameTime - time);
             // A weight of zero or less means the return has eased out.
@@ -560,11 +560,11 @@ namespace ForgeSkin.Plugin
             var local = item.transform;
             var localAt = local.localPosition;
             var localTurn = local.localRotation;
-            var (worldLocal, worldRaised) = InspectPlayback.SwitchReturn(
+            var (at, turn) = InspectPlayback.SwitchReturn(
                 (N(view.InverseTransformPoint(local.position)),
                     Quaternion.Inverse(Turn(view)) * Turn(local)),
                 raisedLocal, raised, weight);
-            local.SetPositionAndRotation(view.TransformPoint(U(worldLocal)), U(Turn(view) * worldRaised));
+            local.SetPositionAndRotation(view.TransformPoint(U(at)), U(Turn(view) * turn));
             // What the game had and what was set are both kept, so next frame's RestoreSwitchPose
             // can tell whether the game wrote the pose in between.
             _switchPose = (local, localAt, localTurn, local.localPosition, local.localRotation);
