@@ -604,8 +604,8 @@ namespace ForgeSkin.Plugin
                 Grip = Quaternion.Normalize(toView * Turn(_gripTarget) * InspectHand.Bone(true)),
                 OffAt = At(_offTarget),
                 Off = Quaternion.Normalize(toView * Turn(_offTarget) * InspectHand.Bone(false)),
-                GripShoulder = _gripBend.Upper is { } u ? At(u) : default,
-                OffShoulder = _offBend.Upper is { } d ? At(d) : default,
+                GripShoulder = _gripBend.Upper is { } gripUpper ? At(gripUpper) : default,
+                OffShoulder = _offBend.Upper is { } offUpper ? At(offUpper) : default,
                 // Once the stock pose is read, the elbows are taken from it.
                 GripElbow = _stockGrips is { } gripElbow ? gripElbow.GripElbow
                     : _gripBend.Fore is { } grip ? At(grip) : default,
