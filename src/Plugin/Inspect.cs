@@ -1251,10 +1251,8 @@ namespace ForgeSkin.Plugin
             var grip = Models.Find(gun, "weapon_ref");
             if (grip == null) return;
             _meleeReference = grip;
-            var at = grip.localPosition;
-            var turn = grip.localRotation;
-            _meleeAt = at;
-            _meleeTurn = turn;
+            _meleeAt = grip.localPosition;
+            _meleeTurn = grip.localRotation;
             // The animator on the reference or on any of its ancestors up to the gun itself.
             for (var t = grip; t != null; t = t.parent)
             {
