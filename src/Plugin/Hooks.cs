@@ -47,8 +47,8 @@ internal static class EjectCasingHook
 /// where it stood, and the renderers it is being drawn by instead.</summary>
 internal sealed partial class PartPose
 {
-    private readonly Transform _t;
-    private readonly ForgeSkin.Format.PartTransform _p;
+    private readonly Transform _transform;
+    private readonly ForgeSkin.Format.PartTransform _part;
     private readonly Vector3 _position;
     private readonly Vector3 _scale;
     private readonly Quaternion _rotation;
@@ -57,27 +57,27 @@ internal sealed partial class PartPose
     private readonly MeshFilter? _filter;
     private readonly Mesh? _mesh, _vanillaMesh;
 
-    public PartPose(Transform t, ForgeSkin.Format.PartTransform p, HashSet<IntPtr> partRoots,
+    public PartPose(Transform transform, ForgeSkin.Format.PartTransform part, HashSet<IntPtr> partRoots,
         Mesh? mesh)
     {
-        _t = t; _p = p; _partRoots = partRoots;
+        _transform = transform; _part = part; _partRoots = partRoots;
         // The check throws before any pose is taken or written. A part that fails leaves the model
         // as it was.
         if (mesh != null)
         {
-            _filter = t.GetComponent<MeshFilter>();
+            _filter = transform.GetComponent<MeshFilter>();
             if (_filter == null || _filter.sharedMesh == null)
-                throw new InvalidOperationException(p.Part + "/" + p.Path + ": no model of its own to replace"
-                    + (t.GetComponent<SkinnedMeshRenderer>() != null ? " (skinned meshes are not supported)" : ""));
+                throw new InvalidOperationException(part.Part + "/" + part.Path + ": no model of its own to replace"
+                    + (transform.GetComponent<SkinnedMeshRenderer>() != null ? " (skinned meshes are not supported)" : ""));
             (_mesh, _vanillaMesh) = (mesh, _filter.sharedMesh);
         }
         // The pose is captured before Write moves anything, so Revert returns to the game's own
         // values and not the skinned ones.
-        _position = t.localPosition; _rotation = t.localRotation; _scale = t.localScale;
+        _position = transform.localPosition; _rotation = transform.localRotation; _scale = transform.localScale;
         // Only renderers already enabled are taken. Revert then re-enables just those, and ones
         // the game had switched off stay off.
-        _hidden = p.Visible == false    // Asked for outright, and not through some default that asks nothing.
-            ? t.GetComponentsInChildren<Renderer>(true)  // its parts too, and whatever is made of it:
+        _hidden = part.Visible == false    // Asked for outright, and not through some default that asks nothing.
+            ? transform.GetComponentsInChildren<Renderer>(true)  // its parts too, and whatever is made of it:
                 .Where(r => r.enabled && !UnderOtherPart(r.transform)).ToArray()   // but not what lies under another part.
             : Array.Empty<Renderer>();
         Write();
@@ -87,18 +87,18 @@ internal sealed partial class PartPose
     public void Write()
     {
         // When the transform is gone, nothing is written, not even the hiding or the mesh.
-        if (_t == null) return;
-        if (_p.Position != null) _t.localPosition = new Vector3(_p.Position[0], _p.Position[1], _p.Position[2]);
-        if (_p.Rotation != null) _t.localEulerAngles = new Vector3(_p.Rotation[0], _p.Rotation[1], _p.Rotation[2]);
-        if (_p.Scale != null) _t.localScale = new Vector3(_p.Scale[0], _p.Scale[1], _p.Scale[2]);
+        if (_transform == null) return;
+        if (_part.Position != null) _transform.localPosition = new Vector3(_part.Position[0], _part.Position[1], _part.Position[2]);
+        if (_part.Rotation != null) _transform.localEulerAngles = new Vector3(_part.Rotation[0], _part.Rotation[1], _part.Rotation[2]);
+        if (_part.Scale != null) _transform.localScale = new Vector3(_part.Scale[0], _part.Scale[1], _part.Scale[2]);
         foreach (var r in _hidden) if (r != null) r.enabled = false;
         if (_filter != null) _filter.sharedMesh = _mesh;
     }
 
     public string Describe()
-        => _t == null ? "gone"
-        : $"local position {ForgeSkinPlugin.Vec(_t.localPosition)} euler {ForgeSkinPlugin.Vec(_t.localEulerAngles)} scale {ForgeSkinPlugin.Vec(_t.localScale)}"
-          + (_t.GetComponentInParent<Animator>() is var a && a != null ? $", under animator {a.name}" : ", no animator");
+        => _transform == null ? "gone"
+        : $"local position {ForgeSkinPlugin.Vec(_transform.localPosition)} euler {ForgeSkinPlugin.Vec(_transform.localEulerAngles)} scale {ForgeSkinPlugin.Vec(_transform.localScale)}"
+          + (_transform.GetComponentInParent<Animator>() is var a && a != null ? $", under animator {a.name}" : ", no animator");
 
     /// <summary>Back to the model as the game built it.</summary>
     public void Revert()
@@ -108,8 +108,8 @@ internal sealed partial class PartPose
         foreach (var r in _hidden) if (r != null) r.enabled = true;
         // The model comes out again: what a skin changed, taken with it.
         if (_filter != null) _filter.sharedMesh = _vanillaMesh;
-        if (_t == null) return;
-        _t.localPosition = _position; _t.localRotation = _rotation; _t.localScale = _scale;
+        if (_transform == null) return;
+        _transform.localPosition = _position; _transform.localRotation = _rotation; _transform.localScale = _scale;
     }
 }
 

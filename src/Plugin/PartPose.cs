@@ -9,7 +9,7 @@ internal sealed partial class PartPose
     /// from it, short of this part's own transform, is another part's root.</summary>
     private bool UnderOtherPart(Transform renderer)
     {
-        for (var t = renderer; t != null && t != _t; t = t.parent)
+        for (var t = renderer; t != null && t != _transform; t = t.parent)
             if (_partRoots.Contains(t.Pointer)) return true;
         return false;
     }
