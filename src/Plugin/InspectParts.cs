@@ -478,9 +478,9 @@ internal sealed class InspectParts
     {
         roundVisible = _nodes.Any(n => n.Round && n.Object != null && !n.Object.WasCollected && n.Object.activeInHierarchy),
         nodes = _nodes.Where(n => !n.Round && n.T != null && !n.T.WasCollected)
-            .SelectMany(n => new[] { Run(n.T, n.RestAt, n.RestTurn) }
+            .SelectMany(n => new[] { AgainstRest(n.T, n.RestAt, n.RestTurn) }
                 .Concat((n.Kept ?? new List<Kept>()).Where(k => k.T != null && !k.T.WasCollected)
-                    .Select(k => Run(k.T, k.RestAt, k.RestTurn)))).ToArray()
+                    .Select(k => AgainstRest(k.T, k.RestAt, k.RestTurn)))).ToArray()
     };
 
     /// <summary>Put every bone back where it was, and drop our copy.</summary>
@@ -517,7 +517,7 @@ internal sealed class InspectParts
 
     /// <summary>One bone's local placement against its rest: its name, both placements,
     /// and the distance in millimetres and the angle in degrees between them.</summary>
-    internal static object Run(Transform t, Vector3 at, Quaternion turn) => new
+    internal static object AgainstRest(Transform t, Vector3 at, Quaternion turn) => new
     {
         name = t.name,
         at = N(t.localPosition),
