@@ -507,11 +507,11 @@ internal sealed class InspectParts
     private static Vector3 U(System.Numerics.Vector3 v) => new(v.X, v.Y, v.Z);
     private static Quaternion U(System.Numerics.Quaternion q) => new(q.X, q.Y, q.Z, q.W);
 
-    /// <summary>Whether <paramref name="p"/> is <paramref name="t"/> or under it.</summary>
-    internal static bool Under(Transform t, Transform p)
+    /// <summary>Whether <paramref name="node"/> is <paramref name="top"/> or under it.</summary>
+    internal static bool Under(Transform top, Transform node)
     {
-        for (Transform u = p; u != null; u = u.parent)
-            if (u.Pointer == t.Pointer) return true;
+        for (Transform u = node; u != null; u = u.parent)
+            if (u.Pointer == top.Pointer) return true;
         return false;
     }
 
