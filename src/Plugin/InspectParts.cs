@@ -384,10 +384,10 @@ internal sealed class InspectParts
     }
 
     /// <summary>The shown round this model's magazine carries.</summary>
-    private static Renderer Cartridge(GearPartHolder h)
+    private static Renderer Cartridge(GearPartHolder holder)
     {
-        if (h == null || h.m_aMag == null) return null;
-        foreach (Renderer r in h.m_aMag.GetComponentsInChildren<Renderer>())
+        if (holder == null || holder.m_aMag == null) return null;
+        foreach (Renderer r in holder.m_aMag.GetComponentsInChildren<Renderer>())
             if (IsRound(r.name) && ForgeVisual.Models.IsMesh(r) && ForgeVisual.Models.Drawn(r)) return r;
         return null;
     }
