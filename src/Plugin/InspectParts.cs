@@ -211,7 +211,7 @@ internal sealed class InspectParts
 
     private sealed class Node
     {
-        public Transform T;
+        public Transform Transform;
         public GameObject Object;
         public int Part;
         public bool Round;
@@ -227,7 +227,7 @@ internal sealed class InspectParts
 
     private sealed class Kept
     {
-        public Transform T;
+        public Transform Transform;
         public System.Numerics.Vector3 GunAt;
         public System.Numerics.Quaternion GunTurn;
         public Vector3 RestAt;
@@ -269,7 +269,7 @@ internal sealed class InspectParts
             foreach (Transform t in found[i])
                 nodes.Add(new Node
                 {
-                    T = parts[i].IsRound ? null : t, Object = parts[i].IsRound ? null : t.gameObject, Part = i, Round = parts[i].IsRound,
+                    Transform = parts[i].IsRound ? null : t, Object = parts[i].IsRound ? null : t.gameObject, Part = i, Round = parts[i].IsRound,
                     GunAt = N(gun.InverseTransformPoint(t.position)), GunTurn = Q(Quaternion.Inverse(gun.rotation) * t.rotation),
                     RestAt = t.localPosition, RestTurn = t.localRotation, Depth = Depth(t, gun),
                 });
@@ -296,12 +296,12 @@ internal sealed class InspectParts
         // A part that carries nothing keeps the gun's magazine and sight where they are when they hang under it
         // and the motion does not move them itself.
         Transform[] pinned = new[] { holder != null ? holder.m_aMag : null, holder != null && holder.SightPart != null ? holder.SightPart.transform : null }
-            .Where(t => t != null && !nodes.Any(n => n.T != null && n.T.Pointer == t.Pointer)).ToArray();
+            .Where(t => t != null && !nodes.Any(n => n.Transform != null && n.Transform.Pointer == t.Pointer)).ToArray();
         foreach (Node n in nodes)
-            if (n.T != null && !parts[n.Part].Carrier)
-                n.Kept = pinned.Where(t => t.Pointer != n.T.Pointer && Under(n.T, t)).Select(t => new Kept
+            if (n.Transform != null && !parts[n.Part].Carrier)
+                n.Kept = pinned.Where(t => t.Pointer != n.Transform.Pointer && Under(n.Transform, t)).Select(t => new Kept
                 {
-                    T = t, GunAt = N(gun.InverseTransformPoint(t.position)), GunTurn = Q(Quaternion.Inverse(gun.rotation) * t.rotation),
+                    Transform = t, GunAt = N(gun.InverseTransformPoint(t.position)), GunTurn = Q(Quaternion.Inverse(gun.rotation) * t.rotation),
                     RestAt = t.localPosition, RestTurn = t.localRotation,
                 }).ToList();
         return new InspectParts(gun, nodes.OrderBy(n => n.Depth).ToArray(), cartridge);
@@ -408,7 +408,7 @@ internal sealed class InspectParts
             // The copy starts hidden with Shown false. Pose activates it on the first frame that
             // shows the round.
             _copy.SetActive(false);
-            n.T = _copy.transform;
+            n.Transform = _copy.transform;
             n.Object = _copy;
             n.Shown = false;
         }
@@ -419,7 +419,7 @@ internal sealed class InspectParts
     {
         foreach (Node n in _nodes)
         {
-            if (n.T == null || n.T.WasCollected) continue;
+            if (n.Transform == null || n.Transform.WasCollected) continue;
             System.Numerics.Quaternion turn = frame.PartTurn[n.Part];
             System.Numerics.Vector3 move = frame.PartMove[n.Part];
             bool shown = frame.PartShown[n.Part];
@@ -428,15 +428,15 @@ internal sealed class InspectParts
             // The frame turns the rest position about the gun's origin and then adds its move. A
             // rest point (0,0,1) turned 90° about Y and moved (0,0.1,0) lands at (1,0.1,0) in gun
             // space.
-            n.T.SetPositionAndRotation(
+            n.Transform.SetPositionAndRotation(
                 _gun.TransformPoint(U(System.Numerics.Vector3.Transform(n.GunAt, turn) + move)),
                 _gun.rotation * U(System.Numerics.Quaternion.Normalize(turn * n.GunTurn)));
             // Kept descendants are reset to their fixed gun-space placement after the parent
             // moves, so they do not follow its turn.
             if (n.Kept != null)
                 foreach (Kept k in n.Kept)
-                    if (!k.T.WasCollected)
-                        k.T.SetPositionAndRotation(_gun.TransformPoint(U(k.GunAt)), _gun.rotation * U(k.GunTurn));
+                    if (!k.Transform.WasCollected)
+                        k.Transform.SetPositionAndRotation(_gun.TransformPoint(U(k.GunAt)), _gun.rotation * U(k.GunTurn));
         }
     }
 
@@ -452,13 +452,13 @@ internal sealed class InspectParts
         foreach (Node n in _nodes)
         {
             // Nodes sharing a part index report the first one met.
-            if (n.T == null || n.T.WasCollected || read[n.Part] != null) continue;
+            if (n.Transform == null || n.Transform.WasCollected || read[n.Part] != null) continue;
             // This undoes Pose's turn·GunTurn. It leaves the turn the frame applied in gun space,
             // without the bone's rest turn.
-            System.Numerics.Quaternion turn = System.Numerics.Quaternion.Normalize(rotation * Q(n.T.rotation) * System.Numerics.Quaternion.Inverse(n.GunTurn));
+            System.Numerics.Quaternion turn = System.Numerics.Quaternion.Normalize(rotation * Q(n.Transform.rotation) * System.Numerics.Quaternion.Inverse(n.GunTurn));
             // This is the pivot's gun-space position after the pose. Pose puts GunAt at
             // turn·GunAt+move, so the pivot lands at the node's position plus turn·(Pivot−GunAt).
-            System.Numerics.Vector3 move = N(_gun.InverseTransformPoint(n.T.position)) +
+            System.Numerics.Vector3 move = N(_gun.InverseTransformPoint(n.Transform.position)) +
                 System.Numerics.Vector3.Transform(bind.Pivot[n.Part] - n.GunAt, turn);
             read[n.Part] = new
             {
@@ -477,10 +477,10 @@ internal sealed class InspectParts
     public object Restoration() => new
     {
         roundVisible = _nodes.Any(n => n.Round && n.Object != null && !n.Object.WasCollected && n.Object.activeInHierarchy),
-        nodes = _nodes.Where(n => !n.Round && n.T != null && !n.T.WasCollected)
-            .SelectMany(n => new[] { AgainstRest(n.T, n.RestAt, n.RestTurn) }
-                .Concat((n.Kept ?? new List<Kept>()).Where(k => k.T != null && !k.T.WasCollected)
-                    .Select(k => AgainstRest(k.T, k.RestAt, k.RestTurn)))).ToArray()
+        nodes = _nodes.Where(n => !n.Round && n.Transform != null && !n.Transform.WasCollected)
+            .SelectMany(n => new[] { AgainstRest(n.Transform, n.RestAt, n.RestTurn) }
+                .Concat((n.Kept ?? new List<Kept>()).Where(k => k.Transform != null && !k.Transform.WasCollected)
+                    .Select(k => AgainstRest(k.Transform, k.RestAt, k.RestTurn)))).ToArray()
     };
 
     /// <summary>Put every bone back where it was, and drop our copy.</summary>
@@ -488,13 +488,13 @@ internal sealed class InspectParts
     {
         foreach (Node n in _nodes)
         {
-            if (n.Round || n.T == null || n.T.WasCollected) continue;
+            if (n.Round || n.Transform == null || n.Transform.WasCollected) continue;
             // Rest is restored in local space. The round is skipped because its copy is destroyed
             // below.
-            n.T.localPosition = n.RestAt;
-            n.T.localRotation = n.RestTurn;
+            n.Transform.localPosition = n.RestAt;
+            n.Transform.localRotation = n.RestTurn;
             foreach (Kept k in n.Kept ?? new List<Kept>())
-                if (!k.T.WasCollected) { k.T.localPosition = k.RestAt; k.T.localRotation = k.RestTurn; }
+                if (!k.Transform.WasCollected) { k.Transform.localPosition = k.RestAt; k.Transform.localRotation = k.RestTurn; }
         }
         if (_copy != null && !_copy.WasCollected) UnityEngine.Object.Destroy(_copy);
         // Clearing the field lets a later Start make a fresh copy.
