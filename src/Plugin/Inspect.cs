@@ -285,8 +285,8 @@ namespace ForgeSkin.Plugin
             var frames = (int)MathF.Ceiling(motion.Seconds / step) + 1;
             var clipArm = JointMask.Joints(BodyPart.RightArm)[0];
             // Every joint but the right arm stays at identity, and all joint offsets are zero.
-            var from = new Quaternion[frames * joints];
-            Array.Fill(from, Quaternion.Identity);
+            var turns = new Quaternion[frames * joints];
+            Array.Fill(turns, Quaternion.Identity);
             var arm = ClipRig.RestDirection(JointMask.Joints(BodyPart.RightForearm)[0], clipArm);
             for (var i = 0; i < frames; i++)
             {
@@ -296,7 +296,7 @@ namespace ForgeSkin.Plugin
                 rise = -rise;
                 // The along angle is scaled by HandYaw, so 30 degrees along gives a 15-degree yaw
                 // about Y. That yaw is applied before the rise about the arm's rest direction.
-                from[i * joints + clipArm] =
+                turns[i * joints + clipArm] =
                     Quaternion.CreateFromAxisAngle(arm, rise * MathF.PI / 180f) *
                     Quaternion.CreateFromAxisAngle(Vector3.UnitY, along * HandYaw * MathF.PI / 180f);
             }
@@ -304,7 +304,7 @@ namespace ForgeSkin.Plugin
             // Only the frame spacing takes the pace: at pace 2 the same frames are 1/60 s apart.
             // The memo is keyed by the motion's number and the pace, so each pace is baked once.
             return Clips[(motion.Number, pace)] = JointClip.FromTurns(step / pace,
-                joints, from, new Vector3[frames], ClipPrefix + motion.Id);
+                joints, turns, new Vector3[frames], ClipPrefix + motion.Id);
         }
 
         /// <summary>The gun's lookup, with its name as a fallback.</summary>
