@@ -275,7 +275,7 @@ internal sealed class Skin
 				}
 				void onto(Texture2D? texture,string failure)=>Decoded(load,source,channel,compress,key,texture,failure);
 				_jobs.Add(dds is not null
-					? Images.QueueRaw(dds.Data,148,dds.Width,dds.Height,dds.Alpha?TextureFormat.DXT5:TextureFormat.DXT1,true,!dds.Srgb,onto)
+					? Images.QueueRaw(dds.Data,Dds.DataOffset,dds.Width,dds.Height,dds.Alpha?TextureFormat.DXT5:TextureFormat.DXT1,true,!dds.Srgb,onto)
 					: Images.Queue(data!,onto,linear,compress,16384,channel==TextureChannel.Normal&&compress,compress));
 			}
 		}
