@@ -630,10 +630,9 @@ internal static class Skins
 		{
 			// the no-skin pick wears nothing
 			if (pick == "") { Targets.Remove(key); continue; }
-			var id = pick;
 			// A pick naming a missing pack, or a pack made for another target, leaves the base
 			// choice in place.
-			if (ById.TryGetValue(id, out var pack) && pack.Doc.Target.Key() == key) Targets[key] = id;
+			if (ById.TryGetValue(pick, out var pack) && pack.Doc.Target.Key() == key) Targets[key] = pick;
 		}
 	}
 
@@ -657,8 +656,8 @@ internal static class Skins
 		Resolve();
 		Picked(key);
 		// a picked pack whose loaded assets were destroyed is read again
-		var pack0 = ById.GetValueOrDefault(id);
-		if (pack0 is not null) CheckDead(pack0);
+		var pack = ById.GetValueOrDefault(id);
+		if (pack is not null) CheckDead(pack);
 		ForgeSkinPlugin.Info($"picked {key}: {(id == "" ? "vanilla" : id)}");
 		Save(_choicesFile, Choices, "skin-choices-write-failed");
 	}
