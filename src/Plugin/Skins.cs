@@ -837,16 +837,16 @@ internal static class Skins
 		// A read or parse error here faults the whole scan; a JsonException is retried like a pack
 		// still being copied.
 		using var doc = JsonDocument.Parse(File.ReadAllText(active));
-		if (doc.RootElement.TryGetProperty("targets", out var tg))
-			foreach (var entry in tg.EnumerateObject())
+		if (doc.RootElement.TryGetProperty("targets", out var byTarget))
+			foreach (var entry in byTarget.EnumerateObject())
 			{
 				if (entry.Value.ValueKind == JsonValueKind.String) targets[entry.Name] = entry.Value.GetString();
 				else ForgeSkinPlugin.Fail("skin-active-entry-invalid", "active.json: bad target entry " + entry.Name, null);
 			}
 		// Global entries are kept only so they can be reported. A non-string entry is shown as its
 		// raw JSON text.
-		return doc.RootElement.TryGetProperty("global", out var g) && g.ValueKind == JsonValueKind.Array
-			? g.EnumerateArray().Select(id => id.ValueKind == JsonValueKind.String ? id.GetString() : id.GetRawText()).ToArray()
+		return doc.RootElement.TryGetProperty("global", out var globals) && globals.ValueKind == JsonValueKind.Array
+			? globals.EnumerateArray().Select(id => id.ValueKind == JsonValueKind.String ? id.GetString() : id.GetRawText()).ToArray()
 			: Array.Empty<string>();
 	}
 }
