@@ -1,7 +1,6 @@
 using ForgeAudio;
 using ForgeVisual;
 using UnityEngine;
-using P = System.Math;
 
 namespace ForgeSkin.Plugin;
 
@@ -25,7 +24,7 @@ internal sealed class SoundGroup : ITriggered
         for (var i = 0; i < sounds.Count; i++)
         {
             _cues[i] = sounds[i].Cue;
-            _options[i] = new PlayOptions { Gain = P.Clamp(sounds[i].Volume, 0f, 1f), IsSelf = at == null };
+            _options[i] = new PlayOptions { Gain = Math.Clamp(sounds[i].Volume, 0f, 1f), IsSelf = at == null };
             _weights[i] = sounds[i].Weight;
             _total += _weights[i];
         }
