@@ -55,7 +55,7 @@ internal static class SharedHooks {
         On(GameHooks.ReloadDone, () => GameHooks.ReloadDone.After((item, _) =>
             SkinnedGear.Event(item.Pointer, Trigger.ReloadEnd, 0, null)));
         On(GameHooks.AutoDryFired, () => GameHooks.AutoDryFired.After(
-            (BWA_Auto action, bool a) => {
+            (BWA_Auto action, bool _) => {
                 if (action.Is<BWA_Auto>()) {
                     // A missing weapon is passed as IntPtr.Zero, not skipped.
                     SkinnedGear.Event(action.m_weapon?.Pointer ?? IntPtr.Zero, Trigger.DryFire, 0, null);
@@ -64,7 +64,7 @@ internal static class SharedHooks {
         ));
         // Semi carries burst too
         On(GameHooks.SemiDryFired, () => GameHooks.SemiDryFired.After(
-            (BWA_Semi action, bool a) => {
+            (BWA_Semi action, bool _) => {
                 if (action.Is<BWA_Semi>() || action.Is<BWA_Burst>()) {
                     SkinnedGear.Event(action.m_weapon?.Pointer ?? IntPtr.Zero, Trigger.DryFire, 0, null);
                 }
