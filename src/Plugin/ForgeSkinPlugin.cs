@@ -495,26 +495,26 @@ static class Readback
         public List<object> nodes;
     }
 
-    static void Descend(string part, string path, Transform t, ref Watch at)
+    static void Descend(string part, string path, Transform t, ref Watch watch)
     {
         // Position in the root's local space, so it is also divided by the root's scale.
-        Vector3 at_ = at.root.InverseTransformPoint(t.position);
+        Vector3 position = watch.root.InverseTransformPoint(t.position);
         // Rotation relative to the root's world rotation.
-        Quaternion rot = at.inverse * t.rotation;
+        Quaternion rot = watch.inverse * t.rotation;
         Vector3 scale = t.lossyScale;
-        at.nodes.Add(new
+        watch.nodes.Add(new
         {
             part,
             path,
-            position = new[] { at_.x, at_.y, at_.z },
+            position = new[] { position.x, position.y, position.z },
             rotation = new[] { rot.x, rot.y, rot.z, rot.w },
-            scale = new[] { scale.x / at.rootScale.x, scale.y / at.rootScale.y, scale.z / at.rootScale.z },
+            scale = new[] { scale.x / watch.rootScale.x, scale.y / watch.rootScale.y, scale.z / watch.rootScale.z },
         });
         for (int i = 0; i < t.childCount; i++)
         {
             Transform child = t.GetChild(i);
             // A part's top node has a null path, and its children get "a", then "a/b".
-            Descend(part, path == null ? child.name : $"{path}/{child.name}", child, ref at);
+            Descend(part, path == null ? child.name : $"{path}/{child.name}", child, ref watch);
         }
     }
 }
