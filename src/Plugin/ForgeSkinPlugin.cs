@@ -564,7 +564,7 @@ static class Shells
     {
         WeaponShellManager wsm = WeaponShellManager.Current;
         if (wsm == null || _base < 0 || item.ShellCasingData == null) return false;
-        GameObject vanillaPool = item.ShellCasingData.ShellCasingType switch
+        GameObject vanillaPrefab = item.ShellCasingData.ShellCasingType switch
         {
             ShellTypes.Shell_9mm => wsm.m_shell_9mm_prefab,
             ShellTypes.Shell_45_ACP => wsm.m_shell_45_ACP_prefab,
@@ -572,8 +572,8 @@ static class Shells
             ShellTypes.Shell_12_Gauge => wsm.m_shell_12_Gauge_prefab,
             _ => null,
         };
-        if (vanillaPool == null) return false;
-        GameObject prefab = Object.Instantiate(vanillaPool);
+        if (vanillaPrefab == null) return false;
+        GameObject prefab = Object.Instantiate(vanillaPrefab);
         prefab.name = "ForgeSkin casing " + label;
         int swaps = 0;
         foreach (Renderer renderer in prefab.GetComponentsInChildren<Renderer>(true))
@@ -583,9 +583,9 @@ static class Shells
             for (int i = 0; i < mats.Length; i++)
             {
                 if (mats[i] == null) continue;
-                Material look_ = look(mats[i]);
-                if (look_ is null) continue;
-                mats[i] = look_;
+                Material skinned = look(mats[i]);
+                if (skinned is null) continue;
+                mats[i] = skinned;
                 dirty = true;
                 swaps++;
             }
