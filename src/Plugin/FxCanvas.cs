@@ -31,7 +31,7 @@ internal sealed class FxCanvas
     private RenderTexture _out;
     private readonly List<(CodeFx Fx, FxBlend Blend)> _effects = new();
     private readonly List<ProceduralPainter> _painters = new();
-    private bool _drawn;
+    private bool _redraw;
     private bool _sourceLost;
 
     public FxCanvas(Skin skin, Material material, TextureChannel channel, LayerTarget layers,
@@ -66,7 +66,7 @@ internal sealed class FxCanvas
         // Before Acquire there is no canvas to put back, so the new base is only remembered.
         if (_out != null) _material.SetTexture(_property, _out);
         // Forces one full redraw on the next Update even when no effect is on.
-        _drawn = true;
+        _redraw = true;
     }
 
     // Builds the canvas, filled with the base texture, with one painter per
@@ -111,7 +111,7 @@ internal sealed class FxCanvas
         // Filled before the material shows it, so the first frame shows the base.
         Fill();
         _material.SetTexture(_property, _out);
-        _drawn = true;
+        _redraw = true;
 
         if (ForgeSkinPlugin.Logging)
             ForgeSkinPlugin.Info(
@@ -161,7 +161,7 @@ internal sealed class FxCanvas
 
             _out.Create();
             Fill();
-            _drawn = true;
+            _redraw = true;
         }
 
         var on = false;
@@ -169,7 +169,7 @@ internal sealed class FxCanvas
 
         // Nothing to do when no effect is on, no redraw is pending and no layer is dirty; null
         // layers count as not dirty.
-        if (!on && !_drawn && _layers?.Dirty != true) return;
+        if (!on && !_redraw && _layers?.Dirty != true) return;
 
         // An effect holds off until this piece reaches the screen, so a
         // material nobody's camera meets draws nothing.
@@ -193,7 +193,7 @@ internal sealed class FxCanvas
         _out.GenerateMips();
         // Staying true while an effect is on makes the pass after it goes quiet redraw the plain
         // base once.
-        _drawn = on;
+        _redraw = on;
     }
 
     private void Fill()
