@@ -153,10 +153,10 @@ internal static class Icons
             foreach (var gear in (Il2CppArrayBase<Gear.GearIDRange>)all)
             {
                 if (gear == null) continue;
-                uint? off = SkinnedGear.Offline(gear.PlayfabItemInstanceId);
+                uint? offlineId = SkinnedGear.Offline(gear.PlayfabItemInstanceId);
                 // Gear without an offline id is skipped and its key stays due.
-                if (off == null) continue;
-                string key = SkinTarget.GearKey(off.Value);
+                if (offlineId == null) continue;
+                string key = SkinTarget.GearKey(offlineId.Value);
                 if (!Due.Contains(key)) continue;
 
                 if (!Skins.Ready(Skins.Own(key), now)) { waiting++; continue; }
