@@ -212,7 +212,7 @@ internal sealed class AmmoScreen
         }
         var tex = m.GetTexture(SkinnedGear.MainTex).Cast<Texture2D>();
         tex.SetPixel(0, 0, col);
-        // No mipmaps, and the texture stays readable, which lv relies on to read the pixel back.
+        // No mipmaps, and the texture stays readable, which DescribeSurface relies on to read the pixel back.
         tex.Apply(false, false);
         if (gain > 0)
             SkinnedGear.SetEmission(m, col, gain);
@@ -407,7 +407,7 @@ internal sealed class AmmoScreen
 
     /// <summary>The surface colours the screen is drawn with, for the log line.</summary>
     public string Describe() =>
-        $"emission gain {_gain}, text [{lv(_text)}]{(_low ? " (low)" : "")}, border [{lv(_border)}], " +
+        $"emission gain {_gain}, text [{DescribeSurface(_text)}]{(_low ? " (low)" : "")}, border [{DescribeSurface(_border)}], " +
         $"template {_template.name} / {_template.shader.name} keywords [{string.Join(" ", _template.shaderKeywords)}]";
 
     /// <summary>Shows the counter's current value; <paramref name="clip"/> is the rounds in the clip.</summary>
@@ -528,7 +528,7 @@ internal sealed class AmmoScreen
             ForgeSkinPlugin.Info($"{_label}: screen low-ammo tint starts at {value}/{max}");
     }
 
-    internal static string lv(Material m) =>
+    internal static string DescribeSurface(Material m) =>
         m == null ? "none" : $"albedo {m.GetTexture(SkinnedGear.MainTex)?.TryCast<Texture2D>()?.GetPixel(0, 0)}, " +
                              $"_EmissiveColor {(m.HasProperty(SkinnedGear.EmissiveColor) ? m.GetColor(SkinnedGear.EmissiveColor).ToString() : "-")}, " +
                              $"_EnableEmissive {(m.HasProperty(SkinnedGear.EnableEmissive) ? m.GetFloat(SkinnedGear.EnableEmissive) : -1)}, ENABLE_EMISSIVE {m.IsKeywordEnabled("ENABLE_EMISSIVE")}";
