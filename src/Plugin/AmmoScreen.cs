@@ -57,7 +57,7 @@ internal sealed class AmmoScreen
     bool _low;
     float _mix;
     readonly bool _grow;
-    readonly float _dw;
+    readonly float _cellWidth;
     int _shown;
     readonly float[] _mixed = new float[3];
 
@@ -129,13 +129,13 @@ internal sealed class AmmoScreen
         // of their maximum (clip 30 + reserve 270 gives 3), others 3.
         _digits = s.Digits > 0 ? s.Digits : _grow ? (s.Source == ScreenSource.Kills ? 4 : 6) : _storage != null ? DigitCount(Max()) : 3;
         int slots = _digits + (ScreenSources.IsPercent(s.Source) && _glyphs[Percent] != null ? 1 : 0); // shot accuracy ends with the percent sign, and it fits in the same digit width
-        _dw = th * s.GlyphAspect;
+        _cellWidth = th * s.GlyphAspect;
         // Shrinks the glyphs when the row is too wide: th 0.3 and aspect 0.6 give 0.18 per cell, 4
         // cells 0.72, and a 0.6 inner width scales by 0.83.
-        float scale = inner / (_dw * slots);
+        float scale = inner / (_cellWidth * slots);
         if (scale < 1)
         {
-            _dw *= scale;
+            _cellWidth *= scale;
             th *= scale;
         }
         _cells = new MeshFilter[slots];
@@ -169,7 +169,7 @@ internal sealed class AmmoScreen
             return;
         _shown = shown;
         for (int i = 0; i < shown; i++)
-            _cells[i].transform.localPosition = new(_dw * (i + 0.5f - shown * 0.5f), 0, -2 * Step);
+            _cells[i].transform.localPosition = new(_cellWidth * (i + 0.5f - shown * 0.5f), 0, -2 * Step);
     }
 
     /// <summary>The most the counter can read - the clip, the reserve, and both together.</summary>
