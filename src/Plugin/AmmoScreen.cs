@@ -253,10 +253,10 @@ internal sealed class AmmoScreen
             ForgeSkinPlugin.Info($"{label}: screen border mesh {border.name} is not readable; panel kept rectangular");
             return null;
         }
-        var av = border.vertices;
-        var xy = new List<Vector2>(av.Length);
-        for (int i = 0; i < av.Length; i++) // the border is drawn scaled by the height on both axes
-            xy.Add(new(av[i].x * h, av[i].y * h));
+        var vertices = border.vertices;
+        var xy = new List<Vector2>(vertices.Length);
+        for (int i = 0; i < vertices.Length; i++) // the border is drawn scaled by the height on both axes
+            xy.Add(new(vertices[i].x * h, vertices[i].y * h));
         // The monotone chain needs the points sorted by x, then y.
         xy.Sort((a, b) => a.x != b.x ? a.x.CompareTo(b.x) : a.y.CompareTo(b.y));
         static float Cross(Vector2 o, Vector2 a, Vector2 b) => (a.x - o.x) * (b.y - o.y) - (a.y - o.y) * (b.x - o.x);
