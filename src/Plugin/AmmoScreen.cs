@@ -377,9 +377,9 @@ internal sealed class AmmoScreen
         {
             new(-x, -y, 0), new(x, -y, 0), new(x, y, 0), new(-x, y, 0), new(-xi, -yi, 0), new(xi, -yi, 0), new(xi, yi, 0), new(-xi, yi, 0)
         };
-        var uv = new Vector2[8];
-        var n = new Vector3[8];
-        for (int i = 0; i < 8; i++)
+        var uv = new Vector2[v.Length];
+        var n = new Vector3[v.Length];
+        for (int i = 0; i < v.Length; i++)
         {
             uv[i] = new(v[i].x / w + 0.5f, v[i].y / h + 0.5f);
             n[i] = Vector3.back;
@@ -519,7 +519,7 @@ internal sealed class AmmoScreen
         bool moved = _mix > 0;
         _mix = mix;
         _low = mix >= 1;
-        for (int i = 0; i < 3; i++)
+        for (int i = 0; i < _mixed.Length; i++)
             _mixed[i] = Mathf.Lerp(_textColor[i], _lowColor![i], mix);
         Paint(_text, _mixed, _gain);
         if (was != _low)
