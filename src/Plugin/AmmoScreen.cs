@@ -152,12 +152,12 @@ internal sealed class AmmoScreen
     {
         int d = 1;
         n = Math.Max(0, n);
-        // Blank is 10, so this counts base-ten digits: 1234 gives 4. The cap of 6 keeps
+        // This counts base-ten digits: 1234 gives 4. The cap of 6 keeps
         // Pow10[_digits] inside the table.
-        while (n >= Blank)
+        while (n >= 10)
         {
             d++;
-            n /= Blank;
+            n /= 10;
         }
         return Math.Min(d, Pow10.Length - 1);
     }
