@@ -227,8 +227,8 @@ internal static class Looks {
     /// <remarks>The picker's setting lines say the same thing everywhere else, as it should (ADR-0021).</remarks>
     private static readonly HashSet<(ulong who, string pack)> Told = [];
 
-    private static void TellMissing(ulong lookup, Mate player) {
-        foreach (var (_, pack, name, skin) in player.Unshown) {
+    private static void TellMissing(ulong lookup, Mate mate) {
+        foreach (var (_, pack, name, skin) in mate.Unshown) {
             // A skin without a pack is told by its number, so skin 0x1A2B becomes "00001a2b". Each
             // unpacked skin then counts as its own package.
             var package = pack.Length > 0 ? pack : $"{skin:x8}";
@@ -236,11 +236,11 @@ internal static class Looks {
             // Only skins not installed here (name null) reach the chat. If the player can't be
             // found yet, the entry is not added to Told, so a later resolution can still tell it.
             // Nothing here clears Told.
-            if (name != null || Told.Contains(who) || PlayerOf(lookup) is not { } player2) continue;
+            if (name != null || Told.Contains(who) || PlayerOf(lookup) is not { } player) continue;
             Told.Add(who);
-            var u = UIKit.Mod("ForgeSkin");
+            var ui = UIKit.Mod("ForgeSkin");
             // The install hint is added only when there is a pack to name.
-            UIKit.PostChatNotice(u.Text("chat.teammateMissing", player2.NickName, pack.Length > 0 ? u.Text("picker.teammateInstall", pack) : ""));
+            UIKit.PostChatNotice(ui.Text("chat.teammateMissing", player.NickName, pack.Length > 0 ? ui.Text("picker.teammateInstall", pack) : ""));
         }
     }
 
