@@ -265,14 +265,14 @@ internal static class Looks {
             // The number is only trusted for the slot its skin targets. Anything else is handled
             // as if it were not installed.
             if (mine != null && mine.Doc.Target.Key() != key) mine = null; // a number in the wrong slot is not that slot's skin
-            ulong ha = 0;
+            ulong hash = 0;
             if (mine != null) {
                 // This slot goes into neither byKey nor Unshown. It shows the original look and
                 // stays unreported until the next resolution.
                 if (mine.ContentHash() is not { } h) continue; // still being hashed: this frame does not show who wears what
-                ha = h;
+                hash = h;
             }
-            var fit = Look.Fit(ls, mine?.Doc, ha, out var picks, out var bad);
+            var fit = Look.Fit(ls, mine?.Doc, hash, out var picks, out var bad);
             if (fit == LookFit.Fits) {
                 // Every fitting slot gets a new Version. Resolve(ulong, Mate) may swap it back for
                 // the old Worn when nothing changed.
