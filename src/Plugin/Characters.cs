@@ -376,11 +376,11 @@ internal static partial class Characters
             // lookup, and the whole character then fails through the catch.
             foreach (var bone in renderer.bones) if (bone != null) bones.TryAdd(bone.name, bone);
             worn.Bound = $"bound {where} at {Time.time:0.0} s in {GameStateManager.CurrentStateName}, the body tilted {Vector3.Angle(body.transform.up, Vector3.up):0} deg from upright, playing {Playing(body)}";
-            Transform L(string j) => target.Bone(Array.IndexOf(ClipRig.Names, j));
+            Transform BoneOf(string joint) => target.Bone(Array.IndexOf(ClipRig.Names, joint));
             // The colliders' widths and the chains scale with the fitted size.
             var capsules = new List<ChainCapsule>();
             foreach (var c in character.Springs.Capsules)
-                if (L(c.Joint) is { } j) capsules.Add(new ChainCapsule(j,
+                if (BoneOf(c.Joint) is { } j) capsules.Add(new ChainCapsule(j,
                     new(c.A[0], c.A[1], c.A[2]), new(c.B[0], c.B[1], c.B[2]), c.Radius * fit));
             foreach (var chain in character.Springs.Chains)
             {
