@@ -185,9 +185,9 @@ internal sealed class AmmoScreen
     {
         if (_hologram != null)
         {
-            Material h = Holograms.Surface(gear, _template, null, new(c[0], c[1], c[2]), (gain > 0 ? gain : .3f) * _hologram.Opacity);
-            Surfaces.Add(h);
-            return h;
+            Material surface = Holograms.Surface(gear, _template, null, new(c[0], c[1], c[2]), (gain > 0 ? gain : .3f) * _hologram.Opacity);
+            Surfaces.Add(surface);
+            return surface;
         }
         Material m = gear.Own(new Material(_template) { name = "ForgeSkin screen" });
         Surfaces.Add(m);
