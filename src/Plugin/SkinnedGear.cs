@@ -2047,35 +2047,35 @@ internal sealed partial class SkinnedGear
     private Material Surface(Skin skin, Format.AttachmentMaterial spec, Material template, Format.Hologram hologram)
     {
         var color = new Color(spec.Color[0], spec.Color[1], spec.Color[2], spec.Color[3]);
-        Texture me(Format.TextureChannel c) =>
+        Texture Picture(Format.TextureChannel c) =>
             spec.Textures.TryGetValue(c, out var file) ? skin.Texture(file, Format.TextureChannels.IsLinear(c)) : null;
         if (hologram != null)
         {
-            var holo = Holograms.Surface(this, template, me(Format.TextureChannel.Albedo),
+            var holo = Holograms.Surface(this, template, Picture(Format.TextureChannel.Albedo),
                 color, 0.3f * (spec.Params.EmissiveIntensity ?? 1) * hologram.Opacity);
             _pictureGlows.Add(holo.Pointer);
             return holo;
         }
         var material = Own(new Material(template) { name = "ForgeSkin attachment" });
-        material.SetTexture(BumpMap, me(Format.TextureChannel.Normal));
-        material.SetTexture(MetallicGlossMap, me(Format.TextureChannel.MetallicSmoothness) ?? ForgeVisual.SolidTextures.Black);
+        material.SetTexture(BumpMap, Picture(Format.TextureChannel.Normal));
+        material.SetTexture(MetallicGlossMap, Picture(Format.TextureChannel.MetallicSmoothness) ?? ForgeVisual.SolidTextures.Black);
         // An unlit surface shows its picture through the glow map with a black albedo. An icon
         // instead puts the picture into the albedo.
         if (spec.Unlit)
         {
-            material.SetTexture(MainTex, _icon ? me(Format.TextureChannel.Albedo) ?? Solid(color) : ForgeVisual.SolidTextures.Black);
-            material.SetTexture(EmissiveMap, me(Format.TextureChannel.Albedo) ?? ForgeVisual.SolidTextures.White);
+            material.SetTexture(MainTex, _icon ? Picture(Format.TextureChannel.Albedo) ?? Solid(color) : ForgeVisual.SolidTextures.Black);
+            material.SetTexture(EmissiveMap, Picture(Format.TextureChannel.Albedo) ?? ForgeVisual.SolidTextures.White);
             SetEmission(material, color, 0.01f);
             // Recorded so that layers on this surface's albedo draw into its glow map.
             if (!_icon) _pictureGlows.Add(material.Pointer);
             return material;
         }
-        var albedo = me(Format.TextureChannel.Albedo);
+        var albedo = Picture(Format.TextureChannel.Albedo);
         // A shader with no colour property takes a one-pixel picture of the colour instead.
         if (material.HasProperty(Color)) material.SetColor(Color, color);
         else albedo ??= Solid(color);
         material.SetTexture(MainTex, albedo ?? ForgeVisual.SolidTextures.White);
-        var emissive = me(Format.TextureChannel.Emissive);
+        var emissive = Picture(Format.TextureChannel.Emissive);
         material.SetTexture(EmissiveMap, emissive);
         SetEmissive(material, emissive != null);
         Params(skin, material, spec.Params);
