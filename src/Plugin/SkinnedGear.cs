@@ -2052,7 +2052,7 @@ internal sealed partial class SkinnedGear
         if (hologram != null)
         {
             var holo = Holograms.Surface(this, template, Picture(Format.TextureChannel.Albedo),
-                color, 0.3f * (spec.Params.EmissiveIntensity ?? 1) * hologram.Opacity);
+                color, Holograms.Glow * (spec.Params.EmissiveIntensity ?? 1) * hologram.Opacity);
             _pictureGlows.Add(holo.Pointer);
             return holo;
         }
