@@ -227,23 +227,23 @@ internal sealed partial class SkinnedGear
         var body = Find(root.transform, "mesh")?.GetComponent<MeshRenderer>()
                    ?? throw new InvalidOperationException($"attachment {e.Attachment} has no model");
         var mesh = body.GetComponent<MeshFilter>().sharedMesh;
-        var first = ForgeVisual.LitMaterial.IsFirstPerson(template);
+        var firstPerson = ForgeVisual.LitMaterial.IsFirstPerson(template);
         var look = ForgeVisual.Procedural.CreateMaterial(
             e.Blend == Format.CodeEffectBlend.Additive
                 ? ForgeVisual.FxBlend.Additive : ForgeVisual.FxBlend.Erase,
-            first, $"ForgeSkin code effect {e.Id}")
+            firstPerson, $"ForgeSkin code effect {e.Id}")
             ?? throw new InvalidOperationException("ForgeCore's shaders are not loaded");
         var shell = Child(body.transform.parent.gameObject, $"code effect {e.Id}",
             mesh, Own(look), 0);
-        var go = shell.transform;
+        var shellTransform = shell.transform;
         // Scaled up a little about the mesh's centre, so the shell reads as one more coat and not as z-fighting.
-        go.localPosition = body.transform.localPosition + mesh.bounds.center * (1 - 1.01f);
-        go.localRotation = body.transform.localRotation;
-        go.localScale = body.transform.localScale * 1.01f;
-        var filter = shell.GetComponent<MeshRenderer>();
+        shellTransform.localPosition = body.transform.localPosition + mesh.bounds.center * (1 - 1.01f);
+        shellTransform.localRotation = body.transform.localRotation;
+        shellTransform.localScale = body.transform.localScale * 1.01f;
+        var renderer = shell.GetComponent<MeshRenderer>();
         // The shell starts hidden; FxShell shows it while the gear is held.
-        filter.enabled = false;
-        _shells.Add(new FxShell(fx, body, filter, look));
+        renderer.enabled = false;
+        _shells.Add(new FxShell(fx, body, renderer, look));
     }
 
     private bool _fxHeld;
