@@ -151,12 +151,12 @@ internal sealed partial class SkinnedGear
             try
             {
                 // The player's colours travel on the instance.
-                var point = new CodeFx(skin.Doc.Id, fx, _mate?.Picks);
-                if (fx.Material != null) PaintOver(skin, point, fx);
-                else DrawOn(point, fx);
-                _fx.Add(point);
-                _animated.Add(point);
-                On(fx.Trigger, point, fx.LowAmmoFraction);
+                var instance = new CodeFx(skin.Doc.Id, fx, _mate?.Picks);
+                if (fx.Material != null) PaintOver(skin, instance, fx);
+                else DrawOn(instance, fx);
+                _fx.Add(instance);
+                _animated.Add(instance);
+                On(fx.Trigger, instance, fx.LowAmmoFraction);
                 Info($"{_label}: code effect {fx.Id} ({fx.Name}) {fx.Program} on " +
                      $"{fx.Material ?? fx.Attachment}{(fx.Material == null ? "" : " " + fx.Channel)}, " +
                      $"{fx.Blend}, {fx.Trigger}");
@@ -190,7 +190,7 @@ internal sealed partial class SkinnedGear
         if (canvas == null)
         {
             // Every mesh slot the gear's renderers show the material in, and those renderers.
-            var holes = new List<(Mesh Mesh, int Slot)>();
+            var slots = new List<(Mesh Mesh, int Slot)>();
             var renderers = new List<Renderer>();
             var seen = new HashSet<(nint Mesh, int Slot)>();
             foreach (var (renderer, _, current) in _swaps)
@@ -202,17 +202,17 @@ internal sealed partial class SkinnedGear
                     // skipped.
                     if (mesh == null || i >= mesh.subMeshCount) continue;
                     // Each mesh and slot is drawn once, even when several renderers show it.
-                    if (seen.Add((mesh.Pointer, i))) holes.Add((mesh, i));
+                    if (seen.Add((mesh.Pointer, i))) slots.Add((mesh, i));
                     if (!renderers.Contains(renderer)) renderers.Add(renderer);
                 }
-            if (holes.Count == 0)
+            if (slots.Count == 0)
                 throw new InvalidOperationException($"material {e.Material} is on no mesh of this gear");
             // An emissive draw writes the glow, so the glow must be on first.
             if (e.Channel == Format.TextureChannel.Emissive) SetEmissive(target, true);
             // An existing layer target for the same material and property is handed to the canvas
             // when there is one, null otherwise.
             canvas = new FxCanvas(skin, target, e.Channel,
-                _targets.Find(t => t.Material == target && t.Property == property), holes, [.. renderers]);
+                _targets.Find(t => t.Material == target && t.Property == property), slots, [.. renderers]);
             _canvases.Add(canvas);
         }
         canvas.Add(fx, e.Blend == Format.CodeEffectBlend.Additive
