@@ -1799,12 +1799,12 @@ internal sealed partial class SkinnedGear
 
     public static void HitSent()
     {
-        var at = Wielded();
-        if (at == IntPtr.Zero) return;
+        var item = Wielded();
+        if (item == IntPtr.Zero) return;
         // Every live gear on the wielded item's pointer is marked, whichever view it draws.
-        _hitBy = at;
+        _hitBy = item;
         var frame = CurrentFrame;
-        for (var i = 0; i < Live.Count; i++) if (Live[i]._itemPointer == at) Live[i]._hitFrame = frame;
+        for (var i = 0; i < Live.Count; i++) if (Live[i]._itemPointer == item) Live[i]._hitFrame = frame;
     }
 
     private readonly List<AmmoScreen> _screens = [];
@@ -1841,9 +1841,9 @@ internal sealed partial class SkinnedGear
         try
         {
             // Only the credited item's local, wearing gears add a kill.
-            var gear = Credited;
+            var item = Credited;
             for (var i = 0; i < Live.Count; i++)
-                if (Live[i]._itemPointer == gear && !Live[i].Remote && Live[i]._worn.Count > 0)
+                if (Live[i]._itemPointer == item && !Live[i].Remote && Live[i]._worn.Count > 0)
                     Worn(Live[i]);
         }
         catch (Exception ex) { Fail("skin-event-failed", "settled kill: " + ex.Message, ex); }
