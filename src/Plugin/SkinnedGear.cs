@@ -2149,12 +2149,12 @@ internal sealed partial class SkinnedGear
             var storage = _storage ?? Storage(out _, out _);
             if (storage != null)
             {
-                var now = storage.GetBulletsInPack(_ammoType);
+                var reserve = storage.GetBulletsInPack(_ammoType);
                 // Any growth of the reserve counts as a pickup. -1 means no earlier reading, so
                 // the first reading raises nothing.
-                if (_lastReserve >= 0 && now > _lastReserve)
+                if (_lastReserve >= 0 && reserve > _lastReserve)
                     Raise(Format.Trigger.AmmoPickup, _on[(int)Format.Trigger.AmmoPickup], time);
-                _lastReserve = now;
+                _lastReserve = reserve;
             }
         }
         // Aiming ends when the hands stop aiming or no longer wield this item.
@@ -2450,10 +2450,10 @@ internal sealed partial class SkinnedGear
 
     private static readonly List<(Renderer Renderer, Il2CppReferenceArray<Material> Before)> _before = [];
 
-    private void Snapshot(Transform go)
+    private void Snapshot(Transform target)
     {
         foreach (var (renderer, _, _) in _swaps)
-            if (renderer != null && renderer.transform.IsChildOf(go)) _before.Add((renderer, renderer.sharedMaterials));
+            if (renderer != null && renderer.transform.IsChildOf(target)) _before.Add((renderer, renderer.sharedMaterials));
     }
 
     public static void FpsRenderingSet(GameObject go, bool enable)
@@ -2489,11 +2489,11 @@ internal sealed partial class SkinnedGear
 
     /// <summary>After the game switched first person rendering: our materials take the new state, and a
     /// copy the game put in place of one of ours is destroyed and ours put back.</summary>
-    private void TakeBack(Transform go, bool enable)
+    private void TakeBack(Transform target, bool enable)
     {
         foreach (var (renderer, original, current) in _swaps)
         {
-            if (renderer == null || !renderer.transform.IsChildOf(go)) continue;
+            if (renderer == null || !renderer.transform.IsChildOf(target)) continue;
             var shown = renderer.sharedMaterials;
             Il2CppReferenceArray<Material> before = null;
             foreach (var (other, mats) in _before) if (other == renderer) before = mats;
