@@ -866,7 +866,7 @@ internal sealed partial class SkinnedGear
 
         var attachments = 0;
         // The lens is built before the attachments, so an attachment that carries it can show it.
-        var lit = weapon != null ? SightLook(weapon, doc) : null;
+        var lens = weapon != null ? SightLook(weapon, doc) : null;
         if (weapon != null)
             foreach (var a in doc.Attachments)
             {
@@ -878,7 +878,7 @@ internal sealed partial class SkinnedGear
                     continue;
                 }
                 Attach(weapon, a, doc.Materials.Find(m => m.Attached() == a.Id),
-                    lens: a.Id == doc.Sight?.Lens?.Attachment ? lit : null);
+                    lens: a.Id == doc.Sight?.Lens?.Attachment ? lens : null);
                 attachments++;
             }
 
@@ -933,7 +933,7 @@ internal sealed partial class SkinnedGear
                 // Counts the poses that hide their node.
                 if (p.Visible == false) layers++;
             }
-        if (lit != null) PlaceLens(doc.Sight.Lens, lit);
+        if (lens != null) PlaceLens(doc.Sight.Lens, lens);
         if (doc != null) SightZoom(doc);
 
         if (weapon != null && _holder != null && doc.Hands is { } h)
