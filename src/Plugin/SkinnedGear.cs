@@ -1716,18 +1716,18 @@ internal sealed partial class SkinnedGear
         }
     }
 
-    private void Charm(Skin skin, Format.Attachment a, Format.Charm c, Material template, GameObject root,
+    private void Charm(Skin skin, Format.Attachment a, Format.Charm charm, Material template, GameObject root,
         Transform pendant, Mesh model)
     {
         // The vertical scale sets how far the model's centre hangs below the anchor. The drop is
         // clamped to between 0.004 and 0.1.
         var scale = Math.Abs(a.Scale[1]);
         var drop = model != null ? -model.bounds.center.y * scale : 0;
-        var rope = new Format.CharmRope(c, Math.Clamp(drop, 0.004f, 0.1f));
+        var rope = new Format.CharmRope(charm, Math.Clamp(drop, 0.004f, 0.1f));
         var anchor = root.transform;
         var frame = new double[16];
         CharmLook.Read(anchor.localToWorldMatrix, frame);
-        if (c.Collide)
+        if (charm.Collide)
         {
             var body = new double[16];
             CharmLook.Read(_root.transform.localToWorldMatrix, body);
@@ -1737,17 +1737,17 @@ internal sealed partial class SkinnedGear
         mesh.MarkDynamic();
         var material = new Format.AttachmentMaterial
         {
-            Color = new[] { c.Color[0], c.Color[1], c.Color[2], 1f },
+            Color = new[] { charm.Color[0], charm.Color[1], charm.Color[2], 1f },
             Params = new Format.MaterialParams
             {
-                Metallic = (float)Format.CharmRope.Metallic(c.Style),
-                Smoothness = (float)Format.CharmRope.Smoothness(c.Style),
+                Metallic = (float)Format.CharmRope.Metallic(charm.Style),
+                Smoothness = (float)Format.CharmRope.Smoothness(charm.Style),
             },
         };
         Child(root, "rope", mesh, Surface(skin, material, template, a.Hologram), 0);
         var look = new CharmLook(rope, anchor, frame, pendant, mesh);
         // Bounds as large as the rope's reach, so the swinging rope is not culled.
-        var reach = (c.Length + 0.25f) * 2 /
+        var reach = (charm.Length + 0.25f) * 2 /
                     Math.Max(0.001f, Math.Min(Math.Abs(a.Scale[0]), Math.Min(scale, Math.Abs(a.Scale[2]))));
         // The bounds are in mesh space, so the reach is divided by the smallest axis scale (at
         // least 0.001). Length 0.5 at scale 1 gives 1.5; at scale 0.5 it gives 3.
@@ -1761,7 +1761,7 @@ internal sealed partial class SkinnedGear
             // moving charm.
             _charmPass ??= ForgeCore.Frame.OnPreCull("ForgeSkin", StepCharms);
         }
-        Info($"{_label}: charm {a.Id} {c.Style}, {c.Segments} segments, {rope.VertexCount} vertices, " +
+        Info($"{_label}: charm {a.Id} {charm.Style}, {charm.Segments} segments, {rope.VertexCount} vertices, " +
              $"{rope.Boxes} body boxes, {(moves ? "moves while wielded" : "hangs still")}");
     }
 
