@@ -1300,9 +1300,9 @@ internal sealed partial class SkinnedGear
                            ?? throw new InvalidOperationException(source.name + " (GTFO/BlendHS): the gear has no textured material to draw it with");
             look = Own(new Material(template) { name = name });
             look.SetTexture(MainTex, ForgeVisual.SolidTextures.White);
-            look.SetTexture(BumpMap, (Texture)null);
+            look.SetTexture(BumpMap, null);
             look.SetTexture(MetallicGlossMap, ForgeVisual.SolidTextures.Black);
-            look.SetTexture(EmissiveMap, (Texture)null);
+            look.SetTexture(EmissiveMap, null);
             if (look.HasProperty(Color)) look.SetColor(Color, UnityEngine.Color.white);
             ForgeVisual.Glow.SetColour(look, UnityEngine.Color.black);
             ForgeVisual.Glow.Clear(look);
