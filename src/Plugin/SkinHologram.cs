@@ -64,10 +64,10 @@ namespace ForgeSkin.Plugin {
         // with a black base and the picture as its emission.
         public static Material Surface(SkinnedGear gear, Material template, Texture picture,
                                        Color colour, float gain) {
-            Material shader = UseShader ? Source() : null;
+            Material source = UseShader ? Source() : null;
             Material painted;
-            if (shader != null) {
-                painted = gear.Own(new Material(shader) { name = Name });
+            if (source != null) {
+                painted = gear.Own(new Material(source) { name = Name });
                 // The picture goes to the emissive map where the shader has one, otherwise to the
                 // main texture.
                 if (picture != null)
