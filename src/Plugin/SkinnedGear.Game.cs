@@ -173,10 +173,10 @@ internal sealed partial class SkinnedGear
             // Our own attachments, hidden models and renderers under no part are left out.
             var owner = Owner(renderer.transform, roots);
             if (owner == IntPtr.Zero || !renderer.enabled || MeshOf(renderer) is not { } mesh) continue;
-            var b = mesh.bounds;
+            var bounds = mesh.bounds;
             for (var i = 0; i < 8; i++)
             {
-                var corner = root.InverseTransformPoint(renderer.transform.TransformPoint(b.center + Vector3.Scale(b.extents,
+                var corner = root.InverseTransformPoint(renderer.transform.TransformPoint(bounds.center + Vector3.Scale(bounds.extents,
                     new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
                 if (!boxes.TryGetValue(owner, out var box))
                 {
