@@ -34,24 +34,24 @@ namespace ForgeSkin.Plugin {
         private int _frame = -1;
 
         public Layer(Texture2D atlas, LayerTarget target, RenderTexture regionBase, RenderTexture scaled,
-                     DynamicLayer l, int x, int y) {
-            LayerAtlas a = l.Atlas;
+                     DynamicLayer layer, int x, int y) {
+            LayerAtlas layout = layer.Atlas;
             _atlas = atlas;
             _target = target;
             _base = regionBase;
             _scaled = scaled;
-            _count = a.FrameCount;
-            _columns = a.Columns;
-            _width = a.FrameWidth;
-            _height = a.FrameHeight;
-            _regionWidth = a.TargetRect[2];
-            _regionHeight = a.TargetRect[3];
+            _count = layout.FrameCount;
+            _columns = layout.Columns;
+            _width = layout.FrameWidth;
+            _height = layout.FrameHeight;
+            _regionWidth = layout.TargetRect[2];
+            _regionHeight = layout.TargetRect[3];
             _atlasHeight = atlas.height;
             _x = x;
             _y = y;
-            _fps = l.Fps;
-            _seconds = l.PlaySeconds;
-            _play = l.Play;
+            _fps = layer.Fps;
+            _seconds = layer.PlaySeconds;
+            _play = layer.Play;
             // A layer without a region base plays from construction on. A layer with a base waits
             // for Start, because it has a picture to restore when it ends.
             _playing = regionBase == null;
