@@ -185,8 +185,6 @@ internal sealed partial class SkinnedGear
         // One surface per material and channel, so two effects stack on one render
         // texture.
         var canvas = _canvases.Find(c => c.Material == target && c.Property == property);
-        // Two effects on one material and channel share this canvas, so they stack on one render
-        // texture.
         if (canvas == null)
         {
             // Every mesh slot the gear's renderers show the material in, and those renderers.
@@ -1060,7 +1058,6 @@ internal sealed partial class SkinnedGear
                 // meanwhile would be undone by the assignment below.
                 if (current[i] == original[i])
                 {
-                    // A slot the swap left alone keeps what the renderer shows now.
                     if (i < shown.Length) original[i] = shown[i];
                     continue;
                 }
@@ -1295,7 +1292,6 @@ internal sealed partial class SkinnedGear
         // the skin's channels show.
         if (source.shader.name == BlendHS && o.Textures.ContainsKey(Format.TextureChannel.Albedo))
         {
-            // The blend shader takes no pictures: the skin draws with a copy of one of the gear's textured materials.
             var template = TexturedTemplate()
                            ?? throw new InvalidOperationException(source.name + " (GTFO/BlendHS): the gear has no textured material to draw it with");
             look = Own(new Material(template) { name = name });
@@ -2175,7 +2171,6 @@ internal sealed partial class SkinnedGear
         for (var i = 0; i < _targets.Count; i++)
         {
             var target = _targets[i];
-            // One mip chain per changed target per frame, however many layers wrote it.
             if (!target.Dirty) continue;
             target.Dirty = false;
             target.Texture.GenerateMips();
