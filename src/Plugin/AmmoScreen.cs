@@ -74,7 +74,7 @@ internal sealed class AmmoScreen
         _template = template;
         // Glow 5 gives gain 1.0 on a hologram and 0.05 otherwise; 0 when the glow is not meant for
         // the game.
-        _gain = s.GlowInGame ? s.Glow * (hologram != null ? 0.2f : 0.01f) : 0f;
+        _gain = s.GlowInGame ? s.Glow * (hologram != null ? Holograms.PerGlow : 0.01f) : 0f;
         _textColor = s.TextColor;
         // The border is at most half the smaller side, so the inner panel is never negative: a 0.4
         // × 0.2 screen with border 0.3 gets 0.1 and a 0.2 × 0 panel.
