@@ -17,8 +17,8 @@ public sealed class InspectSet
     private readonly Dictionary<string, InspectCueRole[]> _cues = new(StringComparer.Ordinal);
     /// <summary><c>looks</c>: the look clip for each kind, or under <c>default</c> for a gun of no kind.</summary>
     private readonly Dictionary<string, string> _looks = new(StringComparer.Ordinal);
-    /// <summary>Playback multipliers by gun kind, from the table or a player's settings.</summary>
     private readonly HashSet<string> _disabled = new(StringComparer.Ordinal);
+    /// <summary>Playback multipliers by gun kind, from the table or a player's settings.</summary>
     private readonly Dictionary<string, float> _pace = new(StringComparer.Ordinal);
 
     /// <summary>A motion, its source read when first asked for.</summary>
