@@ -234,7 +234,7 @@ public sealed partial class InspectLook
     internal static float RestAngle(bool rest, float value, float other)
         => rest ? MathF.Round(other / 360f) * 360f : value;
 
-    private float OffSwivelCost(float swivel, ref fb a)
+    private float OffSwivelCost(float swivel, ref HandPlace a)
     {
         float sunk = MathF.Max(0f, Sunk
             (_off.Elbow(a.at, swivel), a.at, a.turn, a.gunAt, a.gun, _handMoved, _poseView, false)
@@ -242,7 +242,7 @@ public sealed partial class InspectLook
         return _off.Past(a.at, a.turn, swivel) + SunkCost * sunk + 0.02f * MathF.Abs(swivel);
     }
 
-    private void ApplyGap((Vector3, Quaternion) gap, float share, ref Vector3 at, ref Quaternion turn, ref fc a)
+    private void ApplyGap((Vector3, Quaternion) gap, float share, ref Vector3 at, ref Quaternion turn, ref GunPlace a)
     {
         // A zero quaternion marks no rotation gap. Slerping from it would give nonsense.
         if (gap.Item2 == default) return;
@@ -253,7 +253,7 @@ public sealed partial class InspectLook
             * Quaternion.Inverse(a.gun) * turn);
     }
 
-    private float DeepestFinger(Vector3 wrist, Quaternion hand, ref fc a, ref fd b)
+    private float DeepestFinger(Vector3 wrist, Quaternion hand, ref GunPlace a, ref FingerMove b)
     {
         FingerBend hinted = b.moving ? InspectMotion.Opened
             : Stopped(b.shape, wrist, hand, a.gunAt, a.gun, _handMoved, 0.002f, null);
@@ -281,13 +281,13 @@ public sealed partial class InspectLook
     }
 
     /// <summary>Where a magazine's end lies in the hand's own frame, measured from where the hand went.</summary>
-    private static Vector3 InHandFrame(Vector3 h, ref fm a, ref fn b)
+    private static Vector3 InHandFrame(Vector3 h, ref Zone a, ref fn b)
         => new(Vector3.Dot(h - b.c, a.width), h.Z - b.c.Z, Vector3.Dot(h - b.c, a.depth));
 
     /// <summary>The target and orientation of the joint ball for a given weapon time, and what turning
     /// the look into the key went round to get there.</summary>
     private Vector3 JointTarget(float time, Vector3 lastTurn, out Vector3 turned, out Quaternion keyed,
-        out Vector3 keyedAt, ref fr a)
+        out Vector3 keyedAt, ref WindScope a)
     {
         Keyed(Math.Clamp(time, 0f, Seconds), 1f, _rig.GunAt, _rig.Gun, _rig.TanHalf,
             out _, out keyedAt, out keyed, out _, out _, out _, out _);
@@ -305,7 +305,7 @@ public sealed partial class InspectLook
 
     /// <summary>How far out of the weighted hand's reach the weapon ends at spread share
     ///   <paramref name="share"/> of its way.</summary>
-    private float PastAt(float share, ref fs a)
+    private float PastAt(float share, ref SwingScope a)
     {
         var turn = Quaternion.Normalize(Quaternion.Slerp(Quaternion.Identity, a.offset, share) * a.keyed);
         return _arm.Past(a.grip - Vector3.Transform(_gripAt, turn)
@@ -314,20 +314,20 @@ public sealed partial class InspectLook
 
     /// <summary>Whether spread share <paramref name="share"/> of the way the offset is held leaves
     ///   the weapon within the arms.</summary>
-    private bool WithinAt(float share, ref fs a) => PastAt(share, ref a) <= a.most;
+    private bool WithinAt(float share, ref SwingScope a) => PastAt(share, ref a) <= a.most;
 
-    private static bool Knocked(float time, ref fy a)
+    private static bool Knocked(float time, ref FaultScope a)
         => a.knocks.Any(k => time >= k - 1f / 60f && time <= k + 0.2f);
 
     /// <summary>Records a fault; where only the first is wanted, later ones are dropped.</summary>
-    private static void Fault(float time, string rule, ref fy a)
+    private static void Fault(float time, string rule, ref FaultScope a)
     {
         if (a.first && a.faults.Count != 0) return;
         a.faults.Add((time, rule));
     }
 
     /// <summary>How much of the indicated turn frame f has travelled.</summary>
-    private static float TurnedShare(int f, ref fy a, ref ga b)
+    private static float TurnedShare(int f, ref FaultScope a, ref ga b)
         => Vector3.Dot(Unwind(Log(Quaternion.Normalize
             (a.turns[f] * Quaternion.Inverse(b.qa))), b.way), b.axis) * (180f / MathF.PI) / b.angle;
 
@@ -347,13 +347,13 @@ public sealed partial class InspectLook
 
     /// <summary>The clearance between what the hand is carrying and the look's things; zero or less
     /// is the intrusion, so the whole hand is taken rather than a point on it.</summary>
-    private float Clearance(float time, Vector3 wrist, Quaternion hand, Vector3 at, Quaternion turn, ref gl a)
+    private float Clearance(float time, Vector3 wrist, Quaternion hand, Vector3 at, Quaternion turn, ref Lookahead a)
         => Pinched(time, out var pads)
             ? MathF.Max(0f, Gap(wrist + Vector3.Transform(pads, hand), at, turn, a.moved, false, -1, -2))
             : MathF.Max(0f, MathF.Min(Gap(wrist + Vector3.Transform(Palm, hand), at, turn, a.moved, false, -1, -2),
                 Gap(wrist + Vector3.Transform(Fingertip, hand), at, turn, a.moved, false, -1, -2)));
 
-    private bool Arrives(int i, ref gl a)
+    private bool Arrives(int i, ref Lookahead a)
     {
         var pose = a.posed[i];
         if (!pose.HasValue) return false;
@@ -362,10 +362,10 @@ public sealed partial class InspectLook
         return from != to && !_held[from].HasValue && _held[to].HasValue;
     }
 
-    private float Capped(float h, float s, float k, ref gl a)
+    private float Capped(float h, float s, float k, ref Lookahead a)
         => MathF.Min(h, s + a.ahead + MathF.Max(0f, h - k));
 
-    private float[] Spread(float[] on, int reach, ref gl a)
+    private float[] Spread(float[] on, int reach, ref Lookahead a)
     {
         float[] mix = new float[a.n];
         for (int k = 0; k < a.n; k++)
