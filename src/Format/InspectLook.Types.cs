@@ -8,13 +8,13 @@ public sealed partial class InspectLook
         /// Hash and Equals use the same three fields, so winds that are equal always hash alike.
         /// </summary>
         public override int GetHashCode()
-            => (System.Collections.Generic.EqualityComparer<float>.Default.GetHashCode(amy) * -1521134295 + System.Collections.Generic.EqualityComparer<float>.Default.GetHashCode(amz)) * -1521134295 + System.Collections.Generic.EqualityComparer<System.Numerics.Vector3>.Default.GetHashCode(ana);
+            => (System.Collections.Generic.EqualityComparer<float>.Default.GetHashCode(From) * -1521134295 + System.Collections.Generic.EqualityComparer<float>.Default.GetHashCode(Peak)) * -1521134295 + System.Collections.Generic.EqualityComparer<System.Numerics.Vector3>.Default.GetHashCode(Back);
 
         public override bool Equals(object? obj)
             => obj is Wind wind && Equals(wind);
 
         public bool Equals(Wind other)
-            => System.Collections.Generic.EqualityComparer<float>.Default.Equals(amy, other.amy) && System.Collections.Generic.EqualityComparer<float>.Default.Equals(amz, other.amz) && System.Collections.Generic.EqualityComparer<System.Numerics.Vector3>.Default.Equals(ana, other.ana);
+            => System.Collections.Generic.EqualityComparer<float>.Default.Equals(From, other.From) && System.Collections.Generic.EqualityComparer<float>.Default.Equals(Peak, other.Peak) && System.Collections.Generic.EqualityComparer<System.Numerics.Vector3>.Default.Equals(Back, other.Back);
 
         public void Deconstruct(out float From, out float Peak, out System.Numerics.Vector3 Back)
         {
