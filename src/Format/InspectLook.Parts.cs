@@ -247,9 +247,9 @@ public sealed partial class InspectLook
         {
             float time = Motion.Hand[key].Time * Slow;
             if (Rides(key - 1) && !Rides(key))
-                leave[key] = nw(time - 0.0001f, time + 0.0001f);
+                leave[key] = OffGap(time - 0.0001f, time + 0.0001f);
             if (!Rides(key - 1) && Rides(key))
-                enter[key - 1] = nw(time + 0.0001f, time - 0.0001f);
+                enter[key - 1] = OffGap(time + 0.0001f, time - 0.0001f);
         }
         _leave = leave;
         _enter = enter;

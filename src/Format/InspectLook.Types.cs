@@ -195,7 +195,7 @@ public sealed partial class InspectLook
                     at = new System.Numerics.Vector3(-reach / 1000f - half.X, -depth / 1000f - half.Z, InspectLook.MagHandMiddle)
                 };
                 var gap = GapOf(skin, ref zone, ref anchor);
-                var outside = System.Numerics.Vector3.Abs(InspectLook.of(skin, ref zone, ref anchor)) - half;
+                var outside = System.Numerics.Vector3.Abs(InspectLook.InHandFrame(skin, ref zone, ref anchor)) - half;
                 // Rejects a skin point sunk more than 2 mm. With least 3 or more it must also be
                 // within 15 mm and lie off the box mainly along Z.
                 if (gap < -0.002f || (least >= 3 && (gap > 0.015f || outside.Z < outside.X || outside.Z < outside.Y)))
@@ -269,7 +269,7 @@ public sealed partial class InspectLook
         }
 
         internal float GapOf(System.Numerics.Vector3 h, ref InspectLook.Zone zone, ref InspectLook.Anchor anchor)
-            => InspectLook.BoxGap(InspectLook.of(h, ref zone, ref anchor), -half, half);
+            => InspectLook.BoxGap(InspectLook.InHandFrame(h, ref zone, ref anchor), -half, half);
 
         /// <summary>
         /// Returns the tip gap of one candidate line, or NaN if it does not fit. A side of -1 puts
@@ -287,7 +287,7 @@ public sealed partial class InspectLook
                         return float.NaN;
             var bent = (zone.line[2] + zone.line[3]) / 2f;
             var gap = GapOf(bent, ref zone, ref anchor);
-            var rel = InspectLook.of(bent, ref zone, ref anchor);
+            var rel = InspectLook.InHandFrame(bent, ref zone, ref anchor);
             return System.MathF.Abs(rel.Z) < half.Z && System.MathF.Abs(rel.Y) < half.Y && rel.X * side > half.X && gap <= 0.014f ? gap : float.NaN;
         }
     }
