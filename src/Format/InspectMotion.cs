@@ -94,7 +94,7 @@ public sealed class InspectMotion
         Span(_gunTimes, time, out a, out b, out s);
         // a equals b before the first key's span ends or past the last key. s is already 0 there.
         if (a == b) return;
-        var u = (float)Math.Clamp((time - _gunTimes[a]) / (_gunTimes[b] - _gunTimes[a]), 0, 1);
+        var u = Math.Clamp((time - _gunTimes[a]) / (_gunTimes[b] - _gunTimes[a]), 0, 1);
         // A gun key with a windup or settle overshoots its path at the span's ends.
         if (Gun[b].Windup > 0 || Gun[b].Settle > 0)
         {
@@ -297,7 +297,7 @@ public sealed class InspectMotion
         // A single time gives b = 1 past the end, so this guard must come before any read at b.
         // Times before the first key clamp u to 0, giving s = 0 on the first span.
         if (times.Length == 1 || time >= times[^1]) { a = b = times.Length - 1; s = 0; return; }
-        var u = (float)Math.Clamp((time - times[a]) / (times[b] - times[a]), 0, 1);
+        var u = Math.Clamp((time - times[a]) / (times[b] - times[a]), 0, 1);
         s = u * u * (3 - 2 * u);
     }
 
