@@ -641,9 +641,8 @@ public sealed class InspectMotion
             }
             var time = Time(id, key, hand.Count == 0 ? -1 : hand[^1].Time);
             var regrip = key.TryGetProperty("regrip", out var rg) && rg.GetBoolean();
-            // The 0.4 here is RegripMost.
             if (regrip && (!surface || hand.Count <= 0 || hand[^1].Part != target
-                || time - hand[^1].Time > 0.4f + 1e-4f))
+                || time - hand[^1].Time > RegripMost + 1e-4f))
                 throw Bad(id, $"regrip is the way into a key on the part the key before holds " +
                     $"too, at most {RegripMost} s long");
             // A regrip must change the hold: another face, or a place moved far enough.
