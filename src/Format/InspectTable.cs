@@ -257,11 +257,11 @@ public sealed class InspectTable
         // names the roles it plays with their delays.
         if (root.TryGetProperty("sounds", out var sounds))
         {
-            if (sounds.TryGetProperty("roles", out var very))
+            if (sounds.TryGetProperty("roles", out var byRole))
             {
-                foreach (var potato in very.EnumerateObject())
+                foreach (var role in byRole.EnumerateObject())
                 {
-                    var value = potato.Value;
+                    var value = role.Value;
                     var names = value.TryGetProperty("match", out var ways)
                         ? ways.EnumerateArray().Select(e => e.GetString() ?? "").ToArray()
                         : [];
@@ -269,7 +269,7 @@ public sealed class InspectTable
                     // free of *. So "*reload" passes, while "re*load" and "*" throw.
                     if (names.Any(m => m.Trim('*').Length == 0 || m != m.ToLowerInvariant() || m.Trim('*').Contains('*')))
                     {
-                        throw new FormatException($"inspect sound role {potato.Name}: a match is a lower-case event name with * at its start or end");
+                        throw new FormatException($"inspect sound role {role.Name}: a match is a lower-case event name with * at its start or end");
                     }
 
                     var defaults = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -285,7 +285,7 @@ public sealed class InspectTable
                             foreach (var of in byDefault.EnumerateObject())
                             {
                                 defaults[of.Name] = of.Value.GetString()
-                                    ?? throw new FormatException($"inspect sound role {potato.Name}: a default is an event name");
+                                    ?? throw new FormatException($"inspect sound role {role.Name}: a default is an event name");
                             }
                         }
                     }
@@ -296,11 +296,11 @@ public sealed class InspectTable
                         {
                             "in" => 1,
                             "out" => -1,
-                            _ => throw new FormatException($"inspect sound role {potato.Name}: zoom is in or out"),
+                            _ => throw new FormatException($"inspect sound role {role.Name}: zoom is in or out"),
                         }
                         : 0;
 
-                    roles[potato.Name] = new InspectSoundRole(names, defaults, zoom);
+                    roles[role.Name] = new InspectSoundRole(names, defaults, zoom);
                 }
             }
 
