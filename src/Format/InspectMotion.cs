@@ -588,10 +588,10 @@ public sealed class InspectMotion
         var mag = parts.FindIndex(p => p.Node == "@mag");
 
         var hand = new List<InspectHandKey>();
-        if (motion.TryGetProperty("hand", out var part))
-        foreach (var key in part.EnumerateArray())
+        if (motion.TryGetProperty("hand", out var hands))
+        foreach (var key in hands.EnumerateArray())
         {
-            if (!key.TryGetProperty("on", out var on) || !Enum.TryParse<InspectHold>(on.GetString(), true, out var step)
+            if (!key.TryGetProperty("on", out var on) || !Enum.TryParse<InspectHold>(on.GetString(), true, out var hold)
                 || !on.GetString()!.All(char.IsLower))
                 throw Bad(id, "on is one of grip, away, under, side, top, muzzle, mag, node, open");
             // along: the way along the held part, 0.5 by default; under and open
@@ -600,17 +600,17 @@ public sealed class InspectMotion
                 : on.GetString() is "under" or "open" ? float.NaN : 0.5f;
             if ((!(along >= 0) || !(along <= 1)) && !float.IsNaN(along))
                 throw Bad(id, "along is 0..1");
-            var target = step == InspectHold.Mag ? mag : -1;
-            if (step == InspectHold.Mag && target < 0)
+            var target = hold == InspectHold.Mag ? mag : -1;
+            if (hold == InspectHold.Mag && target < 0)
                 throw Bad(id, "a mag hand needs the motion's @mag part");
-            if (step == InspectHold.Node)
+            if (hold == InspectHold.Node)
             {
                 // The match is against the part's first name, the one stored as Node.
                 if (!key.TryGetProperty("node", out var n) || (target = parts.FindIndex(p => p.Node == n.GetString())) < 0)
                     throw Bad(id, "a node hand names one of the motion's parts (by the first of its names)");
             }
             // face, at and offset place the hand on a part's own surface
-            var surface = step is InspectHold.Node or InspectHold.Mag;
+            var surface = hold is InspectHold.Node or InspectHold.Mag;
             if (!surface && new[] { "face", "at", "offset" }.Any(p => key.TryGetProperty(p, out _)))
                 throw Bad(id, "face, at and offset are for a hand on a part (node, mag)");
             var face = InspectFace.Left;
@@ -662,16 +662,16 @@ public sealed class InspectMotion
             // tips: the fingertips on the face instead of the palm; clasp: the part held
             // between the thumb and the fingers
             var tips = key.TryGetProperty("tips", out var tp) && tp.GetBoolean();
-            if (tips && step != InspectHold.Node)
+            if (tips && hold != InspectHold.Node)
                 throw Bad(id, "tips (the fingertips on the face, not the palm) is for a hand on a node");
             var clasp = key.TryGetProperty("clasp", out var cp) && cp.GetBoolean();
-            if (clasp && (step != InspectHold.Node || tips))
+            if (clasp && (hold != InspectHold.Node || tips))
                 throw Bad(id, "clasp (the part held between the thumb and the fingers) is for a hand on a node, "
                     + "without tips");
             var scale = key.TryGetProperty("scale", out var sc) ? sc.GetSingle() : 1f;
             if (!(scale > 0) || !float.IsFinite(scale))
                 throw Bad(id, "scale is a positive size of the hand");
-            hand.Add(new InspectHandKey(time, step, along, target, nudge, Fingers(id, key), face, u, v,
+            hand.Add(new InspectHandKey(time, hold, along, target, nudge, Fingers(id, key), face, u, v,
                 Cue(id, key), regrip, spin, tips, clasp, scale));
         }
         else
