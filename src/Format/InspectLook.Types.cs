@@ -73,8 +73,8 @@ public sealed partial class InspectLook
             var (clasp, got, centre, hi, lo, skin, least) = tries![t];
             System.Span<System.Numerics.Vector3> floor0 = stackalloc System.Numerics.Vector3[4];
             InspectLook.ClaspAnchor(in clasp, in key0, centre, hi, lo, skin, out var at, out var turn);
-            var away = clasp.Fingers;
-            var catches = false;
+            var fingers = clasp.Fingers;
+            var thumbMissed = false;
             // Off the mag side, a palm sunk more than 2 mm into the part rejects the clasp before
             // any finger is closed.
             if (!look.MagSide(in key0)
@@ -83,8 +83,8 @@ public sealed partial class InspectLook
             // Off the mag side the finger count is rebuilt from the closed fingers below. On the
             // mag side the loop is skipped and the searched count stands.
             if (!look.MagSide(in key0))
-                away = 0;
-            for (int f0 = 0; f0 < 5 && !catches && !look.MagSide(in key0); f0++)
+                fingers = 0;
+            for (int f0 = 0; f0 < 5 && !thumbMissed && !look.MagSide(in key0); f0++)
             {
                 var shape = clasp.Shape;
                 var tip = InspectLook.Closed(f0, in shape, look.FingerStop(f0, in shape, at, turn, System.Numerics.Vector3.Zero, System.Numerics.Quaternion.Identity, look._handMoved, 0.002f, float.NaN));
@@ -96,13 +96,13 @@ public sealed partial class InspectLook
                 // The thumb never adds to the count. If it misses the box on a clasp without Hook,
                 // the whole clasp is rejected and the loop stops.
                 if (f0 == 0)
-                    catches = !near && !clasp.Hook;
+                    thumbMissed = !near && !clasp.Hook;
                 else if (near)
-                    away++;
+                    fingers++;
             }
             // Hook clasps need at least two fingers: with least 1 a hook needs 2, and with least 3
             // it needs 3.
-            if (catches || away < (clasp.Hook ? System.Math.Max(2, least) : least))
+            if (thumbMissed || fingers < (clasp.Hook ? System.Math.Max(2, least) : least))
                 return;
             var hook = 0f;
             var stock = 0f;
@@ -156,7 +156,7 @@ public sealed partial class InspectLook
             }
             // Copied, so the clasp in tries keeps its searched finger count.
             var fitted = clasp;
-            fitted.Fingers = away;
+            fitted.Fingers = fingers;
             kept![t] = (fitted, got, hook, stock);
         }
     }
