@@ -44,7 +44,7 @@ public sealed partial class InspectLook
                 .Where(t => t % 0.25f > Frame / 2).Distinct().OrderBy(t => t))
             if (Knock(tt) is { } msg) { touchAt = tt; touch = msg; break; }
 
-        bool Shown(InspectGunKey hi) => !hi.Rest && !hi.Through;
+        bool Shown(InspectGunKey key) => !key.Rest && !key.Through;
 
         // A gun key that asks the grip wrist past its limits holds the gun back.
         for (var k = 0; k < KeyHeldBack.Length; k++)
