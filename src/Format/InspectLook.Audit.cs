@@ -32,15 +32,12 @@ public sealed partial class InspectLook
         // 4 hand channels, then 15 off-hand finger channels and 16 grip-hand finger channels. The
         // grip hand's extra one is the index finger's lift.
         var count = new int[4 + 15 + 16];
-        var hasFirst = new float[count.Length];
-        var hasMost = new float[count.Length];
-        var first = hasFirst;
-        var most = hasMost;
-        var count2 = count;
+        var first = new float[count.Length];
+        var most = new float[count.Length];
         void Count(int what, float speed, float limit, float time)
         {
             if (speed <= limit) return;
-            if (count2[what]++ == 0) first[what] = time;
+            if (count[what]++ == 0) first[what] = time;
             most[what] = MathF.Max(most[what], speed);
         }
 

@@ -88,9 +88,8 @@ public sealed partial class InspectLook
             throw new ArgumentException($"inspect {motion.Id}: the rig measured {rig.Parts?.Length ?? 0} parts " +
                                         $"of {motion.Parts.Length}");
         }
-        InspectArm offArm = rig.OffArm, gripArm = rig.GripArm;
-        _off = offArm;
-        _arm = gripArm;
+        _off = rig.OffArm;
+        _arm = rig.GripArm;
         InspectHandKey[] hand = motion.Hand;
         _handAt = new Vector3[hand.Length]; _hand = new Quaternion[hand.Length];
         Vector3 offAtGun = Vector3.Transform(rig.OffAt - rig.GunAt, inv);
@@ -565,9 +564,8 @@ public sealed partial class InspectLook
                      (KeyAngle(went.Rest, went.Flip, stood.Flip) - KeyAngle(stood.Rest, stood.Flip, went.Flip)) * s;
         if (weight < 1f)
         {
-            float twirled = Fade(twirl, weight);
+            twirl = Fade(twirl, weight);
             flip = Fade(flip, weight);
-            twirl = twirled;
         }
         Free = Turned(twirl) || Turned(flip);
         if (!Free)

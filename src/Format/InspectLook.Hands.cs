@@ -187,9 +187,8 @@ public sealed partial class InspectLook
         }
         if (weight < 1f)
         {
-            Quaternion eased = Quaternion.Slerp(HeldTurn, tossTurn, weight);
             tossAt = Vector3.Lerp(HeldAt, tossAt, weight);
-            tossTurn = eased;
+            tossTurn = Quaternion.Slerp(HeldTurn, tossTurn, weight);
         }
         at = tossAt;
         turn = tossTurn;
@@ -565,10 +564,8 @@ public sealed partial class InspectLook
                     else
                         sunk = mid;
                 }
-                Vector3 settledAt = Vector3.Lerp(startAt, at, clear);
-                Quaternion settledTurn = Quaternion.Slerp(startTurn, turn, clear);
-                at = settledAt;
-                turn = settledTurn;
+                at = Vector3.Lerp(startAt, at, clear);
+                turn = Quaternion.Slerp(startTurn, turn, clear);
             }
         }
 
@@ -601,10 +598,8 @@ public sealed partial class InspectLook
             // Towards or away from rest, the corrections fade with s, so the rest end matches the
             // blended pose exactly.
             float toward = Motion.Hand[from].On == InspectHold.Rest ? s : 1f - s;
-            Vector3 easedAt = Vector3.Lerp(blended, at, toward);
-            Quaternion easedTurn = Quaternion.Normalize(Quaternion.Slerp(held, turn, toward));
-            at = easedAt;
-            turn = easedTurn;
+            at = Vector3.Lerp(blended, at, toward);
+            turn = Quaternion.Normalize(Quaternion.Slerp(held, turn, toward));
         }
     }
 
