@@ -39,7 +39,7 @@ public sealed partial class InspectLook
     private float[] _indexBend = [];
 
     private InspectLook(InspectMotion motion, in InspectRig rig, bool clasp, int rank,
-        IReadOnlySet<int> dropped, float backRate = 1.5f)
+        IReadOnlySet<int> dropped, float backRate = FingerBack)
     {
         _clasp = clasp; _rank = rank; _dropped = dropped; _backRate = backRate;
         Motion = motion; _feel = rig.Feel;
@@ -74,8 +74,8 @@ public sealed partial class InspectLook
         float rear = rig.Centre.Z - rig.Extents.Z;
         // A stock hold moves the grip only when the gun's rear lies more than 0.15 behind it. The
         // grip is then raised 0.02 and slid StockShare of the way toward the rear.
-        Vector3 atStock = rear < _gripAt.Z - 0.15f
-            ? _gripAt with { Y = _gripAt.Y + 0.02f, Z = _gripAt.Z + (rear - _gripAt.Z) * StockShare }
+        Vector3 atStock = rear < _gripAt.Z - StockBehind
+            ? _gripAt with { Y = _gripAt.Y + StockRaise, Z = _gripAt.Z + (rear - _gripAt.Z) * StockShare }
             : _gripAt;
         for (int i = 0; i < g.Length; i++)
         {
@@ -178,7 +178,7 @@ public sealed partial class InspectLook
 
             // The smaller value applies to every key once any key in the motion tosses.
             Solve(g[i], motion.FromHold, hopping, rig, _keyGripAt[i], _grip, gives,
-                g.Any(k => k.Toss > 0f) ? 0.12f : 0.3f,
+                g.Any(k => k.Toss > 0f) ? TossMove : Move,
                 out _gunAt[i], out _gun[i], out View[i], out Swivel[i], out KeyHeldBack[i]);
             _wrist[i] = _arm.Wrist(_gunAt[i] + Vector3.Transform(_keyGripAt[i], _gun[i]),
                 _gun[i] * _grip, Swivel[i]);
@@ -283,7 +283,7 @@ public sealed partial class InspectLook
             if (MathF.Abs(carried) > most) { most = MathF.Abs(carried); which = name; }
         }
         // 15 degrees in one 60th of a second is 900 degrees per second.
-        if (most > 15f)
+        if (most > WringStep)
         {
             return $"W: a wrist or elbow turns {most:0} degrees in a 60th of a second (the {which})";
         }
@@ -579,8 +579,8 @@ public sealed partial class InspectLook
         Vector3 home = at + Vector3.Transform(_trigger, turn);
         float rad = twirl * (MathF.PI / 180f);
         // The trigger drifts along a small circle: no drift at 0 degrees and 0.04 along Z at 180.
-        home += Vector3.Transform(_spinUp * (0.02f * MathF.Sin(rad)) +
-                                  Vector3.UnitZ * (0.02f * (1f - MathF.Cos(rad))), turn);
+        home += Vector3.Transform(_spinUp * (TwirlRadius * MathF.Sin(rad)) +
+                                  Vector3.UnitZ * (TwirlRadius * (1f - MathF.Cos(rad))), turn);
         // The held pose only rocks, by at most 0.314 radians (18 degrees) with the sine of the
         // twirl, instead of following the full spin.
         HeldTurn = Quaternion.Normalize(turn * Quaternion.CreateFromAxisAngle(_spin, 0.31415927f * MathF.Sin(rad)));
