@@ -211,10 +211,10 @@ public sealed partial class InspectLook
         public float Share(float time)
         {
             // Zero outside the window, which also covers a From at or past Peak.
-            if (time <= From || time >= Peak + 0.14f) return 0f;
+            if (time <= From || time >= Peak + WindAfter) return 0f;
             return time < Peak
                 ? Smooth((time - From) / (Peak - From))
-                : 1f - Smooth((time - Peak) / 0.14f);
+                : 1f - Smooth((time - Peak) / WindAfter);
         }
     }
 
@@ -239,7 +239,7 @@ public sealed partial class InspectLook
         float sunk = MathF.Max(0f, Sunk
             (_off.Elbow(a.at, swivel), a.at, a.turn, a.gunAt, a.gun, _handMoved, _poseView, false)
             - _offForearmSunk - 0.015f + LiftPast);
-        return _off.Past(a.at, a.turn, swivel) + SunkCost * sunk + 0.02f * MathF.Abs(swivel);
+        return _off.Past(a.at, a.turn, swivel) + SunkCost * sunk + SwivelCost * MathF.Abs(swivel);
     }
 
     private void ApplyGap((Vector3, Quaternion) gap, float share, ref Vector3 at, ref Quaternion turn, ref GunPlace a)
@@ -317,7 +317,7 @@ public sealed partial class InspectLook
     private bool WithinAt(float share, ref SwingScope a) => PastAt(share, ref a) <= a.most;
 
     private static bool Knocked(float time, ref FaultScope a)
-        => a.knocks.Any(k => time >= k - 1f / 60f && time <= k + 0.2f);
+        => a.knocks.Any(k => time >= k - 1f / 60f && time <= k + KnockFor);
 
     /// <summary>Records a fault; where only the first is wanted, later ones are dropped.</summary>
     private static void Fault(float time, string rule, ref FaultScope a)
