@@ -459,13 +459,13 @@ public sealed partial class InspectLook
         for (int i = 0; i < 24; i++)
         {
             // Alternates around carry.Roll in 15° steps: +0, -15, +15, -30 and so on, out to -180.
-            float roll = carry.Roll + (i + 1) / 2 * 15f * (i % 2 == 0 ? 1f : -1f);
+            float roll = carry.Roll + (i + 1) / 2 * CarryRollStep * (i % 2 == 0 ? 1f : -1f);
             CarriedInView(part, carry, roll, out Quaternion turn, out Vector3 place);
             Quaternion grip = turn * _hand[hand];
             Vector3 within = _off.Within(place + Vector3.Transform(_handAt[hand], turn));
             float cost = float.MaxValue;
             for (float fold = -20f; fold <= WristFold; fold += 10f)
-                cost = MathF.Min(cost, _off.Past(within, grip, fold) + 0.02f * MathF.Abs(fold));
+                cost = MathF.Min(cost, _off.Past(within, grip, fold) + SwivelCost * MathF.Abs(fold));
             // A later roll must win by more than 0.5, so rolls closer to carry.Roll are kept on
             // near ties.
             if (cost < bestCost - 0.5f)

@@ -127,7 +127,7 @@ public sealed partial class InspectLook
                     // 0.02 to the cost, so a 20-degree bend costs 0.4 extra. NaN costs never win.
                     for (var bend = -20f; bend <= InspectLook.WristFold; bend += 10f)
                     {
-                        var cost = look._off.Past(at0, turn3, bend) + 0.02f * System.MathF.Abs(bend);
+                        var cost = look._off.Past(at0, turn3, bend) + InspectLook.SwivelCost * System.MathF.Abs(bend);
                         if (!(cost < amount))
                             continue;
                         stockBest = look._off.Fold(at0, turn3, bend);
@@ -147,7 +147,7 @@ public sealed partial class InspectLook
                 hook = float.MaxValue;
                 for (var bend = -20f; bend <= InspectLook.WristFold; bend += 10f)
                 {
-                    var cost = look._off.Past(at2, turn2, bend) + 0.02f * System.MathF.Abs(bend);
+                    var cost = look._off.Past(at2, turn2, bend) + InspectLook.SwivelCost * System.MathF.Abs(bend);
                     if (!(cost < hook))
                         continue;
                     stock = look._off.Fold(at2, turn2, bend);
@@ -355,10 +355,10 @@ public sealed partial class InspectLook
             {
                 // Sinking is measured against gripSunk. Only depth more than 1.5 cm past it fails.
                 var sunk = look.Sunk(look.GripElbow(), grip, gripTurn, gunAt, gun, moved, swing, true) - gripSunk;
-                if (sunk > 0.015f)
+                if (sunk > InspectLook.SinkSlack)
                     return $"R6: the grip arm sinks {sunk * 100:0.0} cm deeper into the gun than in the game's hold";
             }
-            if (holding && look.OffDeeper(offAt, offTurn, gunAt, gun, moved, swing) is var off and > 0.015f)
+            if (holding && look.OffDeeper(offAt, offTurn, gunAt, gun, moved, swing) is var off and > InspectLook.SinkSlack)
                 return $"R6: the off arm sinks {off * 100:0.0} cm deeper into the gun than in the game's hold";
             var rest = holding ? look.ContactGap(time, offAt, offTurn, gunAt, gun) : 0f;
             if (rest > 0.02f)
