@@ -224,13 +224,13 @@ public sealed partial class InspectLook {
         foreach (var p in Motion.Parts)
             foreach (var key in p.Keys)
                 if (key.Ease == InspectEase.Spring &&
-                    !knocks.Any(k => MathF.Abs(k.Time - key.Time * Slow) < 0.02f))
+                    !knocks.Any(k => MathF.Abs(k.Time - key.Time * Slow) < SameKnock))
                     knocks.Add((key.Time * Slow, _feel.HitDegrees, _feel.HitMetres));
         for (var i = 0; i < Motion.Gun.Length; i++) {
             if (Motion.Gun[i].Hit)
                 knocks.Add((Motion.Gun[i].Time * Slow, _feel.HitDegrees, _feel.HitMetres));
             if (Motion.IsTwirl(i) && !Motion.Gun[i].Through)
-                knocks.Add((Motion.Gun[i].Time * Slow, 4f, 0.006f));
+                knocks.Add((Motion.Gun[i].Time * Slow, TwirlDip, TwirlDrop));
         }
         knocks.Sort((p, q) => p.Time.CompareTo(q.Time));
         return knocks;
@@ -245,7 +245,7 @@ public sealed partial class InspectLook {
         var w = 2f * MathF.PI * freq;
         var d = 2f * zeta / w;
         var k1 = 1f / (w * w);
-        var dt = 1f / 240f;
+        var dt = FollowStep;
         var carry = _feel.Carry;
         // the divisor raised so the 240Hz step stays stable. At F 10 and Zeta 1: k1 ≈ 2.5e-4, dt·d
         // ≈ 1.3e-4, so k1 is used
@@ -288,7 +288,7 @@ public sealed partial class InspectLook {
             // the place moves on the old speed before the speed is updated from it
             t += dt * (gs - ghost + d * (gv - t)) / stable;
             u += dt * (lp - vp + d * (gw - u)) / stable;
-            var fade = time > Seconds - 0.15f ? Smooth((Seconds - time) / 0.15f) : 1f;
+            var fade = time > Seconds - FollowLast ? Smooth((Seconds - time) / FollowLast) : 1f;
             var keep = Quaternion.Normalize(Exp(lp + (vp - lp) * carry) * _rig.Gun
                                             * Quaternion.Inverse(lt));
             // the shorter way round, so the angle below stays within 180°
@@ -301,7 +301,7 @@ public sealed partial class InspectLook {
                 keepAngle > 1e-4f ? keepMost / keepAngle : fade);
             var shift = (ghost - gs) * (carry * fade);
             // sway eased in over the first 0.4s and out over the last 0.4s
-            var swayFade = fade * Smooth(time / 0.4f) * Smooth((Seconds - time) / 0.4f);
+            var swayFade = fade * Smooth(time / SwayIn) * Smooth((Seconds - time) / SwayIn);
             keep = Quaternion.Normalize(Exp(SwayTurn(time) * swayFade) * keep);
             turn[f] = Quaternion.Slerp(Quaternion.Identity, keep,
                 WristKept(g, lt, shift, keep));
@@ -362,14 +362,14 @@ public sealed partial class InspectLook {
                 q0 = q1;
             }
             // a zero heading could not be normalised
-            if (turn < 45f || headline.LengthSquared() < 1e-10f) continue;
-            var t0 = MathF.Max(0, a - 0.16f);
+            if (turn < LargeTurn || headline.LengthSquared() < 1e-10f) continue;
+            var t0 = MathF.Max(0, a - WindBefore);
             if (i > 0) t0 = MathF.Max(t0, (keys[i - 1].Time * Slow + a) / 2);
             // starts up to 0.16s early but not before 0 or the midpoint after the last key, lasts
             // at least 0.1s; its size is capped at 0.04° per degree turned, so 90° allows 3.6°
             winds.Add(new Wind(t0,
                 MathF.Max(a, t0 + 0.1f), -Vector3.Normalize(headline)
-                * (MathF.Min(_feel.Wind, 0.04f * turn) * MathF.PI / 180f)));
+                * (MathF.Min(_feel.Wind, WindShare * turn) * MathF.PI / 180f)));
         }
         return winds;
     }
@@ -377,7 +377,7 @@ public sealed partial class InspectLook {
     /// The follow's shift and turn at a time, between the two stored frames around it.
     void Followed(float time, out Vector3 shift, out Quaternion turn) {
         // kept under Length-1 so f+1 is always a stored frame; past the end it holds the last pair
-        var k = Math.Clamp(time / (1f / 240f), 0, _followAt.Length - 1.001f);
+        var k = Math.Clamp(time / FollowStep, 0, _followAt.Length - 1.001f);
         var f = (int)k;
         var w = k - f;
         shift = Vector3.Lerp(_followAt[f], _followAt[f + 1], w);
