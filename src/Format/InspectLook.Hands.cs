@@ -148,9 +148,9 @@ public sealed partial class InspectLook
         if (sinceThrow >= 0f && sinceCatch < 0f)
         {
             float s = sinceThrow / flight;
-            Vector3 thrown = Centre(start, 10f, spinRate * TossRide / 2f, flipRate * TossRide / 2f);
+            Vector3 thrown = Centre(start, TossWhip, spinRate * TossRide / 2f, flipRate * TossRide / 2f);
             Vector3 caught = Centre(to.Time * Slow, 0f, spinTotal - spinRate * TossRide / 2f, flipTotal - flipRate * TossRide / 2f);
-            tossTurn = Turned(Wrist(10f * (1f - s)), spinRate * (TossRide / 2f + sinceThrow), flipRate * (TossRide / 2f + sinceThrow));
+            tossTurn = Turned(Wrist(TossWhip * (1f - s)), spinRate * (TossRide / 2f + sinceThrow), flipRate * (TossRide / 2f + sinceThrow));
             // A ballistic height is added on top of a straight line between the throw and catch
             // centres. The centre offset is then removed, so the gun turns about its centre in
             // flight.
@@ -197,7 +197,7 @@ public sealed partial class InspectLook
         // Only flipping tosses push the hand 5 cm aside, towards the pin's side. This eases in
         // over 0.15 after the throw and back out over TossRide after the catch.
         float aside = sinceCatch < 0f ? Smooth(sinceThrow / 0.15f) : 1f - Smooth(sinceCatch / TossRide);
-        HeldAt += Vector3.Transform(new Vector3(pin.X < 0f ? -0.05f : 0.05f, 0f, 0f), HeldTurn) * (aside * weight);
+        HeldAt += Vector3.Transform(new Vector3(pin.X < 0f ? -TossAside : TossAside, 0f, 0f), HeldTurn) * (aside * weight);
     }
 
     /// <summary>How far the hand dips and pitches around a toss: the wind-up, the throw, the wait and
@@ -235,7 +235,7 @@ public sealed partial class InspectLook
             float sag = MathF.Max(0f, -dy);
             // Pitch follows the sag with a soft knee: a small sag barely pitches, and a large one
             // pitches about 150 degrees per unit.
-            pitch = sag * sag / (sag + TossKnee) * 150f;
+            pitch = sag * sag / (sag + TossKnee) * TossPress;
             return;
         }
         if (tau < -0.3f)
