@@ -48,7 +48,7 @@ public sealed partial class InspectLook
 
         // A gun key that asks the grip wrist past its limits holds the gun back.
         for (var k = 0; k < KeyHeldBack.Length; k++)
-            if (KeyHeldBack[k] > 5f)
+            if (KeyHeldBack[k] > KeyBack)
             {
                 at = Motion.Gun[k].Time * Slow;
                 return $"W: gun key {k} asks the grip wrist {KeyHeldBack[k]:0} degrees past its limits (the gun is held back)";
@@ -74,7 +74,7 @@ public sealed partial class InspectLook
                 var deg = 2 * MathF.Acos(Math.Min(1, MathF.Abs(turn.W))) * Rad / Frame;
                 // lastGunAt holds the previous frame's eye point, not the gun's place. So a still
                 // frame needs a turn under StillTurn and eye movement under 0.06 m a second.
-                still[f] = deg < StillTurn && Vector3.Distance(eye, lastGunAt) / Frame < 0.06f;
+                still[f] = deg < StillTurn && Vector3.Distance(eye, lastGunAt) / Frame < StillMove;
                 // While held, the gun turns no faster than its kind allows.
                 if (!Free && !Beating && !Twirling && _feel.Spin > 0 && deg > _feel.Spin + 1e-3f)
                     return Fail(time, $"speed: the gun turns {deg:0} degrees a second in the hand, past its kind's {_feel.Spin:0}", out at);
@@ -94,7 +94,7 @@ public sealed partial class InspectLook
                 var offElbow = _off.Elbow(off, OffSwivel);
 
                 var onView = Cover(tanHalf, p => Vector3.Dot(p, Vector3.Transform(_centre - eye, Quaternion.Inverse(gun))) > 0);
-                if (still[f] && sizeable && onView > 0.3f)
+                if (still[f] && sizeable && onView > ArmsShown)
                     return Fail(time, $"R7: the arms cover {onView:P0} of the middle of the view, the off hand idle while the gun is shown", out at);
 
                 for (var i = 0; i < Motion.Parts.Length; i++)
@@ -108,11 +108,11 @@ public sealed partial class InspectLook
                     // Rule 7: a part held up may not come near the eye.
                     var centre = heldAt + Vector3.Transform((rig.Lo + rig.Hi) / 2, heldTurn);
                     // Measured from the origin, with a millimetre of slack under 0.3 m.
-                    if (centre.Length() < 0.3f - 0.001f)
+                    if (centre.Length() < HeldNear - 0.001f)
                         return Fail(time, $"R7: the {Motion.Parts[i].Node} held up comes {centre.Length():0.00} m from the eye", out at);
                     var over = Cover(tanHalf, p => Vector3.Dot(p, Vector3.Transform(
                         Vector3.Transform(heldAt + Vector3.Transform(_centre, heldTurn) - eye, Quaternion.Inverse(gun)), Quaternion.Inverse(heldTurn))) > 0);
-                    if (over > 0.4f) return Fail(time, $"R7: the {Motion.Parts[i].Node} held up covers {over:P0} of the middle of the view", out at);
+                    if (over > HeldMost) return Fail(time, $"R7: the {Motion.Parts[i].Node} held up covers {over:P0} of the middle of the view", out at);
                 }
             }
         }
@@ -141,7 +141,7 @@ public sealed partial class InspectLook
                     alone = still[f] ? alone + Frame : 0;
                     longest = Math.Max(longest, alone);
                 }
-                if (longest >= 0.4f - 1e-3f) continue;
+                if (longest >= StillFor - 1e-3f) continue;
                 // at is in clip time, while the message shows the key in motion time.
                 at = keys[i].Time * Slow;
                 return $"R5: the pose at {keys[i].Time:0.00} s of the motion holds still for {longest:0.00} s";
@@ -245,12 +245,12 @@ public sealed partial class InspectLook
                 // At most one gun fault is raised per frame, the first in this order. A reversal
                 // counts only when both speeds are above 30 degrees a second, so a slow turn
                 // through zero passes.
-                if (Vector3.Dot(turn1, turn2) < 0 && turn1.Length() > 30 && turn2.Length() > 30)
+                if (Vector3.Dot(turn1, turn2) < 0 && turn1.Length() > ReverseSpeed && turn2.Length() > ReverseSpeed)
                     Fail(time, $"I: the gun turns back at {turn1.Length():0} degrees a second within one frame");
-                else if (Vector3.Dot(lastAt, nowAt) < 0 && lastAt.Length() > 0.1f && nowAt.Length() > 0.1f)
+                else if (Vector3.Dot(lastAt, nowAt) < 0 && lastAt.Length() > ReverseMove && nowAt.Length() > ReverseMove)
                     Fail(time, $"I: the gun moves back at {lastAt.Length():0.00} m a second within one frame");
                 else if (turnAccel > TurnAccel) Fail(time, $"I: the gun's turn changes by {turnAccel:0} degrees a second per second (at most {TurnAccel:0})");
-                else if (moveAccel > 10) Fail(time, $"I: the gun's speed changes by {moveAccel:0.0} m a second per second (at most {10f:0.0})");
+                else if (moveAccel > MoveAccel) Fail(time, $"I: the gun's speed changes by {moveAccel:0.0} m a second per second (at most {MoveAccel:0.0})");
                 else if (turnJerk > TurnJerk) Fail(time, $"I: the gun starts or stops turning at once (jerk {turnJerk:0} degrees a second cubed, at most {TurnJerk:0})");
                 else if (moveJerk > MoveJerk) Fail(time, $"I: the gun starts or stops moving at once (jerk {moveJerk:0} m a second cubed, at most {MoveJerk:0})");
             }
@@ -264,7 +264,7 @@ public sealed partial class InspectLook
                     (nowAt - lastAt - (lastAt - prevAt)).Length() / (Frame * Frame), (turn2 - turn1).Length() / Frame);
                 peak.partAccel = MathF.Max(peak.partAccel, moveAccel); peak.partJerk = MathF.Max(peak.partJerk, moveJerk);
                 peak.partTurnAccel = MathF.Max(peak.partTurnAccel, turnAccel);
-                if (moveAccel > 15) Fail(time, $"I: the {Motion.Parts[i].Node} changes speed by {moveAccel:0.0} m a second per second (at most {15f:0.0})");
+                if (moveAccel > PartAccel) Fail(time, $"I: the {Motion.Parts[i].Node} changes speed by {moveAccel:0.0} m a second per second (at most {PartAccel:0.0})");
                 else if (moveJerk > PartJerk) Fail(time, $"I: the {Motion.Parts[i].Node} starts or stops at once (jerk {moveJerk:0} m a second cubed, at most {PartJerk:0})");
                 else if (turnAccel > PartTurnAccel) Fail(time, $"I: the {Motion.Parts[i].Node}'s turn changes by {turnAccel:0} degrees a second per second (at most {PartTurnAccel:0})");
             }
@@ -281,7 +281,7 @@ public sealed partial class InspectLook
                 Keyed(game[k + 1].Time * Slow, 1, _rig.GunAt, _rig.Gun, _rig.TanHalf, out _, out _, out var gun2, out _, out _, out _, out _);
                 var moved = Log(Quaternion.Normalize(gun2 * Quaternion.Inverse(gun1)));
                 var angle = moved.Length() * Rad;
-                if (angle < 45) continue;  // a slight turn needs neither
+                if (angle < LargeTurn) continue;  // a slight turn needs neither
                 var axis = Vector3.Normalize(moved);
                 // gone is the frame of the key after next. When the next key is the last, it is 29
                 // frames past the turn's end. Either way it is clamped to the clip.
@@ -296,8 +296,8 @@ public sealed partial class InspectLook
                 // dwell keeps the least of these and stays float.MaxValue when no turn reaches 45
                 // degrees.
                 dwell = MathF.Min(dwell, has);
-                if (has < 0.005f) Fail(game[k + 1].Time * Slow,
-                    $"I: the {angle:0}-degree turn into {game[k + 1].Time:0.00} s neither draws back ({turned:P1}) nor goes past and settles ({settled:P1}); at least {0.005f:P1}");
+                if (has < LeastLead) Fail(game[k + 1].Time * Slow,
+                    $"I: the {angle:0}-degree turn into {game[k + 1].Time:0.00} s neither draws back ({turned:P1}) nor goes past and settles ({settled:P1}); at least {LeastLead:P1}");
             }
         peak.dwell = dwell;
         // Sorting by time is what lets callers take element 0 as the earliest fault.
@@ -376,7 +376,7 @@ public sealed partial class InspectLook
                 // The hand's local Y is compared with up. A dot of -0.5 gives asin 0.5, or 30
                 // degrees down, which still passes because only more than 30 fails.
                 var down = MathF.Asin(Math.Clamp(-Vector3.Dot(Vector3.Transform(Vector3.UnitY, pose), up), -1, 1)) * Rad;
-                if (down > 30) list.Add((at, $"P: the tossed item {word} through the back of the hand (the palm faces {down:0} degrees down)"));
+                if (down > BackDown) list.Add((at, $"P: the tossed item {word} through the back of the hand (the palm faces {down:0} degrees down)"));
             }
         }
     }
@@ -392,7 +392,7 @@ public sealed partial class InspectLook
                 {
                     var frames = Jerks(h, j, 0, Seconds, out var first);
                     if (frames > 0)
-                        list.Add((first, $"J: the {hands[h]} hand's {(j < 15 ? InspectHand.Names[j / 3] : "index finger's lift")}{(j < 15 ? $" joint {j % 3}" : "")} jerks {frames} times (its speed changes by more than {150f:0} degrees a second from one frame to the next)"));
+                        list.Add((first, $"J: the {hands[h]} hand's {(j < 15 ? InspectHand.Names[j / 3] : "index finger's lift")}{(j < 15 ? $" joint {j % 3}" : "")} jerks {frames} times (its speed changes by more than {JerkSpeed:0} degrees a second from one frame to the next)"));
                 }
     }
 
@@ -431,7 +431,7 @@ public sealed partial class InspectLook
             var speed = (track[i] - track[i - 1]) / MathF.Max(times[i] - times[i - 1], 1e-4f);
             // The first speed has nothing to compare with. first is the later sample of the pair
             // whose speed jumped.
-            if (!float.IsNaN(was) && MathF.Abs(speed - was) > 150)
+            if (!float.IsNaN(was) && MathF.Abs(speed - was) > JerkSpeed)
             {
                 if (count++ == 0) first = i;
             }
@@ -500,8 +500,8 @@ public sealed partial class InspectLook
                 most = MathF.Max(most, hi - lo);
             }
         // A greatest swing of exactly 15 degrees still fails.
-        if (most <= 15)
-            list.Add((0, $"S: no finger moves in the look (the most any joint turns is {most:0} degrees, at least {15f:0} wanted)"));
+        if (most <= FingersMove)
+            list.Add((0, $"S: no finger moves in the look (the most any joint turns is {most:0} degrees, at least {FingersMove:0} wanted)"));
     }
 
     /// <summary>A knuckle's weighted turn in degrees at a baked frame; joint 15 of the grip hand is the index finger's lift.</summary>
