@@ -144,7 +144,7 @@ public sealed partial class InspectLook
                 if (gap > worst) { worstAt = t; worst = gap; }
             }
             // 2 cm, the same value the message prints.
-            if (worst > 0.02f)
+            if (worst > DriftMost)
                 list.Add((worstAt, $"D: the off hand holding the gun from {hand[i].Time:0.00} s to {hand[end].Time:0.00} s moves {worst * 100f:0.0} cm on it (at most {2:0} wanted)"));
         }
     }
@@ -176,7 +176,7 @@ public sealed partial class InspectLook
             Vector3 Way(Vector3 x) => Vector3.Transform(Vector3.Transform(Vector3.Transform(x, moved[part].Twist), gun), toHand);
 
             var at = Point(hold) - PalmSurface;
-            if (at.Y > 0 || at.Y < -.08f || at.X > -Palm.X + TossKnee || at.X < Fingertip.X - Palm.X - .02f || MathF.Abs(at.Z) > .06f)
+            if (at.Y > 0 || at.Y < -HoldDepth || at.X > -Palm.X + TossKnee || at.X < Fingertip.X - Palm.X - .02f || MathF.Abs(at.Z) > HoldBreadth)
             {
                 if (outside++ == 0) outsideAt = t;
             }
@@ -189,7 +189,7 @@ public sealed partial class InspectLook
             // The angle between the long axis and the hand's X axis. The absolute value makes both
             // ends of the magazine the same, and the clamp keeps Acos defined.
             float angle = MathF.Acos(Math.Clamp(MathF.Abs(Way(sizes[0] == longest[0] ? Vector3.UnitX : sizes[1] == longest[0] ? wayY : wayZ).X), 0f, 1f)) * 180f / MathF.PI;
-            if (angle < 45f)
+            if (angle < HoldAcross)
             {
                 if (along++ == 0) alongAt = t;
                 nearest = MathF.Min(nearest, angle);
@@ -198,7 +198,7 @@ public sealed partial class InspectLook
         if (outside > 0)
             list.Add((outsideAt, $"G: the magazine lies outside the hand's hold, not between the thumb and the fingers in front of the palm ({outside} samples)"));
         if (along > 0)
-            list.Add((alongAt, $"G: the magazine's length runs along the fingers ({nearest:0} degrees off them at the nearest, at least {45f:0} wanted; {along} samples)"));
+            list.Add((alongAt, $"G: the magazine's length runs along the fingers ({nearest:0} degrees off them at the nearest, at least {HoldAcross:0} wanted; {along} samples)"));
     }
 
     /// <summary>The off hand working a part must keep away from the eye and must not cover much of the middle of the view.</summary>
@@ -221,7 +221,7 @@ public sealed partial class InspectLook
             var tip = palm + Vector3.Transform(Fingertip - Palm, turn) * scale;
             // Distance from the origin of the view space, which the message calls the eye.
             float eye = MathF.Min(palm.Length(), tip.Length());
-            if (eye < .2f)
+            if (eye < HandNear)
             {
                 if (near++ == 0) nearAt = t;
                 closest = MathF.Min(closest, eye);
@@ -230,16 +230,16 @@ public sealed partial class InspectLook
             // Fingers, palm and forearm are each a capsule. The palm is a ball, a capsule with
             // both ends at one point.
             float cover = Cover(view, r => HitsCapsule(r, wrist, tip, .045f * scale) || HitsCapsule(r, palm, palm, .055f * scale) || HitsCapsule(r, elbow, wrist, ForearmRadius));
-            if (cover > .4f)
+            if (cover > HandCovers)
             {
                 if (covers++ == 0) coverAt = t;
                 most = MathF.Max(most, cover);
             }
         }
         if (near > 0)
-            list.Add((nearAt, $"V: the off hand working a part comes {closest:0.00} m from the eye (at least {.2f:0.00} wanted; {near} samples)"));
+            list.Add((nearAt, $"V: the off hand working a part comes {closest:0.00} m from the eye (at least {HandNear:0.00} wanted; {near} samples)"));
         if (covers > 0)
-            list.Add((coverAt, $"V: the off hand working a part covers {most:P0} of the middle of the view (at most {.4f:P0} wanted; {covers} samples)"));
+            list.Add((coverAt, $"V: the off hand working a part covers {most:P0} of the middle of the view (at most {HandCovers:P0} wanted; {covers} samples)"));
     }
 
     /// <summary>The audit's samples: every other 60 Hz tick, and the hand's and the parts' keys (after the stretch), within the motion. Kept shared with the mag hold, so it is audited at the same instants as the rest.</summary>
@@ -269,7 +269,7 @@ public sealed partial class InspectLook
         float baseline = Sunk(_rig.GripArm.Elbow(_rig.GripAt, 0), _rig.GripAt, _rig.Grip, gunAt0, gun0, moved0, float.PositiveInfinity, true);
 
         for (int k = 0; k < KeyHeldBack.Length; k++)
-            if (KeyHeldBack[k] > 5f)
+            if (KeyHeldBack[k] > KeyBack)
                 list.Add((Motion.Gun[k].Time * Slow, $"W: gun key {k} asks the grip wrist {KeyHeldBack[k]:0} degrees past its limits (the gun is held back)"));
 
         var moved = new (Quaternion Twist, Vector3 Point)[Motion.Parts.Length];
@@ -291,7 +291,7 @@ public sealed partial class InspectLook
             // Subtracts the baseline so a grip the game itself draws sunk into the gun raises no
             // warning. Only the extra depth above 1.5 cm is reported.
             float sink = Sunk(GripElbow(), gripKey, gripTurn, gunAt, gun, moved, view, true) - baseline;
-            if (sink > .015f)
+            if (sink > SinkSlack)
                 list.Add((t, free
                     ? $"P: the gun, free of the hand, passes {sink * 100f:0.0} cm into the grip hand or forearm"
                     : $"R6: the grip arm sinks {sink * 100f:0.0} cm deeper into the gun than in the game's hold"));
@@ -311,10 +311,10 @@ public sealed partial class InspectLook
                 if (break2 != null) list.Add((t, break2));
             }
 
-            if (HandSeen(offKey, offTurn, view) && OffHeldBack > 30f) list.Add((t, OffTurnedOff()));
+            if (HandSeen(offKey, offTurn, view) && OffHeldBack > OffBack) list.Add((t, OffTurnedOff()));
 
             float offSink = OffDeeper(offKey, offTurn, gunAt, gun, moved, view);
-            if (offSink > .015f)
+            if (offSink > SinkSlack)
                 list.Add((t, $"R6: the off arm sinks {offSink * 100f:0.0} cm deeper into the gun than in the game's hold"));
             float apart = ContactGap(t, offKey, offTurn, gunAt, gun); if (apart > .02f) list.Add((t, $"R1: the off hand is {apart * 100f:0.0} cm from what it touches"));
             var (fingerSunk, depth) = OffFingerSunk(t, offKey, offTurn, gunAt, gun, moved);
@@ -364,8 +364,8 @@ public sealed partial class InspectLook
 
     /// <returns>Whether two keys sit alike: their turns within 10 degrees together, their aim within .1 and their rise within 2 cm.</returns>
     private static bool Same(in InspectGunKey a, in InspectGunKey b)
-        => MathF.Abs(a.Turn - b.Turn) + MathF.Abs(a.Tilt - b.Tilt) + MathF.Abs(a.Roll - b.Roll) <= 10 &&
-            MathF.Abs(Aim(in a).X - Aim(in b).X) <= .1f && MathF.Abs(Aim(in a).Y - Aim(in b).Y) <= .1f && MathF.Abs(a.Rise - b.Rise) <= .02f;
+        => MathF.Abs(a.Turn - b.Turn) + MathF.Abs(a.Tilt - b.Tilt) + MathF.Abs(a.Roll - b.Roll) <= PoseTurn &&
+            MathF.Abs(Aim(in a).X - Aim(in b).X) <= PoseAt && MathF.Abs(Aim(in a).Y - Aim(in b).Y) <= PoseAt && MathF.Abs(a.Rise - b.Rise) <= PoseRise;
 
     /// <returns>Whether the off hand is at rest at this instant: the keys around it are alike but for their time, cue and fingers, and the hand has barely moved over the last tick.</returns>
     public bool Idle(float time)

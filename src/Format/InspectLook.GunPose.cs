@@ -255,7 +255,7 @@ public sealed partial class InspectLook
         OffPose(time, at, turn, out Vector3 offAt, out Quaternion offTurn);
         // This frame returns before `last` is updated, so the next frame measures its turn against
         // the last frame that reached here.
-        if (HandOff(time) && OffHeldBack > 30f && HandSeen(offAt, offTurn, view))
+        if (HandOff(time) && OffHeldBack > OffBack && HandSeen(offAt, offTurn, view))
         {
             return OffTurnedOff();
         }
