@@ -13,7 +13,7 @@ using BepInEx;
 namespace ForgeSkin.Plugin;
 
 /// <summary>
-/// Looks worn by the teammates whose game this one renders (ADR-0009): each one's row in the channel's lobby,
+/// Looks worn by the teammates whose game this one renders: each one's row in the channel's lobby,
 /// or for a bot, each one's slot of the host's row, with what they wear resolved on this machine.
 /// </summary>
 internal static class Looks {
@@ -29,7 +29,7 @@ internal static class Looks {
     private static bool _session;
 
     // Bots' looks are written by the host, to none of whom the bot belongs: a bot and a replacement bot do not
-    // share a lookup, so this does not live in the channel's per-player lobby (ADR-0010).
+    // share a lookup, so this does not live in the channel's per-player lobby.
     private static NetLobbyValue _bots;
     private static float _nextBots;
 
@@ -58,7 +58,7 @@ internal static class Looks {
         }
     }
 
-    /// <summary>The bytes describing <paramref name="player"/>'s look, for the shared channel (ADR-0009): their
+    /// <summary>The bytes describing <paramref name="player"/>'s look, for the shared channel: their
     /// row, for anyone, or the slot of the host's bot row, for a bot.</summary>
     public static byte[] Describe(SNet_Player player) {
         if (_row == null) return null;
@@ -129,7 +129,7 @@ internal static class Looks {
     }
 
     /// <summary>What <paramref name="owner"/> is meant to wear in the slot <paramref name="key"/>, so its group
-    /// can be refreshed when their look says so (ADR-0013).</summary>
+    /// can be refreshed when their look says so.</summary>
     public static List<Skin> Wanted(ulong owner, string key)
         => WornBy(owner, key) is { } worn ? [worn.Skin] : [];
 
@@ -195,7 +195,7 @@ internal static class Looks {
     }
 
     /// <summary>Re-resolves every teammate's look, when what counts as installed has changed.</summary>
-    /// <remarks>The caller says whether the worn gear should be refreshed with it (ADR-0020).</remarks>
+    /// <remarks>The caller says whether the worn gear should be refreshed with it.</remarks>
     public static void ResolveAll(bool refresh = true) {
         foreach (var (lookup, mate) in Players) {
             Resolve(lookup, mate);
@@ -224,7 +224,7 @@ internal static class Looks {
 
     /// <summary>Tells the user, once per team-mate and package, in the chat, that a team-mate wears something
     /// that is not on this machine.</summary>
-    /// <remarks>The picker's setting lines say the same thing everywhere else, as it should (ADR-0021).</remarks>
+    /// <remarks>The picker's setting lines say the same thing everywhere else, as it should.</remarks>
     private static readonly HashSet<(ulong who, string pack)> Told = [];
 
     private static void TellMissing(ulong lookup, Mate mate) {
@@ -252,7 +252,7 @@ internal static class Looks {
     }
 
     /// <summary>What a teammate's look says they wear, against what is installed here. A skin that is missing
-    /// here, from another pack, or with a change it does not have, is not shown on them (ADR-0009).</summary>
+    /// here, from another pack, or with a change it does not have, is not shown on them.</summary>
     public static void Resolve(Look look, string who, Dictionary<string, Worn> byKey, List<(string key, string pack, string name, uint skin)> unshown) {
         // With skins disabled nothing is resolved: every teammate shows the original look and
         // nothing is reported as unshown.
@@ -313,7 +313,7 @@ internal static class Looks {
     public static void GearSpawned() => _gearSpawned = true;
 
     /// <summary>Starts the session once the game reaches a level; until then no look is written, because the
-    /// backpack has no gear to read (ADR-0020).</summary>
+    /// backpack has no gear to read.</summary>
     public static void StateChanged(eGameStateName state) {
         // This relies on the order of the enum: every state from InLevel onward starts the
         // session. Nothing here sets it back to false.
@@ -344,7 +344,7 @@ internal static class Looks {
             // happens.
             _gearSpawned = false;
             // What is worn is what the backpack holds, so wait until it holds anything: then, later, when it
-            // changes. Gear that spawns on its own never has a skin, because it is not in the backpack (ADR-0017).
+            // changes. Gear that spawns on its own never has a skin, because it is not in the backpack.
             if (!Loadout(out var loadout)) { _pending = true; return; }
             _wearVersion = Wear.Version;
             _pending = false;
@@ -384,14 +384,14 @@ internal static class Looks {
     }
 
     /// <summary>Which wear stage is being worn on this gear: the stage of the skin's first path that has one, as
-    /// worn now; 0 when nothing wears (ADR-0010).</summary>
+    /// worn now; 0 when nothing wears.</summary>
     private static byte WearStage(Skin skin, string key) {
         var stages = skin.Doc.Materials.Find(m => m.Wear is { Count: > 0 })?.Wear;
         // The stage index is capped at 255 so it fits the byte sent with the gear.
         return stages == null ? (byte)0 : (byte)Math.Min(255, stages.IndexOf(Wear.Stage(stages, Wear.Count(skin.Doc.Id + "|" + key))));
     }
 
-    // --- Bots (ADR-0010) ---
+    // --- Bots ---
     // A bot has no lookup: the host writes every bot's look, in its slot, and everyone reads that same row.
 
     public static ulong BotKey(int slot) => BotBase | (uint)slot;
@@ -407,7 +407,7 @@ internal static class Looks {
 
     /// <summary>Chooses for the bot in slot <paramref name="slot"/> the skin <paramref name="id"/> for the slot
     /// <paramref name="key"/>, or back to the game's when <paramref name="id"/> is "". Nobody wears a bot, so the
-    /// choice is this machine's, and reaches everyone as the host's row everyone reads (ADR-0010).</summary>
+    /// choice is this machine's, and reaches everyone as the host's row everyone reads.</summary>
     public static void ChooseBot(int slot, string key, string id) {
         var all = BotChoices();
         // A slot's map is created on first use and stays in the file even after its last pick is
@@ -476,7 +476,7 @@ internal static class Looks {
     }
 
     /// <summary>The host's bot rows, applied: a bot's look is its slot's, whoever the slot is: the host's own
-    /// copy is what runs the game (ADR-0010).</summary>
+    /// copy is what runs the game.</summary>
     private static void BotsChanged() {
         try {
             if (_bots == null) return;
@@ -543,19 +543,18 @@ internal static class Looks {
 
     /// <summary>The look resolved for one teammate and one of its slots.</summary>
     /// <remarks>
-    /// <para><c>Version</c> is unique per resolution and never reused (ADR-0011).</para>
+    /// <para><c>Version</c> is unique per resolution and never reused.</para>
     /// <para>A resolution is kept when what it says has not changed: <c>Resolve</c> is asked again on every
-    /// change of anything installed, and each new <c>Version</c> makes a gear reapply its skins' settings
-    /// (ADR-0020).</para>
+    /// change of anything installed, and each new <c>Version</c> makes a gear reapply its skins' settings.</para>
     /// </remarks>
     public sealed class Worn {
         /// <summary>The skin, null when it is missing or not this file.</summary>
         public Skin Skin;
         /// <summary>The settings of the skin's paths <em>as installed here</em>.</summary>
         public Dictionary<string, float[]> Picks;
-        /// <summary>How much of the skin it wears, as the stage of its first path with wear (ADR-0010).</summary>
+        /// <summary>How much of the skin it wears, as the stage of its first path with wear.</summary>
         public byte Wear;
-        /// <summary>The worn look's own number, new for every resolution of a teammate's look (ADR-0014).</summary>
+        /// <summary>The worn look's own number, new for every resolution of a teammate's look.</summary>
         public int Version;
     }
 }
