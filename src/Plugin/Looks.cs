@@ -205,21 +205,21 @@ internal static class Looks {
 
     private static readonly Dictionary<string, Worn> Before = new();
 
-    private static void Resolve(ulong lookup, Mate player) {
+    private static void Resolve(ulong lookup, Mate mate) {
         // The old resolution is kept aside; the new one is worked out from scratch, and a slot keeps its old
         // resolution when skin, wear and settings are the same.
-        Before.Clear(); foreach (var (key, worn) in player.ByKey) Before[key] = worn;
-        player.ByKey.Clear();
-        player.Unshown.Clear();
-        if (player.Look != null)
-            Resolve(player.Look, NameOf(lookup), player.ByKey, player.Unshown);
+        Before.Clear(); foreach (var (key, worn) in mate.ByKey) Before[key] = worn;
+        mate.ByKey.Clear();
+        mate.Unshown.Clear();
+        if (mate.Look != null)
+            Resolve(mate.Look, NameOf(lookup), mate.ByKey, mate.Unshown);
         // Looping over a copy lets the loop put old entries back into ByKey. Keeping the old Worn
         // keeps its old Version, so unchanged gear does not reapply its settings.
-        foreach (var (key, worn) in player.ByKey.ToList())
+        foreach (var (key, worn) in mate.ByKey.ToList())
             if (Before.TryGetValue(key, out var old) && ReferenceEquals(old.Skin, worn.Skin) && old.Wear == worn.Wear && SamePicks(old.Picks, worn.Picks))
-                player.ByKey[key] = old;
+                mate.ByKey[key] = old;
         Before.Clear();
-        TellMissing(lookup, player);
+        TellMissing(lookup, mate);
     }
 
     /// <summary>Tells the user, once per team-mate and package, in the chat, that a team-mate wears something
