@@ -743,9 +743,9 @@ namespace ForgeSkin.Plugin
         {
             // An active state that cannot be read, or whose player is not found, falls through to
             // the fade, as if the player had stopped.
-            if (active && _slot.TryGet(player, out var motion, out var time) &&
+            if (active && _slot.TryGet(player, out var state, out var time) &&
                 Level.PlayerByLookup(player) is { } agent)
-                Play(agent, motion.Motion, time, false);
+                Play(agent, state.Motion, time, false);
             else if (Bodies.TryGetValue(player, out var body))
             {
                 body.Track.Stop(BodyFadeOut);
