@@ -18,7 +18,7 @@ namespace ForgeSkin.Plugin {
         /// Keyed by the item's native pointer. A later Set for the same item replaces the entry,
         /// and its log line is written again.
         /// </summary>
-        private static readonly Dictionary<IntPtr, Worn> Skins = new Dictionary<IntPtr, Worn>();
+        private static readonly Dictionary<IntPtr, Worn> ByItem = new Dictionary<IntPtr, Worn>();
         private static bool _hooked;
         private static IntPtr _item;
         private static float _weight;
@@ -49,7 +49,7 @@ namespace ForgeSkin.Plugin {
             if (worn.Third != null) worn.ThirdTransform = item.transform;
             // An earlier entry's body is released before the new one replaces it.
             Clear(item.Pointer);
-            Skins[item.Pointer] = worn;
+            ByItem[item.Pointer] = worn;
             Hook();
         }
 
@@ -66,7 +66,7 @@ namespace ForgeSkin.Plugin {
         // Forgets the item and puts a third-person body's fingers back.
         public static void Clear(nint item) {
             // Weight zero releases any side the body still drives.
-            if (Skins.Remove(item, out Worn worn) && worn.Third != null) worn.Body.Turn(null, null, 0f);
+            if (ByItem.Remove(item, out Worn worn) && worn.Third != null) worn.Body.Turn(null, null, 0f);
         }
 
         // null: the hand keeps its authored fingers, for missing or all-zero rows. Rows of the
@@ -90,13 +90,13 @@ namespace ForgeSkin.Plugin {
         private static void FirstPerson(FirstPersonItemHolder holder) {
             ItemEquippable item = holder.WieldedItem;
             IntPtr wielded = item != null && !item.WasCollected ? item.Pointer : IntPtr.Zero;
-            bool shown = wielded == _item && Skins.TryGetValue(wielded, out Worn held) && held.Third == null
+            bool shown = wielded == _item && ByItem.TryGetValue(wielded, out Worn held) && held.Third == null
                 && !InspectFingers.Applied(true) && !InspectFingers.Applied(false);
             _weight = Math.Clamp(_weight + (shown ? FadePerSecond : -FadePerSecond) * Time.deltaTime, 0f, 1f);
             if (_weight <= 0f) _item = wielded;
             PlayerFPSBody arms = holder.FPSArms;
             if (arms == null || !Arms.On(arms.m_anim)) return;
-            Skins.TryGetValue(_item, out Worn worn);
+            ByItem.TryGetValue(_item, out Worn worn);
             // Nothing worn and nothing driven: there is nothing to release.
             if (worn == null && !Arms.Turned) return;
             Arms.Turn(worn?.Left, worn?.Right, _weight);
@@ -105,7 +105,7 @@ namespace ForgeSkin.Plugin {
         // Turns the fingers of each body holding a third-person skinned item, and releases a body
         // that was turned but no longer holds it.
         private static void ThirdPerson() {
-            foreach (Worn worn in Skins.Values) {
+            foreach (Worn worn in ByItem.Values) {
                 ItemEquippable item = worn.Third;
                 // Skips wrappers whose native object is gone.
                 if (item == null || item.WasCollected) continue;
